@@ -1,0 +1,176 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Tordavan.App.Controls;
+using Tordavan.App.ViewModels;
+
+namespace Tordavan.App.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        // KeyDown receives key events that bubble up from focused children, but not ones a child
+        // has already marked handled.
+        KeyDown += OnGlobalKeyDown;
+    }
+
+    private void OnGlobalKeyDown(object? sender, KeyEventArgs e)
+    {
+        // No shortcut does anything until the view model is attached.
+        if (DataContext is not MainWindowViewModel vm) return;
+
+        // HasFlag is also true when other modifiers are held with Control, so Ctrl+Shift+R still
+        // refreshes.
+        bool ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
+
+        switch (e.Key)
+        {
+            // F5 and Ctrl+R both run the same refresh.
+            case Key.F5:
+                vm.RefreshCommand.Execute(null);
+                e.Handled = true;
+                break;
+            case Key.R when ctrl:
+                vm.RefreshCommand.Execute(null);
+                e.Handled = true;
+                break;
+            case Key.N when ctrl:
+                vm.TriggerProcessCommand.Execute(null);
+                e.Handled = true;
+                break;
+            // D1 to D4 are the top-row digits. Numpad digits are separate Key values and do not
+            // match.
+            case Key.D1 when ctrl:
+                // The route names are passed to NavigateCommand exactly as written.
+                vm.NavigateCommand.Execute("Images");
+                e.Handled = true;
+                break;
+            case Key.D2 when ctrl:
+                vm.NavigateCommand.Execute("Clients");
+                e.Handled = true;
+                break;
+            case Key.D3 when ctrl:
+                vm.NavigateCommand.Execute("ImageActivity");
+                e.Handled = true;
+                break;
+            case Key.D4 when ctrl:
+                vm.NavigateCommand.Execute("ClientActivity");
+                e.Handled = true;
+                break;
+            case Key.Escape:
+                // Escape stays unhandled when nothing is selected, so it keeps bubbling to other
+                // handlers.
+                if (vm.SelectedMenuItems.Count > 0)
+                {
+                    vm.ClearSelectionCommand.Execute(null);
+                    e.Handled = true;
+                }
+                break;
+            // Without a multi-selection no case matches, and Ctrl+Delete is left unhandled.
+            case Key.Delete when ctrl && vm.HasMultiSelection:
+                vm.BulkActionCommand.Execute("delete");
+                e.Handled = true;
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Each call builds a new control, so no instance is shared between items.
+    /// </summary>
+    private static class ListTemplates
+    {
+        public static Control BuildFirstItemsPanel() =>
+            new WrapPanel { Orientation = Orientation.Horizontal };
+
+        public static Control BuildSecondItemsPanel() =>
+            new WrapPanel { Orientation = Orientation.Horizontal };
+
+        public static Control BuildThirdItemsPanel() =>
+            new WrapPanel { Orientation = Orientation.Horizontal };
+
+        public static Control BuildNameText()
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding("Name"));
+            return text;
+        }
+
+        public static Control BuildFourthItemsPanel() =>
+            new WrapPanel { Orientation = Orientation.Horizontal };
+
+        /// <summary>
+        /// Unlike the wrap panels, this keeps every item on one row.
+        /// </summary>
+        public static Control BuildHorizontalItemsPanel() =>
+            new StackPanel { Orientation = Orientation.Horizontal };
+
+        /// <summary>
+        /// A null Description leaves the name without a tooltip.
+        /// </summary>
+        public static Control BuildNameTextWithTip()
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding("Name"));
+            text.Bind(ToolTip.TipProperty, new Binding("Description"));
+            return text;
+        }
+
+        public static Control BuildDetailRow()
+        {
+            // The label column is fixed at 106, the value column sizes to content (capped at 150
+            // by MaxWidth), and the trend icons take the rest.
+            var row = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("106,Auto,*"),
+                Margin = new Thickness(0, 0, 0, 4)
+            };
+
+            var label = new TextBlock();
+            Grid.SetColumn(label, 0);
+            label.Classes.Add("detailLabel");
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            row.Children.Add(label);
+
+            var value = new TextBlock { MaxWidth = 150 };
+            Grid.SetColumn(value, 1);
+            value.Classes.Add("detailValue");
+            value.Classes.Add("mono");
+            value.Bind(TextBlock.TextProperty, new Binding("Value"));
+            row.Children.Add(value);
+
+            // Both icons sit in column 2 and overlap, so only their visibility flags decide which
+            // one shows.
+            row.Children.Add(BuildTrendIcon("IconArrowUp", "IsIncrease", "TordavanKeeper"));
+            row.Children.Add(BuildTrendIcon("IconArrowDown", "IsDecrease", "TordavanDanger"));
+
+            return row;
+        }
+
+        private static Icon BuildTrendIcon(string dataKey, string visibilityPath, string foregroundKey)
+        {
+            var icon = new Icon
+            {
+                Width = 12,
+                Height = 12,
+                Margin = new Thickness(6, 0, 0, 0),
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            Grid.SetColumn(icon, 2);
+            // The geometry is looked up once when the row is built.
+            icon.SetValue(Icon.DataProperty, Application.Current?.FindResource(dataKey));
+            icon.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+            // Unlike Data, the foreground tracks the resource, so a theme change recolours the
+            // icon.
+            icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable(foregroundKey));
+            icon.Bind(ToolTip.TipProperty, new Binding("ChangeTooltip"));
+            return icon;
+        }
+    }
+}
