@@ -67,4 +67,10 @@ public enum LicenseError
     /// still carry the server's own words.
     /// </summary>
     ServerFault,
+
+    /// <summary>The server could not be reached: a transport failure or a timeout.</summary>
+    Unreachable,
+
+    /// <summary>The server holds this licence for another device.</summary>
+    DeviceConflict,
 }

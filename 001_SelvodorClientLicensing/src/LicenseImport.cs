@@ -84,7 +84,7 @@ public static class LicenseImport
     /// Datei liegt entweder als JSON mit dem Feld <c>token</c> oder als Klarschrifttoken vor. Zuerst wird die JSON-Form
     /// erkannt, danach der Klarschrifttoken.
     /// </summary>
-    private static string? ExtractToken(string content)
+    internal static string? ExtractToken(string content)
     {
         if (string.IsNullOrWhiteSpace(content))
         {
