@@ -4,9 +4,11 @@ namespace Selvodor.Client.Licensing;
 
 /// <summary>
 /// The trusted keys: the embedded set plus the set last fetched from the licence server, kept in
-/// <c>jwks.json</c>. An embedded key wins over a fetched one of the same <c>kid</c>.
+/// <c>jwks.json</c>. A fetched set counts only as a compact JWS whose payload is the JWKS, signed by an
+/// embedded key, so neither a server nor a file can bring in a key of its own. An embedded key wins
+/// over a fetched one of the same <c>kid</c>.
 /// </summary>
-/// <param name="source">Fetches the product's JWKS; null when there is none to be had.</param>
+/// <param name="source">Fetches the product's signed key set; null when there is none to be had.</param>
 public sealed class JwksCache(TrustedKeys embedded, string jwksPath, Func<CancellationToken, Task<string?>> source)
 {
     /// <summary>How long an unknown key is not asked for again after a lookup.</summary>
@@ -15,9 +17,7 @@ public sealed class JwksCache(TrustedKeys embedded, string jwksPath, Func<Cancel
     private TrustedKeys? _current;
     private DateTimeOffset? _nextLookup;
 
-    public TrustedKeys Current => _current ??= Merge(LicenseFiles.Read(jwksPath) is { } json
-        ? TrustedKeys.ParseJwks(json)
-        : new Dictionary<string, ECParameters>());
+    public TrustedKeys Current => _current ??= Merge(Endorsed(LicenseFiles.Read(jwksPath)));
 
     /// <summary>
     /// Fetches the product's key set when <paramref name="kid"/> is unknown and keeps it when it holds
@@ -31,20 +31,21 @@ public sealed class JwksCache(TrustedKeys embedded, string jwksPath, Func<Cancel
         }
 
         _nextLookup = now + LookupPause;
-        var json = await source(cancel).ConfigureAwait(false);
-        var fetched = json is null ? null : TrustedKeys.ParseJwks(json);
-        if (fetched is not { Count: > 0 })
+        var signed = await source(cancel).ConfigureAwait(false);
+        var fetched = Endorsed(signed);
+        if (fetched.Count == 0)
         {
             return;
         }
 
-        LicenseFiles.Write(jwksPath, json!);
+        LicenseFiles.Write(jwksPath, signed!);
         _current = Merge(fetched);
     }
 
     /// <summary>
-    /// GET <c>/v1/jwks?product=…</c> on <paramref name="server"/>. A non-success status, a transport
-    /// failure or a timeout reads as "no key set"; only the caller's own cancellation escapes.
+    /// GET <c>/v1/jwks?product=…</c> on <paramref name="server"/>; the answer is the signed key set. A
+    /// non-success status, a transport failure or a timeout reads as "no key set"; only the caller's own
+    /// cancellation escapes.
     /// </summary>
     public static Func<CancellationToken, Task<string?>> HttpSource(HttpClient http, Uri server, string product) =>
         async cancel =>
@@ -63,6 +64,11 @@ public sealed class JwksCache(TrustedKeys embedded, string jwksPath, Func<Cancel
                 return null;
             }
         };
+
+    private IReadOnlyDictionary<string, ECParameters> Endorsed(string? signed) =>
+        signed is not null && LicenseToken.TryVerify(signed.Trim(), embedded, out var payload)
+            ? TrustedKeys.ParseJwks(payload.GetRawText())
+            : new Dictionary<string, ECParameters>();
 
     private TrustedKeys Merge(IReadOnlyDictionary<string, ECParameters> fetched)
     {

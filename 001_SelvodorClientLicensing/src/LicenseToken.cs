@@ -20,14 +20,7 @@ public static class LicenseToken
         DateTimeOffset now, out LicenseInfo? info)
     {
         info = null;
-        var parts = token.Split('.');
-        if (parts.Length != 3
-            || !TryDecode(parts[0], out var header)
-            || !TryDecode(parts[1], out var payload)
-            || Text(header, "alg") != "ES256"
-            || Text(header, "kid") is not { } kid
-            || !keys.TryGet(kid, out var key)
-            || !Verify(key, parts[0] + "." + parts[1], parts[2]))
+        if (!TryVerify(token, keys, out var payload))
         {
             return false;
         }
@@ -75,6 +68,20 @@ public static class LicenseToken
         issuedAt = default;
         var parts = token.Split('.');
         return parts.Length == 3 && TryDecode(parts[1], out var payload) && TryTime(payload, "iat", out issuedAt);
+    }
+
+    /// <summary>True when the compact JWS is signed (ES256) by the key of <paramref name="keys"/> its <c>kid</c> names.</summary>
+    internal static bool TryVerify(string jws, TrustedKeys keys, out JsonElement payload)
+    {
+        payload = default;
+        var parts = jws.Split('.');
+        return parts.Length == 3
+            && TryDecode(parts[0], out var header)
+            && Text(header, "alg") == "ES256"
+            && Text(header, "kid") is { } kid
+            && keys.TryGet(kid, out var key)
+            && Verify(key, parts[0] + "." + parts[1], parts[2])
+            && TryDecode(parts[1], out payload);
     }
 
     private static bool Verify(ECParameters key, string signedPart, string signature)

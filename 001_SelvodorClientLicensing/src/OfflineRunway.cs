@@ -39,7 +39,9 @@ public sealed class OfflineRunway(string runwayPath)
             return new RunwayReading(state.Completed ? RunwayStatus.Completed : RunwayStatus.NotStarted, TimeSpan.Zero, false);
         }
 
-        var remaining = begun + (state.OfflineGraceDays is { } days ? TimeSpan.FromDays(days) : DefaultLength) - now;
+        var length = state.OfflineGraceDays is { } days ? TimeSpan.FromDays(days) : DefaultLength;
+        // A start recorded ahead of now gives no more than one length.
+        var remaining = begun > now ? length : begun + length - now;
         return remaining > TimeSpan.Zero
             ? new RunwayReading(RunwayStatus.Running, remaining, remaining < WarnBelow)
             : new RunwayReading(RunwayStatus.Spent, TimeSpan.Zero, true);

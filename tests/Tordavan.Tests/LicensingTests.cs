@@ -22,6 +22,7 @@ public sealed class LicensingTests : IDisposable
     // The tests' own signing keys; the product's embedded key set is not used.
     private static readonly ECDsa Trusted = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private static readonly ECDsa Stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private static readonly string TestJwks = JsonSerializer.Serialize(Jwks(Trusted, "test-1"));
 
     // Not created: a first start finds no folder.
     private readonly string _root = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N"));
@@ -95,13 +96,21 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task KeySetFetchedForAnUnknownKidIsTrustedAndKept()
+    public async Task FetchedKeySetCountsOnlyWhenAnEmbeddedKeySignedIt()
     {
-        using var server = new Server { Keys = Jwks(Stranger, "other") };
-        var service = Build(server.Address);
-        new LicenseStore(_folder).WriteToken(Sign(Stranger, "other", Claims(service.DeviceId, TimeSpan.FromDays(20))), null);
+        var device = Build(new Uri($"http://127.0.0.1:{FreePort()}/")).DeviceId;
+        new LicenseStore(_folder).WriteToken(Sign(Stranger, "other", Claims(device, TimeSpan.FromDays(20))), null);
+        foreach (var unendorsed in new[] { JsonSerializer.Serialize(Jwks(Stranger, "other")), Sign(Stranger, "other", Jwks(Stranger, "other")) })
+        {
+            using var rogue = new Server { Keys = unendorsed };
+            Assert.Equal(LicenseState.Expired, (await Build(rogue.Address).EvaluateAsync()).State);
+            File.WriteAllText(_folder.Jwks, unendorsed);
+            Assert.Equal(LicenseState.Expired, Build(rogue.Address).Evaluate().State);
+            File.Delete(_folder.Jwks);
+        }
 
-        Assert.Equal(LicenseState.Licensed, (await service.EvaluateAsync()).State);
+        using var server = new Server { Keys = Sign(Trusted, "test-1", Jwks(Stranger, "other")) };
+        Assert.Equal(LicenseState.Licensed, (await Build(server.Address).EvaluateAsync()).State);
         Assert.Equal(LicenseState.Licensed, Build(server.Address).Evaluate().State);
         Assert.Single(server.Paths);
     }
@@ -185,7 +194,7 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public void TokenRulesRefuseTamperingOtherProductsAndTheMomentOfExpiry()
     {
-        var keys = new TrustedKeys(TrustedKeys.ParseJwks(Jwks(Trusted, "test-1")));
+        var keys = new TrustedKeys(TrustedKeys.ParseJwks(TestJwks));
         var now = DateTimeOffset.UtcNow;
         var token = Sign(Trusted, "test-1", Claims("dev", TimeSpan.FromDays(1)));
         Assert.True(LicenseToken.TryValidate(token, keys, "dev", Product, now, out var info));
@@ -239,7 +248,7 @@ public sealed class LicensingTests : IDisposable
     private LicenseService Build(Uri server)
     {
         var http = new HttpClient { BaseAddress = server, Timeout = TimeSpan.FromSeconds(20) };
-        var keys = new JwksCache(new TrustedKeys(TrustedKeys.ParseJwks(Jwks(Trusted, "test-1"))), _folder.Jwks,
+        var keys = new JwksCache(new TrustedKeys(TrustedKeys.ParseJwks(TestJwks)), _folder.Jwks,
             JwksCache.HttpSource(http, server, Product));
         return new LicenseService(new LicenseStore(_folder), new MonotonicClock(_folder.ClockMark),
             new OfflineRunway(_folder.Runway), keys, new LicenseClient(http, Product),
@@ -266,13 +275,13 @@ public sealed class LicensingTests : IDisposable
         return signed + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
     }
 
-    private static string Jwks(ECDsa key, string kid)
+    private static object Jwks(ECDsa key, string kid)
     {
         var q = key.ExportParameters(false).Q;
-        return JsonSerializer.Serialize(new
+        return new
         {
             keys = new[] { new { kty = "EC", crv = "P-256", alg = "ES256", use = "sig", kid, x = Base64Url.EncodeToString(q.X), y = Base64Url.EncodeToString(q.Y) } },
-        });
+        };
     }
 
     private static int FreePort()
