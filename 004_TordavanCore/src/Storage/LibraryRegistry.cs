@@ -19,11 +19,13 @@ public sealed class LibraryRegistry
     }
 
     /// <summary>
-    /// Lower-casing makes paths that differ only in case count as one library, even on
-    /// case-sensitive file systems.
+    /// Lower-casing makes paths that differ only in case count as one library where the file
+    /// system ignores case; elsewhere such paths are different libraries and keep their case.
     /// </summary>
     public static string Normalize(string path)
-        => Path.GetFullPath(path).ToLowerInvariant();
+        => PathComparers.IdentityComparison == StringComparison.Ordinal
+            ? Path.GetFullPath(path)
+            : Path.GetFullPath(path).ToLowerInvariant();
 
     public static string DefaultLabel(string path)
     {
@@ -46,8 +48,8 @@ ON CONFLICT(path) DO UPDATE SET
     last_opened_utc = excluded.last_opened_utc,
     forgotten_utc   = NULL
 RETURNING id;";
-        // The stored key is the lower-cased full path, so "C:\Photos" and "c:\photos\..\Photos"
-        // match the same row. IdOf must normalize the same way or its lookups miss.
+        // The stored key is the normalized full path, so "C:\Photos" and "c:\photos\..\Photos"
+        // match the same row on Windows. IdOf must normalize the same way or its lookups miss.
         cmd.Parameters.AddWithValue("$p", Normalize(full));
         // The label only applies on first insert. A conflict keeps the existing label even when
         // one is passed, so use Rename to change it.
