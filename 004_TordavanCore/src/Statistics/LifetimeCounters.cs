@@ -56,9 +56,9 @@ public static class LifetimeCounters
   {
     ArgumentNullException.ThrowIfNull(store);
     ArgumentNullException.ThrowIfNull(library);
-    // Paths are made absolute and lowercased, so the same library reached through a relative path
-    // or different letter case matches one entry in the migrated list.
-    string fullPath = Path.GetFullPath(library.FilePath).ToLowerInvariant();
+    // Paths are normalized as the registry does, so the same library reached through a relative path
+    // (or, where the file system ignores case, a different letter case) matches one entry.
+    string fullPath = LibraryRegistry.Normalize(library.FilePath);
     string migrated = store.GetSetting(MigratedKey) ?? string.Empty;
     // The migrated list is newline-separated; an empty setting splits to no entries.
     if (migrated.Split('\n', StringSplitOptions.RemoveEmptyEntries).Contains(fullPath)) return;
