@@ -56,16 +56,13 @@ public sealed class ActionLogRepository
     {
         using var cmd = _db.Connection.CreateCommand();
         cmd.CommandText = """
-            SELECT session_id, MIN(kind), MIN(ts_utc), COUNT(*),
-                   SUM(status = $done), COALESCE(SUM(CASE WHEN status = $done THEN size_bytes END), 0)
-            FROM action_log GROUP BY session_id ORDER BY MIN(ts_utc) DESC, MAX(id) DESC;
+            SELECT session_id, SUM(status = $done) FROM action_log
+            GROUP BY session_id ORDER BY MIN(ts_utc) DESC, MAX(id) DESC;
             """;
         cmd.Parameters.AddWithValue("$done", (int)ActionStatus.Done);
         var list = new List<SessionSummary>();
         using var r = cmd.ExecuteReader();
-        while (r.Read())
-            list.Add(new SessionSummary(r.GetString(0), (ActionKind)r.GetInt32(1), new DateTime(r.GetInt64(2), DateTimeKind.Utc),
-                r.GetInt32(3), r.GetInt32(4), r.GetInt64(5)));
+        while (r.Read()) list.Add(new SessionSummary(r.GetString(0), r.GetInt32(1)));
         return list;
     }
 
