@@ -92,7 +92,7 @@ public static class SelectionPolicy
     /// </remarks>
     public static MediaFile? HumanChoice(IReadOnlyList<MediaFile> members)
         => members
-            .Where(m => m.KeeperChosenUtc is not null && m.Stage is not StageStatus.Deleted and not StageStatus.Excluded)
+            .Where(m => m.KeeperChosenUtc is not null)
             .OrderByDescending(m => m.KeeperChosenUtc!.Value)
             .ThenBy(m => m.Path, StringComparer.Ordinal)
             .FirstOrDefault();
@@ -259,7 +259,7 @@ public static class SelectionPolicy
             }
 
             // Bearbeitete Stufen zuerst vergleichen (STORIES F-56).
-            int processed = (a.Stage >= StageStatus.Edited).CompareTo(b.Stage >= StageStatus.Edited);
+            int processed = (b.Stage >= AnalysisStage.Signature).CompareTo(a.Stage >= AnalysisStage.Signature);
             if (processed != 0)
             {
                 return processed;

@@ -30,6 +30,22 @@ public static class PhotoshopReader
         }
     }
 
+    /// <summary>Width and height from the fixed header alone, or null if it is not a usable PSD/PSB.</summary>
+    public static (int Width, int Height)? TryGetSize(string path)
+    {
+        try
+        {
+            using var stream = Tordavan.Core.Safety.ReadOnlyFile.Open(path, HeaderSize, FileOptions.None);
+            var header = new byte[HeaderSize];
+            var read = stream.ReadAtLeast(header, HeaderSize, throwOnEndOfStream: false);
+            return ReadHeader(header.AsSpan(0, read), out var info) ? (info.Width, info.Height) : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Length of the fixed header, four-byte signature included. Same layout for PSD (1) and PSB (2).</summary>
     private const int HeaderSize = 26;
     /// <summary>Version number of a PSB (large document) file.</summary>

@@ -146,7 +146,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 	/// </summary>
 	private static GrayImage? DecodeExtraGray(string path, MediaFormat format, int maxEdge, int orientation)
 	{
-		using var bitmap = ExtraFormats.TryDecode(path, format);
+		using var bitmap = ExtraFormats.TryDecode(path, format, maxEdge);
 		if (bitmap == null) return null;
 
 		var gray = GrayOps.ToGray(bitmap);

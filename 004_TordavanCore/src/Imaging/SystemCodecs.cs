@@ -15,7 +15,7 @@ public static class SystemCodecs
 	/// <summary>Whether the app can read this format by any route at all.</summary>
 	public static bool Supports(MediaFormat format) => format switch
 	{
-		MediaFormat.HeifImage or MediaFormat.HeifSequence => HeifSupported.Value,
+		MediaFormat.Heic or MediaFormat.Avif => HeifSupported.Value,
 		MediaFormat.RawOther => RawSupported.Value,
 		MediaFormat.JpegXl => BundledSupports(format),
 		_ => false
@@ -27,7 +27,7 @@ public static class SystemCodecs
 	/// </summary>
 	public static bool ViaWic(MediaFormat format) => format switch
 	{
-		MediaFormat.HeifImage or MediaFormat.HeifSequence => HeifSupported.Value,
+		MediaFormat.Heic or MediaFormat.Avif => HeifSupported.Value,
 		MediaFormat.RawCr3 or MediaFormat.RawOther => RawSupported.Value,
 		_ => false
 	};

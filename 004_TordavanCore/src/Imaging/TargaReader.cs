@@ -19,6 +19,23 @@ public static class TargaReader
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or OutOfMemoryException) { return null; }
 	}
 
+	/// <summary>Width and height from the 18-byte header, or null when the header is not one Decode accepts.</summary>
+	public static (int Width, int Height)? TryGetSize(string path)
+	{
+		try
+		{
+			using var stream = Tordavan.Core.Safety.ReadOnlyFile.Open(path, HeaderSize, FileOptions.None);
+			var header = new byte[HeaderSize];
+			if (stream.ReadAtLeast(header, HeaderSize, throwOnEndOfStream: false) < HeaderSize) return null;
+			var width = header[12] | (header[13] << 8);
+			var height = header[14] | (header[15] << 8);
+			var baseType = header[2] is 9 or 10 or 11 ? header[2] - 8 : header[2];
+			if (width <= 0 || height <= 0 || baseType is not (1 or 2 or 3) || header[16] is not (8 or 16 or 24 or 32)) return null;
+			return (width, height);
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+	}
+
 	/// <summary>Decode a .tga's bytes. Exposed for tests.</summary>
 	internal static SKBitmap? Decode(ReadOnlySpan<byte> data, int maxEdge)
 	{

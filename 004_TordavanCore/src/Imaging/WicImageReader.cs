@@ -115,19 +115,19 @@ public static class WicImageReader
             // is still accepted.
             if ((long) width * height > MaxPixels)
                 return null;
-            IWICBitmapSource source = frame;
+            IWICBitmapSource source = (IWICBitmapSource)frame;
             if (width != sourceWidth || height != sourceHeight)
             {
                 var scaler = factory.CreateBitmapScaler();
-                scaler.Initialize(source, width, height, WICBitmapInterpolationMode.Fant);
+                scaler.Initialize(source, width, height, WicConstants.InterpolationModeFant);
                 // A scaler is added only when the size changes; a frame that already fits is
                 // converted directly.
-                source = scaler;
+                source = (IWICBitmapSource)scaler;
             }
             var format = WicGuids.PixelFormat32bppPBGRA;
             var converter = factory.CreateFormatConverter();
             converter.Initialize(source, ref format, 0, IntPtr.Zero, 0,
-                WICBitmapPaletteType.Custom);
+                WicConstants.PaletteTypeCustom);
             var stride = width * 4;
             // The checked cast turns an over-large buffer into an OverflowException, which is
             // caught below, instead of producing a negative length.

@@ -314,7 +314,7 @@ public sealed class AnalysisPipeline
         if (!format.IsPhoto())
         {
             tally.Skip(
-                format == MediaFormat.Video ? SkipReason.Video : SkipReason.NotPhoto,
+                format == MediaFormat.Video ? SkipReason.VideoContent : SkipReason.NotAnImage,
                 scanned.Path);
             return null;
         }
@@ -385,7 +385,7 @@ public sealed class AnalysisPipeline
 
         // Not cancellable. Once a hash starts it finishes, and cancellation is observed at the
         // next channel read or write.
-        string? hash = ContentHasher.Compute(scanned.Path, CancellationToken.None);
+        byte[]? hash = ContentHasher.Compute(scanned.Path, CancellationToken.None);
         if (hash is null)
         {
             tally.Skip(SkipReason.HashFailed, scanned.Path);
@@ -431,15 +431,15 @@ public sealed class AnalysisPipeline
 
     private bool ProcessSignature(SkiaImageDecoder decoder, VisionAnalyzer? vision, MediaFile file)
     {
-        // Full resolution is requested only when vision will run. minimumEdge keeps the working
+        // The colour copy is requested only when vision will run. minShortEdge keeps the working
         // image at least 320 pixels on its edge.
         GrayImage? image = decoder.DecodeGray(
             file.Path,
             _options.WorkingEdge,
-            minimumEdge: 320,
+            minShortEdge: 320,
             orientation: file.Orientation,
-            preferEmbeddedThumbnail: _options.UseEmbeddedThumbnails,
-            wantFullResolution: vision is not null);
+            allowEmbeddedThumbnail: _options.UseEmbeddedThumbnails,
+            withColor: vision is not null);
 
         if (image is null)
         {

@@ -1,0 +1,61 @@
+using Tordavan.Core.Abstractions;
+
+namespace Tordavan.Core.Vision;
+
+/// <summary>
+/// Finds faces and closed eyes in the colour copy of a decoded picture. No inference runtime ships
+/// with the program, so it runs through <see cref="NullFaceDetector"/> and
+/// <see cref="NullEyeStateDetector"/>; while the face detector is unavailable nothing is measured.
+/// </summary>
+public sealed class VisionAnalyzer : IDisposable
+{
+    private const float MinFaceScore = 0.5f;
+
+    private readonly IFaceDetector _faces;
+    private readonly IEyeStateDetector _eyes;
+    private readonly float _eyesClosedAbove;
+    private readonly bool _ignoreCoveredEyes;
+
+    private VisionAnalyzer(IFaceDetector faces, IEyeStateDetector eyes, float eyesClosedAbove, bool ignoreCoveredEyes)
+    {
+        _faces = faces;
+        _eyes = eyes;
+        _eyesClosedAbove = eyesClosedAbove;
+        _ignoreCoveredEyes = ignoreCoveredEyes;
+    }
+
+    /// <summary>
+    /// Built around the Null detectors whatever <paramref name="models"/> holds: there is no runtime
+    /// to load a model file with (PLAN decision 8).
+    /// </summary>
+    public static VisionAnalyzer? TryCreate(VisionModels models, int inferencePasses, float eyesClosedAbove, bool ignoreCoveredEyes)
+        => new(new NullFaceDetector(), new NullEyeStateDetector(), eyesClosedAbove, ignoreCoveredEyes);
+
+    /// <summary>Null when the picture has no colour copy or the face detector is not available: "not measured".</summary>
+    public VisionResult? Analyze(GrayImage image)
+    {
+        if (!_faces.IsAvailable || image.Bgra is not { } bgra) return null;
+
+        var faces = _faces.Detect(image.BgraWidth, image.BgraHeight, bgra, MinFaceScore);
+        int closed = 0;
+        float maxScore = 0;
+        var subjects = new List<DetectedSubject>(faces.Count);
+        foreach (var face in faces)
+        {
+            subjects.Add(new DetectedSubject("face", face.Score, face.X, face.Y, face.W, face.H));
+            if (!_eyes.IsAvailable || _eyes.Measure(image.BgraWidth, image.BgraHeight, bgra, face) is not { } eyes) continue;
+            if (_ignoreCoveredEyes && EyeCover.Measure(image.BgraWidth, image.BgraHeight, bgra,
+                    face.X, face.Y, face.W, face.H, face.LeftEye, face.RightEye) is < EyeCover.CoveredBelow)
+                continue;
+            maxScore = Math.Max(maxScore, eyes.Closed);
+            if (eyes.Closed > _eyesClosedAbove) closed++;
+        }
+        return new VisionResult(faces.Count, closed, maxScore, subjects);
+    }
+
+    public void Dispose()
+    {
+        _faces.Dispose();
+        _eyes.Dispose();
+    }
+}
