@@ -42,13 +42,14 @@ public sealed class VisionAnalyzer : IDisposable
         var subjects = new List<DetectedSubject>(faces.Count);
         foreach (var face in faces)
         {
-            subjects.Add(new DetectedSubject("face", face.Score, face.X, face.Y, face.W, face.H));
-            if (!_eyes.IsAvailable || _eyes.Measure(image.BgraWidth, image.BgraHeight, bgra, face) is not { } eyes) continue;
-            if (_ignoreCoveredEyes && EyeCover.Measure(image.BgraWidth, image.BgraHeight, bgra,
-                    face.X, face.Y, face.W, face.H, face.LeftEye, face.RightEye) is < EyeCover.CoveredBelow)
-                continue;
-            maxScore = Math.Max(maxScore, eyes.Closed);
-            if (eyes.Closed > _eyesClosedAbove) closed++;
+            float? eyeScore = _eyes.IsAvailable ? _eyes.Measure(image.BgraWidth, image.BgraHeight, bgra, face)?.Closed : null;
+            bool covered = EyeCover.Measure(image.BgraWidth, image.BgraHeight, bgra,
+                face.X, face.Y, face.W, face.H, face.LeftEye, face.RightEye) is < EyeCover.CoveredBelow;
+            subjects.Add(new DetectedSubject(DetectedSubject.FaceLabel, face.Score, face.X, face.Y, face.W, face.H, eyeScore, covered));
+            if (eyeScore is not { } score) continue;
+            maxScore = Math.Max(maxScore, score);
+            // The same rule as MediaRepository.ReapplyEyeThreshold, so a later threshold agrees with the scan.
+            if (score > _eyesClosedAbove && !(_ignoreCoveredEyes && covered)) closed++;
         }
         return new VisionResult(faces.Count, closed, maxScore, subjects);
     }
