@@ -161,7 +161,7 @@ public sealed class AnalysisTests : IDisposable
     }
 
     [Fact]
-    public void ExifDateOrientationCameraAndApertureAreReadFromAJpegApp1Segment()
+    public void ExifDateOrientationCameraAndApertureAreReadFromAJpegApp1SegmentAndBackfilled()
     {
         using var picture = Picture(64, 48, other: false);
         byte[] jpeg = Encode(picture, SKEncodedImageFormat.Jpeg);
@@ -178,6 +178,16 @@ public sealed class AnalysisTests : IDisposable
 
         File.WriteAllBytes(At("plain.jpg"), jpeg);
         Assert.False(ExifReader.Read(At("plain.jpg")).HasExif);
+
+        // A row stored before the shot values were read gets them from the backfill.
+        using (var db = TordavanDatabase.Open(At("lib.db")))
+            new MediaRepository(db).UpsertBatch([new MediaFile { Path = At("exif.jpg"), Format = MediaFormat.Jpeg, Stage = AnalysisStage.Metadata }], 1);
+        Assert.Equal(1, ShotDataBackfill.Run(At("lib.db"), null, default));
+        using (var db = TordavanDatabase.Open(At("lib.db")))
+        {
+            var row = Assert.Single(new MediaRepository(db).LoadAll(AnalysisStage.None));
+            Assert.Equal((true, exif.TakenAt, "Canon", (double?)2.8), (row.ShotDataRead, row.TakenAt, row.CameraMake, row.Shot.Aperture));
+        }
     }
 
     /// <summary>APP1 "Exif" with IFD0 (Make, Orientation, Exif pointer) and an Exif IFD (DateTimeOriginal, FNumber).</summary>

@@ -7,7 +7,7 @@ namespace Tordavan.Core.Metadata;
 public static class ExifReader
 {
     private const ushort ImageWidth = 0x0100, ImageLength = 0x0101, Make = 0x010F, Model = 0x0110,
-        OrientationTag = 0x0112, DateTime = 0x0132, NewSubfileType = 0x00FE, ExifIfd = 0x8769,
+        OrientationTag = 0x0112, DateTimeTag = 0x0132, NewSubfileType = 0x00FE, ExifIfd = 0x8769,
         ExposureTime = 0x829A, FNumber = 0x829D, Iso = 0x8827, DateTimeOriginal = 0x9003,
         DateTimeDigitized = 0x9004, FocalLength = 0x920A, SubSecTimeOriginal = 0x9291,
         PixelXDimension = 0xA002, PixelYDimension = 0xA003, FocalLength35 = 0xA405;
@@ -28,7 +28,7 @@ public static class ExifReader
 
         var taken = ParseDate(block.Text(exif, DateTimeOriginal))
                     ?? ParseDate(block.Text(exif, DateTimeDigitized))
-                    ?? ParseDate(block.Text(ifd0, DateTime));
+                    ?? ParseDate(block.Text(ifd0, DateTimeTag));
         if (taken is { } t && block.Text(exif, SubSecTimeOriginal) is { } sub && sub.All(char.IsAsciiDigit))
             taken = t.AddTicks((long)(double.Parse("0." + sub, CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond));
 
@@ -56,7 +56,7 @@ public static class ExifReader
 
     /// <summary>"yyyy:MM:dd HH:mm:ss", the camera's local time; null for blanks and zeros.</summary>
     private static DateTime? ParseDate(string? text)
-        => text is { Length: >= 19 } && System.DateTime.TryParseExact(text[..19], "yyyy:MM:dd HH:mm:ss",
+        => text is { Length: >= 19 } && DateTime.TryParseExact(text[..19], "yyyy:MM:dd HH:mm:ss",
                CultureInfo.InvariantCulture, DateTimeStyles.None, out var value)
             ? value
             : null;
