@@ -62,6 +62,8 @@ public sealed class ActionExecutor
         var failures = new List<string>();
 
         var entries = new List<QuarantineEntry>();
+        // Side files (XMP, AAE) go with their photo; each is logged like it, so undo brings it back.
+        var (sidecars, _) = Sidecars.Claim(approved);
 
         // The manifest is written in finally, so files moved before a cancellation or an uncaught
         // exception are still recorded in the quarantine manifest.
@@ -108,6 +110,11 @@ public sealed class ActionExecutor
                     // Space counts only files that actually moved, e.g. two done files of 3 MB and
                     // 5 MB give 8 MB even if a third failed.
                     space += file.SizeBytes;
+
+                    foreach (var side in sidecars.GetValueOrDefault(file.Id) ?? [])
+                    {
+                        MoveSidecar(side, sessionId, kind, entries, failures);
+                    }
                 }
                 catch (Exception ex) when (ex is TrashUnavailableException
                                               or IOException
@@ -135,6 +142,32 @@ public sealed class ActionExecutor
         progress?.Report(new ActionTick(approved.Count, approved.Count, string.Empty));
 
         return new ActionOutcome(sessionId, kind, done, failed, space, failures);
+    }
+
+    private void MoveSidecar(string path, string sessionId, ActionKind kind, List<QuarantineEntry> entries, List<string> failures)
+    {
+        // FileId 0: a side file has no row of its own in the library.
+        var info = new FileInfo(path);
+        var side = new MediaFile { Path = path, SizeBytes = info.Exists ? info.Length : 0 };
+        var entry = new ActionRecord
+        {
+            SessionId = sessionId,
+            OriginalPath = path,
+            Kind = kind,
+            SizeBytes = side.SizeBytes,
+            Status = ActionStatus.Pending,
+        };
+        _log.Append(entry);
+        try
+        {
+            var target = kind == ActionKind.Trash ? _trash.MoveToTrash(path) : MoveToQuarantine(side, sessionId, entries);
+            _log.UpdateStatus(entry.Id, ActionStatus.Done, target);
+        }
+        catch (Exception ex) when (ex is TrashUnavailableException or IOException or UnauthorizedAccessException)
+        {
+            failures.Add(side.FileName + ": " + ex.Message);
+            _log.UpdateStatus(entry.Id, ActionStatus.Failed, null, ex.Message);
+        }
     }
 
     private string MoveToQuarantine(MediaFile file, string sessionId, List<QuarantineEntry> manifestEntries)
@@ -171,7 +204,7 @@ public sealed class ActionExecutor
     /// Verschiebt eine Datei. Scheitert File.Move, etwa weil Quelle und Ziel auf verschiedenen
     /// Laufwerken liegen, wird stattdessen kopiert und die Quelle gelöscht.
     /// </summary>
-    private static void MoveAcrossVolumes(string source, string target)
+    internal static void MoveAcrossVolumes(string source, string target)
     {
         try
         {

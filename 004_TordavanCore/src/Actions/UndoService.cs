@@ -5,6 +5,7 @@ using System.Threading;
 
 using Tordavan.Core.Localization;
 using Tordavan.Core.Model;
+using Tordavan.Core.Platform;
 using Tordavan.Core.Storage;
 
 namespace Tordavan.Core.Actions;
@@ -150,12 +151,44 @@ public sealed class UndoService
                 _quarantine.Remove([record.TargetPath]);
             }
             RestorePath(record);
-            return new UndoOutcome(1, 0, 0, []);
+            return new UndoOutcome(1 + RestoreSidecars(record), 0, 0, []);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new UndoOutcome(0, 1, 0, [string.Format(Strings.UndoErrorLine, Path.GetFileName(record.OriginalPath), ex.Message)]);
         }
+    }
+
+    /// <summary>Brings back the side files that went with a photo in its session; returns how many.</summary>
+    int RestoreSidecars(ActionRecord photo)
+    {
+        var directory = Path.GetDirectoryName(photo.OriginalPath);
+        var names = Sidecars.CandidateNames(Path.GetFileName(photo.OriginalPath)).ToHashSet(PathComparers.Identity);
+        var restored = 0;
+        foreach (var side in _log.BySession(photo.SessionId))
+        {
+            if (side.FileId != 0L || side.Status != ActionStatus.Done || side.TargetPath is null
+                || !names.Contains(Path.GetFileName(side.OriginalPath))
+                || !PathComparers.Identity.Equals(Path.GetDirectoryName(side.OriginalPath), directory))
+            {
+                continue;
+            }
+            try
+            {
+                RestoreOne(side);
+                _log.UpdateStatus(side.Id, ActionStatus.Undone, null, null);
+                if (side.Kind == ActionKind.Quarantine)
+                {
+                    _quarantine.Remove([side.TargetPath]);
+                }
+                restored++;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // The photo is back; a side file that cannot follow stays where it is.
+            }
+        }
+        return restored;
     }
 
     /// <summary>Nach dem Zurückverschieben steht die Datei wieder unter ihrem alten Pfad in der Datenbank.</summary>
@@ -198,5 +231,10 @@ public sealed class UndoService
         }
 
         File.Move(record.TargetPath, record.OriginalPath, false);
+        if (record.Kind == ActionKind.Trash)
+        {
+            // The trash keeps a .trashinfo beside each file; it goes once the file is back.
+            FreedesktopTrash.ForgetInfo(record.TargetPath);
+        }
     }
 }
