@@ -231,7 +231,7 @@ public sealed class UndoService
         }
 
         File.Move(record.TargetPath, record.OriginalPath, false);
-        if (record.Kind == ActionKind.Trash)
+        if (record.Kind == ActionKind.Trash && OperatingSystem.IsLinux())
         {
             // The trash keeps a .trashinfo beside each file; it goes once the file is back.
             FreedesktopTrash.ForgetInfo(record.TargetPath);
