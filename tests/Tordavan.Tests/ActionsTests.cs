@@ -169,6 +169,9 @@ public sealed class ActionsTests : IDisposable
         Assert.Equal((1, a.SizeBytes, 1), (done.Deleted, done.BytesFreed, done.Skipped));
         Assert.False(File.Exists(_quarantine.MapPath(a.Path)));
         Assert.Equal(b.Path, Assert.Single(_quarantine.Load().Entries).OriginalPath);
+        using var store = GlobalStore.Open(Path.Combine(_dir, "global.db"));
+        StatisticsRepository.RecordPurge(store, done.BytesFreed, done.Deleted);
+        Assert.Equal("1", store.GetSetting("stats.purged_count"));
     }
 
     [Fact]
