@@ -1,4 +1,3 @@
-using Selvodor.Client;
 using Tordavan.Core.Abstractions;
 using Tordavan.Core.Actions;
 using Tordavan.Core.Grouping;

@@ -14,10 +14,6 @@ using Avalonia.Threading;
 using LiveChartsCore.SkiaSharpView.Avalonia;
 using Tordavan.App.ViewModels;
 using CommunityToolkit.Mvvm.Input;
-using Tordavan.Modules;
-using Tordavan.Modules.ClickTracking;
-using Tordavan.Modules.EmailAnalytics;
-using Selvodor.Client;
 
 namespace Tordavan.App.Views;
 

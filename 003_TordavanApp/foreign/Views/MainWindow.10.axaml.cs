@@ -1,0 +1,3 @@
+using Tordavan.Modules;
+using Tordavan.Modules.ClickTracking;
+using Tordavan.Modules.EmailAnalytics;
