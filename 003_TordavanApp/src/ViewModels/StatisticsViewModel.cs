@@ -184,10 +184,18 @@ public sealed class StatisticsViewModel : ViewModelBase
         }];
     }
 
-    public void RefreshText() =>
+    public void RefreshText()
+    {
+        // The tab texts are read again in the new language; the selection keeps its page.
+        // The tab strip takes the new list first (and drops its selection), then gets the page back.
+        int page = Math.Max(0, Tabs.ToList().IndexOf(_selectedTab));
+        Tabs = [Strings.StatsTabBalance, Strings.StatsTabCollection, Strings.StatsTabCleanup, Strings.StatsTabHabits];
+        OnPropertyChanged(nameof(Tabs));
+        _selectedTab = Tabs[page];
         OnPropertyChanged(string.Empty);
+    }
 
-    public IReadOnlyList<string> Tabs { get; }
+    public IReadOnlyList<string> Tabs { get; private set; }
 
     public string SelectedTab
     {
@@ -207,8 +215,8 @@ public sealed class StatisticsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// After a language switch these comparisons hold only if SelectedTab is reset to a string from
-    /// the new language; the stored value keeps the old text.
+    /// These compare against the current language's tab texts; RefreshText moves SelectedTab into
+    /// the new language.
     /// </summary>
     public bool IsBalancePage      => SelectedTab == Strings.StatsTabBalance;
     public bool IsCollectionPage   => SelectedTab == Strings.StatsTabCollection;
@@ -362,9 +370,9 @@ public sealed class StatisticsViewModel : ViewModelBase
 
     private static string Label(GroupKind kind) => kind switch
     {
-        GroupKind.ExactContent => Strings.KindExact,
-        GroupKind.VisualSimilarity => Strings.KindVisual,
-        GroupKind.BurstSequence => Strings.KindBurst,
+        GroupKind.ExactDuplicate => Strings.KindExact,
+        GroupKind.VisualDuplicate => Strings.KindVisual,
+        GroupKind.Burst => Strings.KindBurst,
         _ => kind.ToString(),
     };
 

@@ -111,9 +111,9 @@ public partial class StatisticsWindow : Window
                             {
                                 Children =
                                 {
-                                    new TextBlock { Classes = { "metricBig" }, [!TextBlock.TextProperty] = new Binding("ScannedCountText") },
+                                    new TextBlock { Classes = { "metricBig" }, [!TextBlock.TextProperty] = new Binding("ScannedText") },
                                     WithText(new TextBlock { Classes = { "muted" } }, TextBlock.TextProperty, "StatsScanned"),
-                                    new TextBlock { Classes = { "faint" }, [!TextBlock.TextProperty] = new Binding("ScannedSizeText") }
+                                    new TextBlock { Classes = { "faint" }, [!TextBlock.TextProperty] = new Binding("ScanRunsText") }
                                 }
                             },
                             new StackPanel
@@ -127,7 +127,7 @@ public partial class StatisticsWindow : Window
                                         [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TordavanKeeper")
                                     },
                                     WithText(new TextBlock { Classes = { "muted" } }, TextBlock.TextProperty, "StatsFreed"),
-                                    new TextBlock { Classes = { "faint" }, [!TextBlock.TextProperty] = new Binding("FreedDetailText") }
+                                    new TextBlock { Classes = { "faint" }, [!TextBlock.TextProperty] = new Binding("CleanedSince") }
                                 }
                             }
                         }
@@ -135,7 +135,7 @@ public partial class StatisticsWindow : Window
                     new TextBlock
                     {
                         Classes = { "faint" },
-                        [!TextBlock.TextProperty] = new Binding("SummaryText"),
+                        [!TextBlock.TextProperty] = new Binding("CountingSince"),
                         Margin = new Thickness(0, 12, 0, 0)
                     }
                 }
@@ -164,7 +164,7 @@ public partial class StatisticsWindow : Window
         // appear.
         var overview = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsOverviewTab"),
+            [!Visual.IsVisibleProperty] = new Binding("IsBalancePage"),
             Children =
             {
                 new Border
@@ -179,7 +179,7 @@ public partial class StatisticsWindow : Window
                             {
                                 [Grid.ColumnProperty] = 0,
                                 [!PieChart.SeriesProperty] = new Binding("BalanceSeries"),
-                                [!Visual.IsVisibleProperty] = new Binding("HasBalanceData")
+                                [!Visual.IsVisibleProperty] = new Binding("HasBalance")
                             },
                             new StackPanel
                             {
@@ -196,7 +196,7 @@ public partial class StatisticsWindow : Window
                                     new TextBlock
                                     {
                                         Classes = { "faint" },
-                                        [!TextBlock.TextProperty] = new Binding("BalanceTotalText"),
+                                        [!TextBlock.TextProperty] = new Binding("SessionsText"),
                                         Margin = new Thickness(0, 10, 0, 0)
                                     },
                                     WithText(new TextBlock
@@ -213,12 +213,12 @@ public partial class StatisticsWindow : Window
                 new Border
                 {
                     Classes = { "card" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasWarning"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasPending"),
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("TordavanWarnSoft"),
                     [!Border.BorderBrushProperty] = new DynamicResourceExtension("TordavanWarn"),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("WarningText"),
+                        [!TextBlock.TextProperty] = new Binding("PendingHint"),
                         TextWrapping = TextWrapping.Wrap,
                         [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TordavanText")
                     }
@@ -226,17 +226,17 @@ public partial class StatisticsWindow : Window
                 new Border
                 {
                     Classes = { "card" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasMonthly"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasHistory"),
                     Child = new StackPanel
                     {
                         Children =
                         {
                             CardTitle("StatsFreedPerMonth"),
-                            Chart("MonthlySeries", "MonthlyXAxes", "MonthlyYAxes")
+                            Chart("HistorySeries", "HistoryAxis", "ByteAxis")
                         }
                     }
                 },
-                NothingYet("!HasBalanceData")
+                NothingYet("!HasBalance")
             }
         };
 
@@ -244,7 +244,7 @@ public partial class StatisticsWindow : Window
         // is active. The other cards each hide on their own Has… flag.
         var libraries = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsLibraryTab"),
+            [!Visual.IsVisibleProperty] = new Binding("IsCollectionPage"),
             Children =
             {
                 new Border
@@ -265,7 +265,7 @@ public partial class StatisticsWindow : Window
                             },
                             new ItemsControl
                             {
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("AllLibrariesRows"),
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("AllFormatRows"),
                                 ItemTemplate = new FuncDataTemplate<StatRow>((row, _) => CreateLibraryRow(row))
                             },
                             WithText(new TextBlock
@@ -286,13 +286,13 @@ public partial class StatisticsWindow : Window
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("LibraryTitle"),
+                                [!TextBlock.TextProperty] = new Binding("SpanText"),
                                 Classes = { "h2" },
                                 TextWrapping = TextWrapping.Wrap
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("LibrarySubtitle"),
+                                [!TextBlock.TextProperty] = new Binding("ForeignText"),
                                 Classes = { "faint" },
                                 TextWrapping = TextWrapping.Wrap,
                                 Margin = new Thickness(0, 6, 0, 0)
@@ -309,7 +309,7 @@ public partial class StatisticsWindow : Window
                         Children =
                         {
                             CardTitle("StatsPerYear"),
-                            Chart("YearSeries", "YearXAxes", "CountYAxes")
+                            Chart("YearSeries", "YearAxis", "CountAxis")
                         }
                     }
                 },
@@ -366,7 +366,7 @@ public partial class StatisticsWindow : Window
 
         var groups = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsGroupsTab"),
+            [!Visual.IsVisibleProperty] = new Binding("IsCleanupPage"),
             Children =
             {
                 new Border
@@ -381,7 +381,7 @@ public partial class StatisticsWindow : Window
                             new PieChart
                             {
                                 [Grid.ColumnProperty] = 0,
-                                [!PieChart.SeriesProperty] = new Binding("GroupKindSeries")
+                                [!PieChart.SeriesProperty] = new Binding("GroupSeries")
                             },
                             new StackPanel
                             {
@@ -392,7 +392,7 @@ public partial class StatisticsWindow : Window
                                     CardTitle("StatsByGroupKind"),
                                     new ItemsControl
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("GroupKindRows"),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("GroupRows"),
                                         ItemTemplate = new FuncDataTemplate<StatRow>((row, _) => CreateGroupKindRow(row))
                                     }
                                 }
@@ -425,7 +425,7 @@ public partial class StatisticsWindow : Window
         // negation, so exactly one of the two is visible.
         var habits = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsHabitsTab"),
+            [!Visual.IsVisibleProperty] = new Binding("IsHabitsPage"),
             Children =
             {
                 new Border
@@ -433,7 +433,7 @@ public partial class StatisticsWindow : Window
                     // The negative top margin of -6 pulls the hint text up toward the card title,
                     // cancelling part of the title's 10 px bottom margin from the cardTitle style.
                     Classes = { "card" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasFocalLengths"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasFocal"),
                     Child = new StackPanel
                     {
                         Children =
@@ -444,7 +444,7 @@ public partial class StatisticsWindow : Window
                                 Classes = { "faint" },
                                 Margin = new Thickness(0, -6, 0, 10)
                             }, TextBlock.TextProperty, "StatsFocalHint"),
-                            Chart("FocalLengthSeries", "FocalLengthXAxes", "CountYAxes")
+                            Chart("FocalSeries", "FocalAxis", "CountAxis")
                         }
                     }
                 },
@@ -457,27 +457,27 @@ public partial class StatisticsWindow : Window
                         Children =
                         {
                             CardTitle("StatsIso"),
-                            Chart("IsoSeries", "IsoXAxes", "CountYAxes")
+                            Chart("IsoSeries", "IsoAxis", "CountAxis")
                         }
                     }
                 },
                 new Border
                 {
                     Classes = { "card" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasApertures"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasAperture"),
                     Child = new StackPanel
                     {
                         Children =
                         {
                             CardTitle("StatsAperture"),
-                            Chart("ApertureSeries", "ApertureXAxes", "CountYAxes")
+                            Chart("ApertureSeries", "ApertureAxis", "CountAxis")
                         }
                     }
                 },
                 new Border
                 {
                     Classes = { "card" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasTimeOfDay"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasHours"),
                     Child = new StackPanel
                     {
                         Children =
@@ -488,7 +488,7 @@ public partial class StatisticsWindow : Window
                                 Classes = { "faint" },
                                 Margin = new Thickness(0, -6, 0, 10)
                             }, TextBlock.TextProperty, "StatsTimeOfDayHint"),
-                            Chart("TimeOfDaySeries", "TimeOfDayXAxes", "CountYAxes")
+                            Chart("HourSeries", "HourAxis", "CountAxis")
                         }
                     }
                 },
@@ -580,7 +580,7 @@ public partial class StatisticsWindow : Window
 
     /// <summary>
     /// Binds series and both axes by property name on the DataContext. The Y-axes name can be
-    /// shared, as "CountYAxes" is, across charts that plot counts.
+    /// shared, as "CountAxis" is, across charts that plot counts.
     /// </summary>
     private static CartesianChart Chart(string series, string xAxes, string yAxes) => new CartesianChart
     {

@@ -4,8 +4,10 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Tordavan.App.Services;
 using Tordavan.App.ViewModels;
 using Tordavan.Core.Localization;
+using Tordavan.Core.Statistics;
 
 namespace Tordavan.App.Views;
 
@@ -15,7 +17,28 @@ public partial class StatisticsWindow : Window
     /// <summary>Setzt die Nutzungsdaten neu auf; kann <c>null</c> sein.</summary>
     public Func<Task>? ResetRequested { get; set; }
 
-    public StatisticsWindow() => InitializeComponent();
+    public StatisticsWindow()
+    {
+        InitializeComponent();
+        BuildLayout();
+    }
+
+    /// <summary>Shows the open library's statistics as a dialog of <paramref name="owner"/>. A reset
+    /// clears them and the window shows them again as they then stand.</summary>
+    public static async Task OpenAsync(LibraryService library, Window owner)
+    {
+        var window = new StatisticsWindow { DataContext = Load(await library.LoadStatisticsAsync()) };
+        window.ResetRequested = async () =>
+        {
+            await library.ResetStatisticsAsync();
+            window.DataContext = Load(await library.LoadStatisticsAsync());
+        };
+        await window.ShowDialog(owner);
+    }
+
+    private static StatisticsViewModel Load(StatisticsData d) => new(
+        d.Balance, d.Lifetime, d.History, d.Years, d.Formats, d.Cameras, d.Span,
+        d.GroupKinds, d.Hotspots, d.FocalLengths, d.IsoValues, d.Apertures, d.Hours, d.All);
 
     /// <summary>Reset über den Knopf — mit Rückfrage, denn die Daten gehören dem
     /// Nutzer. Nach erledigter Löschung bleibt das Fenster als sachlicher
