@@ -186,8 +186,8 @@ public sealed class StatisticsViewModel : ViewModelBase
 
     public void RefreshText()
     {
-        // The tab texts are read again in the new language; the selection keeps its page.
-        // The tab strip takes the new list first (and drops its selection), then gets the page back.
+        // The tabs are read again in the new language and the selection keeps its page. The tab strip
+        // takes the new list first (dropping its selection), then gets the page back.
         int page = Math.Max(0, Tabs.ToList().IndexOf(_selectedTab));
         Tabs = [Strings.StatsTabBalance, Strings.StatsTabCollection, Strings.StatsTabCleanup, Strings.StatsTabHabits];
         OnPropertyChanged(nameof(Tabs));
