@@ -8,18 +8,18 @@ using System;
 namespace Tordavan.App.ViewModels;
 
 /// <summary>
-/// Comparison defaults to None, so both flags stay false.
+/// Comparison defaults to Unknown, so both flags stay false.
 /// </summary>
-public sealed record DetailRow(string Label, string Value, MetricComparison Comparison = MetricComparison.None)
+public sealed record DetailRow(string Label, string Value, MetricComparison Comparison = MetricComparison.Unknown)
 {
-    public bool IsBetter => Comparison == MetricComparison.Greener;
+    public bool IsBetter => Comparison == MetricComparison.Better;
     public bool IsWorse => Comparison == MetricComparison.Worse;
     /// <summary>
-    /// Any other comparison, including None, gives an empty tooltip.
+    /// Any other comparison, including Unknown, gives an empty tooltip.
     /// </summary>
     public string ComparisonTip => Comparison switch
     {
-        MetricComparison.Greener => Strings.BetterThanBest,
+        MetricComparison.Better => Strings.BetterThanBest,
         MetricComparison.Worse => Strings.WorseThanBest,
         _ => string.Empty
     };

@@ -67,7 +67,7 @@ public sealed partial class FavoritesViewModel : ObservableObject
         var shown = favorites.Count <= MaxTiles ? favorites : favorites.Take(MaxTiles);
         foreach (var file in shown)
         {
-            Add(new GroupMemberViewModel(file, filled: false, _thumbnails, showKeptToggle: true)
+            Add(new GroupMemberViewModel(file, isKeeper: false, _thumbnails, readOnly: true)
             {
                 IsSingleCopy = singleCopies.Contains(file.Id),
             });

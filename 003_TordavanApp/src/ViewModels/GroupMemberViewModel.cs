@@ -167,6 +167,9 @@ public sealed partial class GroupMemberViewModel : ObservableObject
 
     public bool IsPresent => RemovedAs is null;
 
+    /// <summary>Moved away already (trash or quarantine); the opposite of <see cref="IsPresent" />.</summary>
+    public bool IsRemoved => RemovedAs is not null;
+
     /// <summary>Label for a photo that has already been moved away.</summary>
     public string RemovedText => RemovedAs switch
     {
@@ -323,11 +326,11 @@ public sealed partial class GroupMemberViewModel : ObservableObject
             if (File.Has(MediaFlags.Underexposed)) parts.Add(Strings.FlagUnderexposed);
             if (File.Has(MediaFlags.Overexposed)) parts.Add(Strings.FlagOverexposed);
             if (File.Has(MediaFlags.NoExif)) parts.Add(Strings.FlagNoExif);
-            if (File.Has(MediaFlags.ExifThumbnail)) parts.Add(Strings.FlagExifThumb);
-            if (File.Has(MediaFlags.RawFormat)) parts.Add("RAW");
-            if (File.Has(MediaFlags.NetworkDrive)) parts.Add(Strings.FlagNetworkDrive);
-            if (File.Has(MediaFlags.ExactOnly)) parts.Add(Strings.FlagExactOnly);
-            if (File.Has(MediaFlags.Undecodable)) parts.Add(Strings.FlagUndecodable);
+            if (File.Has(MediaFlags.HasEmbeddedThumbnail)) parts.Add(Strings.FlagExifThumb);
+            if (File.Has(MediaFlags.RawSidecar)) parts.Add("RAW");
+            if (File.Has(MediaFlags.OnNetworkVolume)) parts.Add(Strings.FlagNetworkDrive);
+            if (File.Has(MediaFlags.FormatUnsupported)) parts.Add(Strings.FlagExactOnly);
+            if (File.Has(MediaFlags.DecodeFailed)) parts.Add(Strings.FlagUndecodable);
             return string.Join(", ", parts);
         }
     }
@@ -441,9 +444,9 @@ public sealed partial class GroupMemberViewModel : ObservableObject
     /// </summary>
     public string ThumbnailHintTip => !ThumbnailFailed ? string.Empty : File.Format switch
     {
-        MediaFormat.Heif => Strings.SystemCodecMissingHint,
+        MediaFormat.Heic => Strings.SystemCodecMissingHint,
         MediaFormat.Avif => Strings.AvifCodecMissingHint,
-        MediaFormat.Raw => Strings.RawCodecMissingHint,
+        _ when File.Format.IsRaw() => Strings.RawCodecMissingHint,
         MediaFormat.JpegXl => Strings.JpegXlMissingHint,
         _ => SystemCodecs.CanDecode(File.Format) ? Strings.DecodeFailedHint : string.Format(Strings.NoDecoderHint, FormatText)
     };

@@ -61,6 +61,8 @@ public sealed partial class GroupViewModel : ObservableObject
         // set by hand on the next line. An empty group leaves nothing selected or inspected.
         _selectedMember = Members.FirstOrDefault(m => m.IsKeeper) ?? Members.FirstOrDefault();
         if (_selectedMember is not null) _selectedMember.IsInspected = true;
+        // The default marks are set through the members' fields, so they are counted here once.
+        RefreshCounters();
     }
 
     /// <summary>
@@ -87,8 +89,8 @@ public sealed partial class GroupViewModel : ObservableObject
     public string KindText => CsvExport.Describe(Group.Kind);
     public string? Reason => Group.Reason;
     public int MemberCount => Members.Count;
-    public bool IsExactDuplicate => Group.Kind == GroupKind.Exact;
-    public bool IsVisualDuplicate => Group.Kind == GroupKind.Visual;
+    public bool IsExactDuplicate => Group.Kind == GroupKind.ExactDuplicate;
+    public bool IsVisualDuplicate => Group.Kind == GroupKind.VisualDuplicate;
     public bool IsBurst => Group.Kind == GroupKind.Burst;
 
     /// <summary>
@@ -103,8 +105,8 @@ public sealed partial class GroupViewModel : ObservableObject
     {
         get
         {
-            if (Group.Kind == GroupKind.Exact) return Strings.KindExact;
-            if (Group.Kind == GroupKind.Visual) return Strings.KindVisual;
+            if (Group.Kind == GroupKind.ExactDuplicate) return Strings.KindExact;
+            if (Group.Kind == GroupKind.VisualDuplicate) return Strings.KindVisual;
 
             // Only members with a TakenAt count. With fewer than two dated members there is no
             // spread to measure, so the kind's own name is used.
@@ -135,8 +137,8 @@ public sealed partial class GroupViewModel : ObservableObject
     /// </summary>
     public string ConfidenceText => Group.Kind switch
     {
-        GroupKind.Exact => Strings.KindExactHint,
-        GroupKind.Visual => Strings.KindVisualHint,
+        GroupKind.ExactDuplicate => Strings.KindExactHint,
+        GroupKind.VisualDuplicate => Strings.KindVisualHint,
         GroupKind.Burst => Strings.KindBurstHint,
         _ => string.Empty,
     };
@@ -250,12 +252,12 @@ public sealed partial class GroupViewModel : ObservableObject
         // Nor dispute its members: it is none of their business whose choice it is, and what would
         // move out of it would not be this photograph.
         if (SpansVolumes) return;
-        // Only members that are not favorites, not removed and not the keeper end up marked.
+        // Only members that are not favorites, not removed, not the keeper nor its partner end up marked.
         // Everything else is unmarked, even if it was marked before.
         foreach (var member in Members)
             if (member.IsFavorite || member.IsRemoved)
                 member.IsSelected = false;                  // liked, or kept aside as worse (ADR 0015): not ours to dispute
-            else member.IsSelected = !member.IsKeeper;
+            else member.IsSelected = !member.IsKeeper && !member.BelongsToKeeper;  // the keeper's own pair stays with it, as in LinkSidecars
     }
 
     [RelayCommand]
