@@ -12,7 +12,7 @@ using Tordavan.App.Services;
 namespace Tordavan.App.Views;
 
 /// <summary>Lizenz-Fenster: Produktschlüssel eingeben und aktivieren.</summary>
-public class RegisterWindow : Window
+public partial class RegisterWindow : Window
 {
     public RegisterWindow()
     {
