@@ -6,7 +6,7 @@ namespace Tordavan.App.Localization;
 /// <summary>Texts by key from the current language's table (the one <see cref="Strings"/> reads).</summary>
 public static class Loc
 {
-    public static string Text(string key) => Strings.Text(key);
+    public static string Text(string key) => Strings.Get(key);
 
     /// <summary>The text now and again after every change of language.</summary>
     internal static IObservable<string> Follow(string key) => new Following(key);
