@@ -23,8 +23,21 @@ using AppClass = Tordavan.App.App;
 
 namespace Tordavan.Tests;
 
-public class AppStartTests
+[CollectionDefinition(Name, DisableParallelization = true)]
+[Collection(Name)]
+public class AppStartTests : IDisposable
 {
+    // The tests point TORDAVAN_DB and TORDAVAN_LICENSE_URL at temp places; no other test runs meanwhile.
+    private const string Name = "AppStart";
+    private readonly string? _db = Environment.GetEnvironmentVariable("TORDAVAN_DB");
+    private readonly string? _url = Environment.GetEnvironmentVariable("TORDAVAN_LICENSE_URL");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("TORDAVAN_DB", _db);
+        Environment.SetEnvironmentVariable("TORDAVAN_LICENSE_URL", _url);
+    }
+
     [AvaloniaFact]
     public async Task FirstStartAsksForTheLanguageAndKeepsTheChoice()
     {
