@@ -103,6 +103,16 @@ public class AppStartTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AfterTheGateTheLibraryOpensAndTheMainWindowShows()
+    {
+        var library = Path.Combine(UseTempLibrary(), "library.db");
+        var window = await AppClass.ShowMainWindowAsync(null);
+        Assert.True(window.IsVisible);
+        Assert.True(File.Exists(library));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AboutShowsTheInstallationRefusesAForeignFileAndCopiesDiagnostics()
     {
         var library = Path.Combine(UseTempLibrary(), "library.db");
