@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -11,6 +12,7 @@ using Avalonia.Platform.Storage;
 using Tordavan.App.Controls;
 using Tordavan.App.Localization;
 using Tordavan.App.ViewModels;
+using Tordavan.Core.Localization;
 using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;
@@ -21,6 +23,30 @@ public partial class CompareWindow : Window
     {
         InitializeComponent();
         KeyDown += OnKeyDown;
+        PanesHost.ItemTemplate = new FuncDataTemplate<ComparePaneViewModel>((_, _) => BuildComparePane());
+        Opened += async (_, _) =>
+        {
+            if (DataContext is not CompareViewModel vm) return;
+            AppLanguage.Changed += vm.RefreshText;
+            await vm.Group.LoadThumbnailsAsync(ThumbnailEdge);
+            await vm.LoadAsync();
+        };
+        Closed += (_, _) =>
+        {
+            if (DataContext is not CompareViewModel vm) return;
+            AppLanguage.Changed -= vm.RefreshText;
+            vm.Dispose();
+        };
+    }
+
+    /// <summary>Long edge of the filmstrip's thumbnails, which are also the panes' first previews.</summary>
+    private const int ThumbnailEdge = 320;
+
+    /// <summary>The panes share the host's width; detail is decoded for one pane's long edge.</summary>
+    private void OnPanesSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        if (DataContext is CompareViewModel vm)
+            vm.ViewportLongEdge = Math.Max(e.NewSize.Width / Math.Max(1, vm.Panes.Count), e.NewSize.Height);
     }
 
     private void OnKeyDown(object? _, KeyEventArgs e)
@@ -31,12 +57,17 @@ public partial class CompareWindow : Window
         switch (e.Key)
         {
             case Key.Escape: Close(); e.Handled = true; break;
-            case Key.Left: vm.PreviousCommand.Execute(null); e.Handled = true; break;
-            case Key.Right: vm.NextCommand.Execute(null); e.Handled = true; break;
-            case Key.T: vm.ToggleSlotCommand.Execute(null); e.Handled = true; break;
+            case Key.Left: vm.CycleCommand.Execute(-1); e.Handled = true; break;
+            case Key.Right: vm.CycleCommand.Execute(1); e.Handled = true; break;
+            // T and Space act on the last pane, the one the arrows cycle (the challenger in a duel).
+            case Key.T: vm.TogglePaneCommand.Execute(vm.Panes.LastOrDefault()?.Member); e.Handled = true; break;
             // Space promotes through the window's view model command, while the pane button sends
-            // its own Photo to Library.MakeKeeperCommand.
-            case Key.Space: vm.MakeKeeperCommand.Execute(null); e.Handled = true; break;
+            // its own Member to Group.MakeKeeperCommand.
+            case Key.Space:
+                if (vm.IsDuel) vm.PromoteChallengerCommand.Execute(null);
+                else vm.Group.MakeKeeperCommand.Execute(vm.Panes.LastOrDefault()?.Member);
+                e.Handled = true;
+                break;
         }
     }
 
@@ -86,7 +117,7 @@ public partial class CompareWindow : Window
         badge.Bind(Border.BackgroundProperty, badge.GetResourceObservable("TordavanKeeper"));
         // The badge is drawn last in the Panel, so it sits on top of the image in the top-left
         // corner.
-        badge.Bind(IsVisibleProperty, new Binding("Photo.IsKeeper"));
+        badge.Bind(IsVisibleProperty, new Binding("Member.IsKeeper"));
         var badgeText = new TextBlock
         {
             FontSize = 9,
@@ -112,12 +143,12 @@ public partial class CompareWindow : Window
         chip.Classes.Add("slotChip");
         BindSlotClasses(chip);
         var chipText = new TextBlock();
-        chipText.Bind(TextBlock.TextProperty, new Binding("Photo.SlotLabel"));
+        chipText.Bind(TextBlock.TextProperty, new Binding("Member.ComparisonSlot"));
         chip.Child = chipText;
         titleRow.Children.Add(chip);
         var fileName = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
-        fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
-        fileName.Bind(ToolTip.TipProperty, new Binding("Photo.Path"));
+        fileName.Bind(TextBlock.TextProperty, new Binding("Member.FileName"));
+        fileName.Bind(ToolTip.TipProperty, new Binding("Member.FullPath"));
         titleRow.Children.Add(fileName);
         info.Children.Add(titleRow);
 
@@ -129,7 +160,7 @@ public partial class CompareWindow : Window
 
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap };
         note.Classes.Add("faint");
-        note.Bind(TextBlock.TextProperty, new Binding("Photo.Note"));
+        note.Bind(TextBlock.TextProperty, new Binding("Member.Explanation"));
         info.Children.Add(note);
         footerGrid.Children.Add(info);
 
@@ -142,16 +173,16 @@ public partial class CompareWindow : Window
         // "Stays" and the promote button and checkbox below bind the same flag with opposite
         // sense. The keeper pane shows only the label, and every other pane shows only the
         // actions.
-        stays.Bind(IsVisibleProperty, new Binding("Photo.IsKeeper"));
+        stays.Bind(IsVisibleProperty, new Binding("Member.IsKeeper"));
         actions.Children.Add(stays);
 
         var makeKeeper = new Button();
         makeKeeper.Classes.Add("iconTool");
         // A shot that is already the keeper cannot be promoted or flagged from its own pane.
-        makeKeeper.Bind(IsVisibleProperty, new Binding("!Photo.IsKeeper"));
+        makeKeeper.Bind(IsVisibleProperty, new Binding("!Member.IsKeeper"));
         SetLocalized(makeKeeper, ToolTip.TipProperty, "CompareMakeKeeper");
-        makeKeeper.Bind(Button.CommandProperty, WindowBinding("Library.MakeKeeperCommand"));
-        makeKeeper.Bind(Button.CommandParameterProperty, new Binding("Photo"));
+        makeKeeper.Bind(Button.CommandProperty, WindowBinding("Group.MakeKeeperCommand"));
+        makeKeeper.Bind(Button.CommandParameterProperty, new Binding("Member"));
         SetLocalized(makeKeeper, AutomationProperties.NameProperty, "CompareMakeKeeper");
         var crown = new IconControl();
         // The icon is looked up once when the pane is built, so a later change to the IconCrown
@@ -162,11 +193,11 @@ public partial class CompareWindow : Window
 
         var mark = new CheckBox();
         // The binding mode is left at the property default, which for IsChecked writes the user's
-        // toggle back to Photo.IsMarked.
-        mark.Bind(ToggleButton.IsCheckedProperty, new Binding("Photo.IsMarked"));
-        mark.Bind(IsVisibleProperty, new Binding("!Photo.IsKeeper"));
+        // toggle back to Member.IsSelected.
+        mark.Bind(ToggleButton.IsCheckedProperty, new Binding("Member.IsSelected"));
+        mark.Bind(IsVisibleProperty, new Binding("!Member.IsKeeper"));
         var markText = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
-        markText.Bind(TextBlock.TextProperty, new Binding("Photo.MarkLabel"));
+        markText.Bind(TextBlock.TextProperty, new Binding("Member.StatusText"));
         mark.Content = markText;
         actions.Children.Add(mark);
         footerGrid.Children.Add(actions);
@@ -181,10 +212,10 @@ public partial class CompareWindow : Window
     /// </summary>
     private static void BindSlotClasses(StyledElement element)
     {
-        element.BindClass("slot1", new Binding("Photo.IsSlot1"), null!);
-        element.BindClass("slot2", new Binding("Photo.IsSlot2"), null!);
-        element.BindClass("slot3", new Binding("Photo.IsSlot3"), null!);
-        element.BindClass("slot4", new Binding("Photo.IsSlot4"), null!);
+        element.BindClass("slot1", new Binding("Member.IsSlot1"), null!);
+        element.BindClass("slot2", new Binding("Member.IsSlot2"), null!);
+        element.BindClass("slot3", new Binding("Member.IsSlot3"), null!);
+        element.BindClass("slot4", new Binding("Member.IsSlot4"), null!);
     }
 
     /// <summary>
