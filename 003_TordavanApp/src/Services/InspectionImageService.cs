@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,7 +24,7 @@ public sealed class InspectionImageService
             var pixels = await Task.Run(() => ThumbnailDecoder.Decode(path, edge, orientation), cancellationToken);
             return pixels is null || cancellationToken.IsCancellationRequested ? null : ToBitmap(pixels);
         }
-        catch (OperationCanceledException)
+        catch (Exception e) when (e is OperationCanceledException or IOException or UnauthorizedAccessException or ArgumentException)
         {
             return null;
         }

@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -22,7 +23,8 @@ public partial class CompareWindow : Window
     public CompareWindow()
     {
         InitializeComponent();
-        KeyDown += OnKeyDown;
+        // Tunnel, so the arrows reach the window before a focused button's focus navigation takes them.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         PanesHost.ItemTemplate = new FuncDataTemplate<ComparePaneViewModel>((_, _) => BuildComparePane());
         Opened += async (_, _) =>
         {

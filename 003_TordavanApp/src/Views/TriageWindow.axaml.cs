@@ -51,7 +51,7 @@ public partial class TriageWindow : Window
         void AddKey(string gesture, string command)
         {
             var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-            keyBinding.Bind(KeyBinding.CommandProperty, new Binding(command), this);
+            keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + command) { Source = this });
             KeyBindings.Add(keyBinding);
         }
 
