@@ -633,4 +633,11 @@ public partial class MainWindow : Window
         }
         return false;
     }
+
+    private void OnMemberCopy(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { Tag: MemberSample member }) return;
+        if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            _ = clipboard.SetTextAsync(_vm.FormatCopyLine(member));
+    }
 }

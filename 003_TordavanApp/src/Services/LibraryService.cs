@@ -238,8 +238,8 @@ public sealed class LibraryService : IDisposable {
 			EyesClosedAbove = Settings.EyesClosedAbove,
 			IgnoreCoveredEyes = Settings.IgnoreCoveredEyes,
 			Grouping = Settings.ToGroupingOptions(),
-			// No model below the full stage.
-			DetectSubjects = detectSubjects && targetStage >= AnalysisStage.Full,
+			// No model below the signature stage, where vision runs.
+			DetectSubjects = detectSubjects && targetStage >= AnalysisStage.Signature,
 		};
 		return Task.Run(async () => {
 			var pipeline = new AnalysisPipeline(db, options);
@@ -283,9 +283,9 @@ public sealed class LibraryService : IDisposable {
 		return Task.Run(() => {
 			var db = Require();
 			var media = new MediaRepository(db);
-			// Loading at Detail makes the index complete for every file a group can reference, so
+			// Loading at Metadata makes the index complete for every file a group can reference, so
 			// groups resolve their members.
-			var all = media.LoadAll(AnalysisStage.Detail); // every file the pipeline has walked, whatever stage it reached
+			var all = media.LoadAll(AnalysisStage.Metadata); // every file the pipeline has walked, whatever stage it reached
 			// ToDictionary throws on a duplicate key, so this relies on file ids being unique.
 			var index = all.ToDictionary(f => f.Id);
 			var groups = new GroupRepository(db).LoadAll(index);

@@ -22,6 +22,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ConnectLists();
         // Subscribes only when the new context is a MainWindowViewModel; any other context is
         // ignored.
         DataContextChanged += (_, _) =>

@@ -20,7 +20,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using Tordavan.App.Controls;
-using Tordavan.App.Models;
+using Tordavan.App.ViewModels;
 using Tordavan.App.Services;
 
 namespace Tordavan.App.Views;
@@ -29,16 +29,15 @@ public partial class MainWindow : Window
 {
     // Tracks the single-click pending state for double-click detection
     private Border? _pendingClickBorder;
-    private MemberSample? _pendingClickMember;
+    private GroupMemberViewModel? _pendingClickMember;
     private DateTime _pendingClickTime;
 
     private void OnInspectMember(object? sender, PointerPressedEventArgs e)
     {
         // Left single-click: inspect, or second click of a double-click detection
         if (sender is not Border border) return;
-        // Tiles without a MemberSample in Tag are ignored, so the click logic depends on Tag being
-        // set on each tile.
-        var member = border.Tag as MemberSample;
+        // The tile's DataContext is its member; anything else is ignored.
+        var member = border.DataContext as GroupMemberViewModel;
         if (member is null) return;
 
         // A first click only records pending state; selection waits 300 ms so a double-click can
@@ -68,7 +67,7 @@ public partial class MainWindow : Window
         }
         else if (e.ClickCount == 2)
         {
-            // Double left-click: open the full-screen chart viewer
+            // Double left-click: open the large view
             _pendingClickBorder = null;
             _pendingClickMember  = null;
             OpenMemberLarge(member);
@@ -81,33 +80,26 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnMemberOpenLarge(object? sender, TappedEventArgs e)
     {
-        if (sender is not Border { Tag: MemberSample member }) return;
+        if (sender is not Border { DataContext: GroupMemberViewModel member }) return;
         OpenMemberLarge(member);
-    }
-
-    private void OnMemberCopy(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: MemberSample member }) return;
-        if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-            _ = clipboard.SetTextAsync(_vm.FormatCopyLine(member));
     }
 
     private void OnMemberToggleFavorite(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Control { Tag: MemberSample member }) return;
-        _vm.PinMemberCommand.Execute(member);
+        if (sender is not Control { DataContext: GroupMemberViewModel member }) return;
+        _vm.ToggleFavoriteCommand.Execute(member);
     }
 
     private void OnMemberCopyPath(object? sender, RoutedEventArgs e)
     {
-        if (sender is not MenuItem { Tag: MemberSample member }) return;
+        if (sender is not MenuItem { DataContext: GroupMemberViewModel member }) return;
         if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-            _ = clipboard.SetTextAsync(member.FilePath);
+            _ = clipboard.SetTextAsync(member.FullPath);
     }
 
     private void OnMemberReveal(object? sender, RoutedEventArgs e)
     {
-        if (sender is not MenuItem { Tag: MemberSample member }) return;
+        if (sender is not MenuItem { DataContext: GroupMemberViewModel member }) return;
         if (MemberFilePath(member) is { } path)
             RevealInFileManager(path);
     }

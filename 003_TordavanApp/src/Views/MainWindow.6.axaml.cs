@@ -46,12 +46,12 @@ public partial class MainWindow : Window
         tile.PointerPressed += OnInspectMember;
         tile.DoubleTapped += OnMemberOpenLarge;
 
-        // The remove and unmark items share one toggling handler. The CanTriageRemove and
+        // The remove and unmark items share one toggling handler. The CanMarkForRemoval and
         // CanUnmark bindings decide which of the two labels the menu offers for the current state.
         var triageRemove = new MenuItem
         {
             Header = Loc.Text("TriageRemove"),
-            [!Visual.IsVisibleProperty] = new Binding("CanTriageRemove"),
+            [!Visual.IsVisibleProperty] = new Binding("CanMarkForRemoval"),
             Icon = ResourceIcon("IconTrash2"),
         };
         triageRemove.Click += OnMemberToggleRemoval;
@@ -82,16 +82,16 @@ public partial class MainWindow : Window
 
         var favorite = new MenuItem
         {
-            [!MenuItem.HeaderProperty] = new Binding("FavoriteLabel"),
-            [!Visual.IsVisibleProperty] = new Binding("IsActive"),
+            [!MenuItem.HeaderProperty] = new Binding("FavoriteMenuHeader"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
             Icon = ResourceIcon("IconStar"),
         };
         favorite.Click += OnMemberToggleFavorite;
 
         var compare = new MenuItem
         {
-            [!MenuItem.HeaderProperty] = new Binding("CompareLabel"),
-            [!Visual.IsVisibleProperty] = new Binding("IsActive"),
+            [!MenuItem.HeaderProperty] = new Binding("CompareMenuHeader"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
             Icon = ResourceIcon("IconColumns2"),
         };
         compare.Click += OnMemberCompare;
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         var reveal = new MenuItem
         {
             Header = Loc.Text("RevealInFileManager"),
-            [!Visual.IsVisibleProperty] = new Binding("IsActive"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
         };
         reveal.Click += OnMemberReveal;
 
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 favorite,
                 new Separator
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("IsActive"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
                 },
                 compare,
                 new Separator(),
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                     removedIcon,
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("RemovalReason"),
+                        [!TextBlock.TextProperty] = new Binding("RemovedText"),
                         FontSize = 10,
                         FontWeight = FontWeight.SemiBold,
                         VerticalAlignment = VerticalAlignment.Center,
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(6),
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Bottom,
-            [!Visual.IsVisibleProperty] = new Binding("IsActive"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
             [ToolTip.TipProperty] = Loc.Text("ViewLargeTip"),
             [AutomationProperties.NameProperty] = Loc.Text("ViewLargeTip"),
             Content = viewLargeIcon,
@@ -246,11 +246,11 @@ public partial class MainWindow : Window
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("PlaceholderText"),
+                        [!TextBlock.TextProperty] = new Binding("ThumbnailHint"),
                         Classes = { "faint" },
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!ToolTip.TipProperty] = new Binding("PlaceholderTip"),
+                        [!ToolTip.TipProperty] = new Binding("ThumbnailHintTip"),
                         [!Visual.IsVisibleProperty] = new Binding("Thumbnail")
                         {
                             Converter = ObjectConverters.IsNull,
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
                     Classes = { "mono", "muted" },
                     Inlines =
                     {
-                        new Run { [!Run.TextProperty] = new Binding("DimensionsText") },
+                        new Run { [!Run.TextProperty] = new Binding("DimensionText") },
                         " ",
                         new Run { Text = "  ·  " },
                         " ",
@@ -297,20 +297,20 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     Classes = { "faint" },
-                    [!TextBlock.TextProperty] = new Binding("DateText"),
+                    [!TextBlock.TextProperty] = new Binding("TakenText"),
                 },
                 new TextBlock
                 {
                     Classes = { "faint" },
-                    [!TextBlock.TextProperty] = new Binding("HintText"),
-                    [!Visual.IsVisibleProperty] = new Binding("HasHint"),
+                    [!TextBlock.TextProperty] = new Binding("PartnerText"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasPartner"),
                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TordavanAccent"),
                 },
                 new TextBlock
                 {
                     Classes = { "faint" },
                     TextWrapping = TextWrapping.Wrap,
-                    [!TextBlock.TextProperty] = new Binding("Detail"),
+                    [!TextBlock.TextProperty] = new Binding("Explanation"),
                 },
             },
         };
@@ -324,9 +324,9 @@ public partial class MainWindow : Window
             [Grid.ColumnProperty] = 1,
             Padding = new Thickness(4),
             Classes = { "iconOnly" },
-            [!Visual.IsVisibleProperty] = new Binding("IsActive"),
-            [!ToolTip.TipProperty] = new Binding("FavoriteLabel"),
-            [!AutomationProperties.NameProperty] = new Binding("FavoriteLabel"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPresent"),
+            [!ToolTip.TipProperty] = new Binding("FavoriteMenuHeader"),
+            [!AutomationProperties.NameProperty] = new Binding("FavoriteMenuHeader"),
             Content = starIcon,
         };
         // The starOn class follows IsFavorite so the style can fill the star. Both this button and
@@ -377,10 +377,10 @@ public partial class MainWindow : Window
                     // when changing any one of them.
                     [Grid.ColumnProperty] = 0,
                     [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected"),
-                    [!Visual.IsVisibleProperty] = new Binding("IsSelectable"),
+                    [!Visual.IsVisibleProperty] = new Binding("CanDecide"),
                     Content = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("SelectionLabel"),
+                        [!TextBlock.TextProperty] = new Binding("StatusText"),
                         FontSize = 11,
                         VerticalAlignment = VerticalAlignment.Center,
                     },
@@ -398,17 +398,17 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 0,
-                    [!TextBlock.TextProperty] = new Binding("SelectionLabel"),
+                    [!TextBlock.TextProperty] = new Binding("StatusText"),
                     FontSize = 11,
                     FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center,
                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TordavanKeeper"),
-                    [!Visual.IsVisibleProperty] = new Binding("ShowsSelectionLabel"),
+                    [!Visual.IsVisibleProperty] = new Binding("BelongsToKeeper"),
                 },
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 0,
-                    [!TextBlock.TextProperty] = new Binding("RemovalReason"),
+                    [!TextBlock.TextProperty] = new Binding("RemovedText"),
                     FontSize = 11,
                     FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center,

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Tordavan.App.Controls;
 using Tordavan.App.ViewModels;
+using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;
 
@@ -77,8 +78,8 @@ public partial class MainWindow : Window
 
             // Both icons sit in column 2 and overlap, so only their visibility flags decide which
             // one shows.
-            row.Children.Add(BuildTrendIcon("IconArrowUp", "IsIncrease", "TordavanKeeper"));
-            row.Children.Add(BuildTrendIcon("IconArrowDown", "IsDecrease", "TordavanDanger"));
+            row.Children.Add(BuildTrendIcon("IconArrowUp", "IsBetter", "TordavanKeeper"));
+            row.Children.Add(BuildTrendIcon("IconArrowDown", "IsWorse", "TordavanDanger"));
 
             return row;
         }
@@ -95,12 +96,12 @@ public partial class MainWindow : Window
             };
             Grid.SetColumn(icon, 2);
             // The geometry is looked up once when the row is built.
-            icon.SetValue(Icon.DataProperty, Application.Current?.FindResource(dataKey));
+            icon.SetValue(IconControl.DataProperty, Application.Current?.FindResource(dataKey));
             icon.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
             // Unlike Data, the foreground tracks the resource, so a theme change recolours the
             // icon.
             icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable(foregroundKey));
-            icon.Bind(ToolTip.TipProperty, new Binding("ChangeTooltip"));
+            icon.Bind(ToolTip.TipProperty, new Binding("ComparisonTip"));
             return icon;
         }
     }

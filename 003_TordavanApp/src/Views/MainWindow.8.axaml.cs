@@ -9,6 +9,7 @@ using Avalonia.Media;
 using System;
 using Tordavan.App.Controls;
 using Tordavan.App.Localization;
+using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;
 
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
 			VerticalAlignment = VerticalAlignment.Center
 		};
 		Grid.SetColumn(missingIcon, 0);
-		missingIcon.SetValue(Icon.DataProperty, new StaticResourceExtension("IconTriangleAlert").ProvideValue(serviceProvider));
+		missingIcon.SetValue(IconControl.DataProperty, new StaticResourceExtension("IconTriangleAlert").ProvideValue(serviceProvider));
 		// The warning icon is shown only while IsMissing is true; column 0 is Auto, so it takes no
 		// width when hidden.
 		missingIcon.Bind(Visual.IsVisibleProperty, new Binding("IsMissing"));
@@ -76,7 +77,7 @@ public partial class MainWindow : Window
 			Width = 12.0,
 			Height = 12.0
 		};
-		removeIcon.SetValue(Icon.DataProperty, new StaticResourceExtension("IconX").ProvideValue(serviceProvider));
+		removeIcon.SetValue(IconControl.DataProperty, new StaticResourceExtension("IconX").ProvideValue(serviceProvider));
 		removeButton.Content = removeIcon;
 		grid.Children.Add(removeButton);
 

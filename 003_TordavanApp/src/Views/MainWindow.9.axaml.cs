@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Tordavan.App.Controls;
+using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;
 
@@ -102,7 +103,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(check, 0);
         // FindResource runs on the window when each item is built, so the icon is fixed at
         // creation and does not follow later resource changes the way the bound brushes do.
-        check.SetValue(Icon.DataProperty, this.FindResource("IconCheck"));
+        check.SetValue(IconControl.DataProperty, this.FindResource("IconCheck"));
         check.Bind(TemplatedControl.ForegroundProperty, check.GetResourceObservable("TordavanAccent"));
         // Visibility follows the enclosing ListBoxItem's selection, not a property on the item, so
         // the check appears only while this template sits inside a ListBoxItem.

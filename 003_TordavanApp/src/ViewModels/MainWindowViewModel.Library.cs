@@ -1,0 +1,160 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Tordavan.App.Services;
+using Tordavan.Core.Grouping;
+using Tordavan.Core.Localization;
+using Tordavan.Core.Model;
+using Tordavan.Core.Pipeline;
+
+namespace Tordavan.App.ViewModels;
+
+/// <summary>The main window's library: scan folders, the analysis, and the group list it yields.</summary>
+public sealed partial class MainWindowViewModel
+{
+    /// <summary>The edge tiles ask their thumbnails at (a tile is 288 wide, its image 210 high).</summary>
+    public const int TileEdge = 320;
+
+    private readonly LibraryService _library;
+    private readonly ThumbnailService _thumbnails = new();
+
+    public MainWindowViewModel(LibraryService library)
+    {
+        _library = library;
+        Roots = new(library.Settings.Roots.Select(p => new RootFolderItem(p)));
+        // Visual duplicates need the signature stage; the quicker pass finds exact copies and bursts only.
+        _deepAnalysis = true;
+        _progressText = string.Empty;
+    }
+
+    /// <summary>Decodes photos for the compare and triage windows.</summary>
+    public InspectionImageService Images { get; } = new();
+
+    public ObservableCollection<RootFolderItem> Roots { get; }
+
+    /// <summary>The duplicate groups of the library (the list GroupViewModel calls DuplicatesViewModel).</summary>
+    public ObservableCollection<GroupViewModel> Groups { get; } = [];
+
+    [ObservableProperty] private GroupViewModel? _selectedGroup;
+    [ObservableProperty] private bool _isAnalyzing;
+    [ObservableProperty] private string _progressText;
+
+    /// <summary>Scan folders the last analysis could not reach.</summary>
+    public IReadOnlyList<string> UnreachableRoots => _library.UnreachableRoots;
+
+    /// <summary>Copies a text through the window's clipboard.</summary>
+    public event Action<string>? CopyToClipboardRequested;
+
+    public void CopyToClipboard(string text) => CopyToClipboardRequested?.Invoke(text);
+
+    [RelayCommand]
+    private async Task AddFolder(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return;
+        path = Path.GetFullPath(path);
+        if (_library.Settings.Roots.Contains(path)) return;
+        _library.Settings.Roots.Add(path);
+        await _library.SaveSettingsAsync(_library.Settings);
+        Roots.Add(new RootFolderItem(path));
+    }
+
+    [RelayCommand]
+    private async Task RemoveFolder(string? path)
+    {
+        if (path is null || !_library.Settings.Roots.Remove(path)) return;
+        await _library.SaveSettingsAsync(_library.Settings);
+        foreach (var item in Roots.Where(r => r.Path == path).ToList()) Roots.Remove(item);
+    }
+
+    /// <summary>Runs the analysis over the scan folders with the window's options, then shows the library's groups.</summary>
+    [RelayCommand(IncludeCancelCommand = true)]
+    private async Task Analyze(CancellationToken ct)
+    {
+        IsAnalyzing = true;
+        ProgressText = string.Empty;
+        var progress = new Progress<AnalysisProgress>(p =>
+            ProgressText = $"{p.Phase}: {NumberFormat.Count(p.MetadataDone + p.Skipped)} / {NumberFormat.Count(p.Enumerated)}");
+        try
+        {
+            await _library.AnalyzeAsync(_library.Settings.Roots.ToList(),
+                DeepAnalysis ? AnalysisStage.Signature : AnalysisStage.Metadata, DetectPeople, progress, ct);
+            await LoadAsync();
+        }
+        catch (OperationCanceledException)
+        {
+            ProgressText = nameof(AnalysisPhase.Cancelled);
+        }
+        finally
+        {
+            IsAnalyzing = false;
+            OnPropertyChanged(nameof(UnreachableRoots));
+        }
+    }
+
+    /// <summary>Shows the groups the library holds.</summary>
+    public async Task LoadAsync()
+    {
+        var loaded = await _library.LoadAsync();
+        foreach (var old in Groups) old.ReleaseThumbnails();
+        Groups.Clear();
+        foreach (var group in loaded.Groups)
+        {
+            // A keeper chosen by hand is stored with its file (SetKeeperAsync) and goes before the stored
+            // proposal, as SelectionPolicy.ChooseKeeper has it at the next grouping.
+            if (SelectionPolicy.HumanChoice(group.Members) is { } human) group.KeeperId = human.Id;
+            Groups.Add(new GroupViewModel(group, _thumbnails, (id, at) => _ = _library.SetKeeperAsync(id, at)));
+        }
+        SelectedGroup = Groups.FirstOrDefault();
+    }
+
+    partial void OnSelectedGroupChanged(GroupViewModel? oldValue, GroupViewModel? newValue)
+    {
+        oldValue?.ReleaseThumbnails();
+        if (newValue is not null) _ = newValue.LoadThumbnailsAsync(TileEdge);
+    }
+
+    /// <summary>Shows a photo of the selected group in the inspector.</summary>
+    public void Inspect(GroupMemberViewModel member)
+    {
+        if (SelectedGroup is { } group && group.Members.Contains(member)) group.SelectedMember = member;
+    }
+
+    /// <summary>The member tile's crown: this photo becomes its group's keeper.</summary>
+    [RelayCommand]
+    private void KeepInstead(GroupMemberViewModel? member)
+    {
+        var group = Groups.FirstOrDefault(g => member is not null && g.Members.Contains(member));
+        group?.MakeKeeperCommand.Execute(member);
+    }
+
+    /// <summary>Favourites are library state: the mark is written down at once.</summary>
+    [RelayCommand]
+    private Task ToggleFavorite(GroupMemberViewModel? member)
+    {
+        if (member is null) return Task.CompletedTask;
+        member.IsFavorite = !member.IsFavorite;
+        return _library.SetFavoriteAsync(member.File.Id, member.IsFavorite);
+    }
+
+    /// <summary>Writes down a favourite set or taken back elsewhere (the triage window).</summary>
+    public void SaveFavorite(long fileId, bool value) => _ = _library.SetFavoriteAsync(fileId, value);
+
+    /// <summary>Puts a removed photo back from the action history.</summary>
+    public async Task RestoreAsync(GroupMemberViewModel member)
+    {
+        if ((await _library.UndoFileAsync(member.File.Id)).Restored > 0) member.RemovedAs = null;
+    }
+
+    // The guided tour's steps come with the settings (issue 9); these are the names TourIndex raises.
+    public int CurrentTourStep => TourIndex + 1;
+    public bool IsFirstTourStep => TourIndex == 0;
+    public bool IsLastTourStep => true;
+    public double TourProgress => 1.0;
+    public string TourAdvanceLabel => string.Empty;
+
+    public void Dispose()
+    {
+        AnalyzeCancelCommand.Execute(null);
+        foreach (var group in Groups) group.ReleaseThumbnails();
+    }
+}
