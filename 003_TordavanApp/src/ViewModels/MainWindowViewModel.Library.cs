@@ -42,10 +42,8 @@ public sealed partial class MainWindowViewModel
     /// <summary>Scan folders the last analysis could not reach.</summary>
     public IReadOnlyList<string> UnreachableRoots => _library.UnreachableRoots;
 
-    /// <summary>Copies a text through the window's clipboard.</summary>
+    /// <summary>Asks the window to put a text on the clipboard (MainWindow.10 subscribes).</summary>
     public event Action<string>? CopyToClipboardRequested;
-
-    public void CopyToClipboard(string text) => CopyToClipboardRequested?.Invoke(text);
 
     [RelayCommand]
     private async Task AddFolder(string? path)

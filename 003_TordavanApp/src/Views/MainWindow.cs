@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             var radio = new RadioButton();
             radio.GroupName = "Language";
             radio.Margin = new Thickness(0, 0, 0, 4);
-            radio.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+            radio.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
             radio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
             radio.Bind(Button.CommandProperty, new Binding("DataContext.SelectLanguageCommand")
             {
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
 
             var label = new TextBlock();
             label.FontSize = 12;
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
 
             radio.Content = label;
             return radio;
