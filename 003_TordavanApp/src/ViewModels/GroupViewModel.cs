@@ -16,7 +16,7 @@ using Tordavan.Core.Platform;
 namespace Tordavan.App.ViewModels;
 
 /// <summary>
-/// One section in <see cref="DuplicatesViewModel"/>: the header, the strip of photographs and the
+/// One section in <see cref="MainWindowViewModel.Groups"/>: the header, the strip of photographs and the
 /// marked count below them.  It knows its members; the list decides every choice.
 /// </summary>
 public sealed partial class GroupViewModel : ObservableObject

@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel
 
     public ObservableCollection<RootFolderItem> Roots { get; }
 
-    /// <summary>The duplicate groups of the library (the list GroupViewModel calls DuplicatesViewModel).</summary>
+    /// <summary>The duplicate groups of the library: the list that holds every GroupViewModel.</summary>
     public ObservableCollection<GroupViewModel> Groups { get; } = [];
 
     [ObservableProperty] private GroupViewModel? _selectedGroup;
