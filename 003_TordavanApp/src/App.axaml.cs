@@ -78,6 +78,8 @@ public partial class App : Application
         var library = new LibraryService();
         await library.OpenAsync();
         var model = new MainWindowViewModel(library);
+        // The groups the library already holds, read while the splash is still up.
+        await model.LoadAsync();
         var window = new MainWindow { DataContext = model };
         window.Closed += (_, _) =>
         {

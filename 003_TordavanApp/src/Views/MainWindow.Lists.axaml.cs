@@ -34,11 +34,6 @@ public partial class MainWindow : Window
         TileBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildFirstWrapItemsPanel);
         TileBoard.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
         DetailList.ItemTemplate = new FuncDataTemplate<DetailRow>((_, _) => ListTemplates.BuildDetailRow());
-        // The groups the library already holds show when the window opens.
-        Opened += async (_, _) =>
-        {
-            if (DataContext is MainWindowViewModel vm) await vm.LoadAsync();
-        };
     }
 
     /// <summary>Resolves the builders' resource lookups through this window, then the application.</summary>
