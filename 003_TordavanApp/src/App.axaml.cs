@@ -77,9 +77,15 @@ public partial class App : Application
         splash?.ReportLibrary();
         var library = new LibraryService();
         await library.OpenAsync();
-        // The main-window issue sets DataContext = new MainWindowViewModel(library) here and disposes it on close.
-        var window = new MainWindow();
-        window.Closed += (_, _) => library.Dispose();
+        var model = new MainWindowViewModel(library);
+        // The groups the library already holds, read while the splash is still up.
+        await model.LoadAsync();
+        var window = new MainWindow { DataContext = model };
+        window.Closed += (_, _) =>
+        {
+            model.Dispose();
+            library.Dispose();
+        };
         if (desktop is not null)
         {
             desktop.MainWindow = window;
