@@ -9,5 +9,5 @@ namespace Tordavan.Tests;
 public static class AvaloniaTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Tordavan.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<Tordavan.App.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
