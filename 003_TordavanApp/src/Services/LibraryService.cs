@@ -408,9 +408,7 @@ public sealed class LibraryService : IDisposable {
 	{
 		var db = Require();
 		var quarantine = Quarantine;
-		// Unlike the single‑session undo, this path does not refresh the cleanup mirror
-		// afterwards.
-		return Task.Run(() => new UndoService(db, quarantine).UndoAll(ct), ct);
+		return Task.Run(() => { var o = new UndoService(db, quarantine).UndoAll(ct); MirrorCleanup(); return o; }, ct);
 	}
 
 	/// <summary>What the quarantine holds, without touching it.</summary>

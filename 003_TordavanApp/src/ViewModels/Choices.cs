@@ -3,8 +3,6 @@ namespace Tordavan.App.ViewModels;
 // Types MainWindowViewModel's fields name. No member of theirs is used yet: the clean-up actions,
 // the settings and the sorting (issues 8 and 9) give them what their panels bind.
 
-public sealed class ActionChoice;
-
 public sealed class MetricStyleChoice;
 
 public sealed class SettingsSectionChoice;
@@ -16,7 +14,3 @@ public sealed class SortNodeViewModel;
 public sealed class SortAxisChoice;
 
 public sealed class SortOrderChoice;
-
-public sealed class FolderReportViewModel;
-
-public sealed class FolderReportRow;

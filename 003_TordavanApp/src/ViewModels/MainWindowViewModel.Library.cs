@@ -102,6 +102,7 @@ public sealed partial class MainWindowViewModel
             if (SelectionPolicy.HumanChoice(group.Members) is { } human) group.KeeperId = human.Id;
             Groups.Add(new GroupViewModel(group, _thumbnails, (id, at) => _ = _library.SetKeeperAsync(id, at)));
         }
+        await RefreshRemovedAsync();
         SelectedGroup = Groups.FirstOrDefault();
     }
 

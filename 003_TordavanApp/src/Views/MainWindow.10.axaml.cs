@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         ConnectLists();
+        ConnectActions();
         // Subscribes only when the new context is a MainWindowViewModel; any other context is
         // ignored.
         DataContextChanged += (_, _) =>

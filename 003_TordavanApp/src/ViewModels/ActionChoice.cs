@@ -1,0 +1,14 @@
+using Tordavan.Core.Actions;
+using Tordavan.Core.Model;
+
+namespace Tordavan.App.ViewModels;
+
+/// <summary>Where marked photos go (MainWindow.9's selectable entry): its destination and how it is undone.</summary>
+public sealed class ActionChoice(ActionKind kind)
+{
+    public ActionKind Kind { get; } = kind;
+
+    public string Title => ActionWords.Destination(Kind);
+
+    public string Description => ActionWords.ReversalText(Kind);
+}

@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Tordavan.App.ViewModels;
+
+namespace Tordavan.App.Views;
+
+/// <summary>The clean-up parts of the window handed their builders: the removal preview (MainWindow.9), the folder
+/// report (MainWindow.10) and the favourites page (the member tile of MainWindow.6).</summary>
+public partial class MainWindow : Window
+{
+    private void ConnectActions()
+    {
+        ActionChoiceList.ItemTemplate = CreateSelectableEntryTemplate();
+        PreviewRowList.ItemTemplate = CreateMetricRowTemplate();
+        PreviewWarningList.ItemTemplate = CreateWarningTemplate();
+        ActionReportList.ItemTemplate = CreateNoteTemplate();
+        FolderReportHost.Content = ReportTemplates.BuildFolderReport();
+        FavoritesBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildFirstWrapItemsPanel);
+        FavoritesBoard.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
+    }
+}
