@@ -51,24 +51,24 @@ public sealed class MainWindowTests : IDisposable
     private string Photos => Path.Combine(_dir, "photos");
 
     /// <summary>Two designs for one picture, a copy of it byte for byte, a smaller re-encoding and two shots of a burst.</summary>
-    private void MakePhotos()
+    internal static void MakePhotos(string photos)
     {
-        Directory.CreateDirectory(Path.Combine(Photos, "copy"));
+        Directory.CreateDirectory(Path.Combine(photos, "copy"));
         using var beach = Picture(640, 480, 0);
         var jpeg = beach.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
-        File.WriteAllBytes(Path.Combine(Photos, "beach.jpg"), jpeg);
-        File.WriteAllBytes(Path.Combine(Photos, "copy", "beach.jpg"), jpeg);
+        File.WriteAllBytes(Path.Combine(photos, "beach.jpg"), jpeg);
+        File.WriteAllBytes(Path.Combine(photos, "copy", "beach.jpg"), jpeg);
         using var small = beach.Resize(new SKImageInfo(320, 240), SKFilterQuality.High);
-        File.WriteAllBytes(Path.Combine(Photos, "beach-small.jpg"), small.Encode(SKEncodedImageFormat.Jpeg, 60).ToArray());
+        File.WriteAllBytes(Path.Combine(photos, "beach-small.jpg"), small.Encode(SKEncodedImageFormat.Jpeg, 60).ToArray());
         for (int i = 1; i <= 2; i++)
         {
             using var shot = Picture(480, 360, i);
-            File.WriteAllBytes(Path.Combine(Photos, $"burst{i}.jpg"),
+            File.WriteAllBytes(Path.Combine(photos, $"burst{i}.jpg"),
                 WithExif(shot.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray(), $"2024:05:01 10:00:0{i}"));
         }
     }
 
-    private static SKBitmap Picture(int width, int height, int design)
+    internal static SKBitmap Picture(int width, int height, int design)
     {
         var bitmap = new SKBitmap(width, height);
         using var canvas = new SKCanvas(bitmap);
@@ -106,14 +106,14 @@ public sealed class MainWindowTests : IDisposable
         return [.. jpeg[..2], 0xFF, 0xE1, (byte)(length >> 8), (byte)length, .. "Exif\0\0"u8, .. tiff, .. jpeg[2..]];
     }
 
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
         Dispatcher.UIThread.RunJobs();
         Assert.True(condition());
     }
 
-    private static async Task<(MainWindow Window, MainWindowViewModel Model)> Open()
+    internal static async Task<(MainWindow Window, MainWindowViewModel Model)> Open()
     {
         var window = await Tordavan.App.App.ShowMainWindowAsync(null);
         Dispatcher.UIThread.RunJobs();
@@ -122,7 +122,7 @@ public sealed class MainWindowTests : IDisposable
 
     private async Task<(MainWindow Window, MainWindowViewModel Model)> OpenAnalysed()
     {
-        MakePhotos();
+        MakePhotos(Photos);
         var (window, vm) = await Open();
         await vm.AddFolderCommand.ExecuteAsync(Photos);
         await vm.AnalyzeCommand.ExecuteAsync(null);
@@ -130,17 +130,17 @@ public sealed class MainWindowTests : IDisposable
         return (window, vm);
     }
 
-    private static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+    internal static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
-    private static IEnumerable<T> Inside<T>(Visual visual) => visual.GetVisualDescendants().OfType<T>();
+    internal static IEnumerable<T> Inside<T>(Visual visual) => visual.GetVisualDescendants().OfType<T>();
 
-    private static List<Control> Items(ItemsControl list) =>
+    internal static List<Control> Items(ItemsControl list) =>
         [.. list.GetRealizedContainers().Select(c => c is ContentPresenter p ? p.Child! : c)];
 
-    private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, item));
+    internal static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, item));
 
     /// <summary>The menu items of a control's context flyout, opened so they take its DataContext.</summary>
-    private static List<MenuItem> Menu(Control owner)
+    internal static List<MenuItem> Menu(Control owner)
     {
         var flyout = (MenuFlyout)owner.ContextFlyout!;
         flyout.Hide();
@@ -149,7 +149,7 @@ public sealed class MainWindowTests : IDisposable
         return [.. flyout.Items.OfType<MenuItem>()];
     }
 
-    private static GroupViewModel VisualGroup(MainWindowViewModel vm) => vm.Groups.Single(g => g.Kind == GroupKind.VisualDuplicate);
+    internal static GroupViewModel VisualGroup(MainWindowViewModel vm) => vm.Groups.Single(g => g.Kind == GroupKind.VisualDuplicate);
 
     [AvaloniaFact]
     public async Task AScanFolderIsAddedAndRemovedAndAMissingOneShowsItsWarning()
@@ -180,7 +180,7 @@ public sealed class MainWindowTests : IDisposable
     [AvaloniaFact]
     public async Task TheAnalysisShowsProgressCanBeCancelledAndListsTheGroupsWithCountAndKind()
     {
-        MakePhotos();
+        MakePhotos(Photos);
         var (window, vm) = await Open();
         await vm.AddFolderCommand.ExecuteAsync(Photos);
 
