@@ -209,7 +209,8 @@ public sealed class MainWindowActionsTests : IDisposable
         Assert.True(File.Exists(kept.QuarantinePath));
 
         Press(window, "PurgeConfirmButton");
-        await Until(() => !File.Exists(kept.QuarantinePath));
+        await Until(() => vm.ActionReport.Count > 0 && vm.ActionReport[0].StartsWith("Deleted for good"));
+        Assert.False(File.Exists(kept.QuarantinePath));
         Assert.True(File.Exists(changed.QuarantinePath));
         Assert.False(vm.IsPurgeConfirmVisible);
         Assert.StartsWith("Deleted for good: 1", vm.ActionReport[0]);

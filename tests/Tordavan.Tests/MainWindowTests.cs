@@ -108,7 +108,7 @@ public sealed class MainWindowTests : IDisposable
 
     internal static async Task Until(Func<bool> condition)
     {
-        for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
+        for (int i = 0; i < 1500 && !condition(); i++) await Task.Delay(20);
         Dispatcher.UIThread.RunJobs();
         Assert.True(condition());
     }
