@@ -31,11 +31,13 @@ public class AppStartTests : IDisposable
     private const string Name = "AppStart";
     private readonly string? _db = Environment.GetEnvironmentVariable("TORDAVAN_DB");
     private readonly string? _url = Environment.GetEnvironmentVariable("TORDAVAN_LICENSE_URL");
+    private readonly Language _language = AppLanguage.Current;
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("TORDAVAN_DB", _db);
         Environment.SetEnvironmentVariable("TORDAVAN_LICENSE_URL", _url);
+        AppLanguage.Current = _language;
     }
 
     [AvaloniaFact]
