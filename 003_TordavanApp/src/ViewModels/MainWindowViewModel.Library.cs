@@ -25,6 +25,7 @@ public sealed partial class MainWindowViewModel
         // Visual duplicates need the signature stage; the quicker pass finds exact copies and bursts only.
         _deepAnalysis = true;
         _progressText = string.Empty;
+        StartSettings();
     }
 
     /// <summary>Decodes photos for the compare and triage windows.</summary>
@@ -71,7 +72,7 @@ public sealed partial class MainWindowViewModel
         IsAnalyzing = true;
         ProgressText = string.Empty;
         var progress = new Progress<AnalysisProgress>(p =>
-            ProgressText = $"{p.Phase}: {NumberFormat.Count(p.MetadataDone + p.Skipped)} / {NumberFormat.Count(p.Enumerated)}");
+            ProgressText = $"{Strings.Get("Phase" + p.Phase)}: {NumberFormat.Count(p.MetadataDone + p.Skipped)} / {NumberFormat.Count(p.Enumerated)}");
         try
         {
             await _library.AnalyzeAsync(_library.Settings.Roots.ToList(),
@@ -80,7 +81,7 @@ public sealed partial class MainWindowViewModel
         }
         catch (OperationCanceledException)
         {
-            ProgressText = nameof(AnalysisPhase.Cancelled);
+            ProgressText = Strings.Get("Phase" + nameof(AnalysisPhase.Cancelled));
         }
         finally
         {
@@ -142,13 +143,6 @@ public sealed partial class MainWindowViewModel
     {
         if ((await _library.UndoFileAsync(member.File.Id)).Restored > 0) member.RemovedAs = null;
     }
-
-    // The guided tour's steps come with the settings (issue 9); these are the names TourIndex raises.
-    public int CurrentTourStep => TourIndex + 1;
-    public bool IsFirstTourStep => TourIndex == 0;
-    public bool IsLastTourStep => true;
-    public double TourProgress => 1.0;
-    public string TourAdvanceLabel => string.Empty;
 
     public void Dispose()
     {

@@ -27,6 +27,7 @@ public partial class MainWindow : Window
 
     private void ConnectLists()
     {
+        ConnectSettingsLists();
         var resources = new ResourceContext(this);
         RootList.ItemTemplate = new FuncDataTemplate<RootFolderItem>((_, _) => (Control)BuildRootFolderItem(resources));
         WarningList.ItemTemplate = CreateWarningTemplate();

@@ -21,6 +21,9 @@ public sealed class AppSettings
     private const string MaxWorkersKey = "settings.max_workers";
     private const string QuarantineKey = "settings.quarantine_root";
     private const string LanguageKey = "global.language";
+    private const string MetricStyleKey = "settings.metric_style";
+    private const string ReducedMotionKey = "settings.reduced_motion";
+    private const string FaceOverlayKey = "settings.show_face_overlay";
 
     /// <summary>Program-level keys: kept in the per-user store.</summary>
     private static readonly string[] GlobalKeys = [MaxWorkersKey, QuarantineKey];
@@ -40,6 +43,13 @@ public sealed class AppSettings
 
     public bool IgnoreCoveredEyes { get; set; }
 
+    /// <summary>How the measures read: words, numbers or both (the program's, like the language).</summary>
+    public MetricStyle MetricStyle { get; set; }
+
+    public bool ReducedMotion { get; set; }
+
+    public bool ShowFaceOverlay { get; set; }
+
     public GroupingOptions ToGroupingOptions() => new();
 
     public static AppSettings Load(TordavanDatabase db, GlobalStore? store)
@@ -57,6 +67,10 @@ public sealed class AppSettings
             settings.MaxWorkers = workers;
         if (Global(QuarantineKey) is { Length: > 0 } quarantine)
             settings.QuarantineRoot = quarantine;
+        if (Enum.TryParse(Global(MetricStyleKey), out MetricStyle style) && Enum.IsDefined(style))
+            settings.MetricStyle = style;
+        settings.ReducedMotion = Global(ReducedMotionKey) == bool.TrueString;
+        settings.ShowFaceOverlay = Global(FaceOverlayKey) == bool.TrueString;
         return settings;
     }
 
@@ -70,6 +84,9 @@ public sealed class AppSettings
         Action<string, string> global = store is null ? db.SetSetting : store.SetSetting;
         global(MaxWorkersKey, MaxWorkers.ToString(CultureInfo.InvariantCulture));
         global(QuarantineKey, QuarantineRoot);
+        global(MetricStyleKey, MetricStyle.ToString());
+        global(ReducedMotionKey, ReducedMotion.ToString());
+        global(FaceOverlayKey, ShowFaceOverlay.ToString());
     }
 
     /// <summary>
