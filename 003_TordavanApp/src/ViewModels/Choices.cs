@@ -9,8 +9,6 @@ namespace Tordavan.App.ViewModels;
 // Types MainWindowViewModel's fields name. Texts are read from the table each time; RefreshText
 // tells the bindings after a change of language.
 
-public sealed class ActionChoice;
-
 /// <summary>One way the measures read (MainWindow.cs's BuildMetricStyleItem): its name and a sample.</summary>
 public sealed partial class MetricStyleChoice(MetricStyle style) : ObservableObject
 {
@@ -99,7 +97,3 @@ public sealed class SortOrderChoice(SortOrder order) : ObservableObject
 
 /// <summary>One step of the guided tour.</summary>
 public sealed record TourStep(string Title, string Body);
-
-public sealed class FolderReportViewModel;
-
-public sealed class FolderReportRow;

@@ -122,6 +122,7 @@ public sealed partial class MainWindowViewModel
         foreach (var folder in Folders) folder.RefreshText();
         foreach (var group in Groups) group.RefreshText();
         foreach (var member in SelectedSortNode?.Members ?? []) member.RefreshText();
+        _favorites?.RefreshText();
         OnPropertyChanged(nameof(CurrentTourStep));
         OnPropertyChanged(nameof(TourAdvanceLabel));
     }
