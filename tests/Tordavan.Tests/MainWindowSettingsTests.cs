@@ -255,13 +255,19 @@ public sealed class MainWindowSettingsTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task TheAboutWindowOpensFromTheMainWindow()
+    public async Task TheAboutAndStatisticsWindowsOpenFromTheMainWindow()
     {
-        var (window, vm) = await Open();
+        var (window, vm) = await OpenAnalysed();
         Click(Named<Button>(window, "AboutButton"));
         var about = Assert.IsType<AboutWindow>(Assert.Single(window.OwnedWindows));
         Assert.Equal(vm.LibraryPath, ((AboutViewModel)about.DataContext!).LibraryPath);
         about.Close();
+
+        Click(Named<Button>(window, "StatisticsButton"));
+        await Until(() => window.OwnedWindows.Count == 1);
+        var statistics = Assert.IsType<StatisticsWindow>(window.OwnedWindows[0]);
+        Assert.True(((StatisticsViewModel)statistics.DataContext!).HasFormats);   // the open library's photos
+        statistics.Close();
         window.Close();
     }
 

@@ -88,6 +88,5 @@ public partial class MainWindow : Window
     private void OnAbout(object? sender, RoutedEventArgs e) =>
         new AboutWindow { DataContext = new AboutViewModel(_vm.LibraryPath) }.Show(this);
 
-    // The statistics window's opener lands with issue 11 (branch stats).
-    private void OnStatistics(object? sender, RoutedEventArgs e) { }
+    private async void OnStatistics(object? sender, RoutedEventArgs e) => await StatisticsWindow.OpenAsync(_vm.Library, this);
 }
