@@ -44,7 +44,7 @@ public class AppStartTests : IDisposable
     public async Task FirstStartAsksForTheLanguageAndKeepsTheChoice()
     {
         UseTempLibrary();
-        using var desktop = new ClassicDesktopStyleApplicationLifetime();
+        var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var start = AppClass.UseLanguageAsync(desktop);
         var window = Assert.IsType<LanguageWindow>(desktop.MainWindow);
         Dispatcher.UIThread.RunJobs();
@@ -79,7 +79,7 @@ public class AppStartTests : IDisposable
         using var server = new RefusingServer("This key is not known here.");
         Environment.SetEnvironmentVariable("TORDAVAN_LICENSE_URL", server.Address);
         // The real lifetime's Shutdown ends the dispatcher; App calls it when StartAsync says no.
-        using var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var run = AppClass.StartAsync(desktop);
         var window = Assert.IsType<RegisterWindow>(await WaitFor(() => desktop.MainWindow as RegisterWindow));
         var model = Assert.IsType<RegisterViewModel>(window.DataContext);
@@ -102,16 +102,6 @@ public class AppStartTests : IDisposable
         Assert.False(await run);
         Assert.Empty(desktop.Windows);
         Assert.IsType<RegisterWindow>(desktop.MainWindow);
-    }
-
-    [AvaloniaFact]
-    public async Task AfterTheGateTheLibraryOpensAndTheMainWindowShows()
-    {
-        var library = Path.Combine(UseTempLibrary(), "library.db");
-        var window = await AppClass.ShowMainWindowAsync(null);
-        Assert.True(window.IsVisible);
-        Assert.True(File.Exists(library));
-        window.Close();
     }
 
     [AvaloniaFact]

@@ -156,6 +156,8 @@ public sealed class MainWindowTests : IDisposable
     {
         Directory.CreateDirectory(Photos);
         var (window, vm) = await Open();
+        // The after-gate method opened the library at TORDAVAN_DB and shows the main window.
+        Assert.True(window.IsVisible && File.Exists(Path.Combine(_dir, "library.db")));
         await vm.AddFolderCommand.ExecuteAsync(Photos);
         await vm.AddFolderCommand.ExecuteAsync(Path.Combine(_dir, "unplugged"));
         Dispatcher.UIThread.RunJobs();
