@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using Avalonia;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Tordavan.Core.Imaging;
 
 namespace Tordavan.App.Services;
@@ -36,16 +33,6 @@ public sealed class ThumbnailService
         {
             return null;
         }
-        if (pixels is null) return null;
-        var handle = GCHandle.Alloc(pixels.Bgra, GCHandleType.Pinned);
-        try
-        {
-            return new Bitmap(PixelFormat.Bgra8888, AlphaFormat.Premul, handle.AddrOfPinnedObject(),
-                new PixelSize(pixels.Width, pixels.Height), new Vector(96, 96), pixels.Width * 4);
-        }
-        finally
-        {
-            handle.Free();
-        }
+        return pixels is null ? null : InspectionImageService.ToBitmap(pixels);
     }
 }
