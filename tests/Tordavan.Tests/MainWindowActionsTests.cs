@@ -237,6 +237,7 @@ public sealed class MainWindowActionsTests : IDisposable
         Assert.Equal(2, tiles.Count);
         Assert.Equal(vm.Favorites.Members.Select(m => m.FileName == "single.png"), vm.Favorites.Members.Select(m => m.IsSingleCopy));
         Assert.All(tiles.Zip(vm.Favorites.Members), t => Assert.Contains(t.Second.FileName, Texts(t.First)));
+        Assert.All(tiles.Zip(vm.Favorites.Members), t => Assert.Contains(t.Second.IsSingleCopy ? Strings.OnlyOnceLong : Strings.HasSecondCopy, Texts(t.First)));
         Assert.StartsWith("Favorites: 2", vm.Favorites.CountText);
         window.Close();
     }

@@ -145,6 +145,7 @@ public sealed class MainWindowSettingsTests : IDisposable
         Assert.Equal("library", vm.CurrentLibraryLabel);   // nothing changes before the confirmation
         Click(Named<Button>(window, "ConfirmNewLibraryButton"));
         await Until(() => vm.CurrentLibraryLabel == "other");
+        Assert.Contains(Inside<TextBlock>(window), t => t.Text == other);
         Assert.True(File.Exists(other));
         Assert.Empty(vm.Roots);
         Assert.Empty(vm.Groups);
@@ -209,7 +210,7 @@ public sealed class MainWindowSettingsTests : IDisposable
     [AvaloniaFact]
     public async Task ChoosingAnotherLanguageChangesTheWindowsTextsAtOnceAndIsKept()
     {
-        var (window, vm) = await Open();
+        var (window, vm) = await OpenAnalysed();
         var analyze = Named<Button>(window, "AnalyzeButton");
         Assert.Equal("Analyze", analyze.Content);
         Section(window, vm, "System");
@@ -224,6 +225,8 @@ public sealed class MainWindowSettingsTests : IDisposable
         var sections = Items(Named<ListBox>(window, "SettingsSectionList"));
         Assert.Contains(Inside<TextBlock>(sections[0]), t => t.Text == "Bibliothek");
         Assert.Contains(Inside<TextBlock>(Named<Border>(window, "TourCard")), t => t.Text == "Ihre Fotoordner");
+        Assert.Equal("Klicken, um die Details anzuzeigen", ToolTip.GetTip(Items(Named<ItemsControl>(window, "TileBoard"))[0]));
+        Assert.StartsWith("Abgeschlossen: ", vm.ProgressText);
         Assert.Equal(Language.German, AppSettings.StoredLanguage());
         window.Close();
     }

@@ -193,6 +193,9 @@ public sealed partial class GroupMemberViewModel : ObservableObject
     /// </summary>
     public bool BelongsToKeeper => Partner is { IsKeeper: true };
 
+    /// <summary>The footer's status line stands alone, without the selection box: a read-only tile or the keeper's pair.</summary>
+    public bool ShowsSelectionLabel => BelongsToKeeper || IsReadOnly;
+
     /// <summary>One line saying which photo this one shares its image with.</summary>
     public string PartnerText => Partner is not { } other
         ? string.Empty
@@ -204,6 +207,7 @@ public sealed partial class GroupMemberViewModel : ObservableObject
         // Call this after a partner's IsKeeper changes. BelongsToKeeper reads through the partner,
         // so this row gets no notification of its own.
         OnPropertyChanged(nameof(BelongsToKeeper));
+        OnPropertyChanged(nameof(ShowsSelectionLabel));
         OnPropertyChanged(nameof(CanDecide));
         OnPropertyChanged(nameof(CanMarkForRemoval));
         OnPropertyChanged(nameof(CanUnmark));
@@ -562,6 +566,7 @@ public sealed partial class GroupMemberViewModel : ObservableObject
         // the pair settles.
         OnPropertyChanged(nameof(HasPartner));
         OnPropertyChanged(nameof(BelongsToKeeper));
+        OnPropertyChanged(nameof(ShowsSelectionLabel));
         OnPropertyChanged(nameof(PartnerText));
         OnPropertyChanged(nameof(CanDecide));
         OnPropertyChanged(nameof(StatusText));

@@ -70,9 +70,8 @@ public sealed partial class MainWindowViewModel
     private async Task Analyze(CancellationToken ct)
     {
         IsAnalyzing = true;
-        ProgressText = string.Empty;
-        var progress = new Progress<AnalysisProgress>(p =>
-            ProgressText = $"{Strings.Get("Phase" + p.Phase)}: {NumberFormat.Count(p.MetadataDone + p.Skipped)} / {NumberFormat.Count(p.Enumerated)}");
+        ShowProgress(null);
+        var progress = new Progress<AnalysisProgress>(ShowProgress);
         try
         {
             await _library.AnalyzeAsync(_library.Settings.Roots.ToList(),
@@ -81,7 +80,7 @@ public sealed partial class MainWindowViewModel
         }
         catch (OperationCanceledException)
         {
-            ProgressText = Strings.Get("Phase" + nameof(AnalysisPhase.Cancelled));
+            ShowProgress(new AnalysisProgress(AnalysisPhase.Cancelled, 0, 0, 0, 0, 0, 0, TimeSpan.Zero));
         }
         finally
         {
@@ -89,6 +88,16 @@ public sealed partial class MainWindowViewModel
             OnPropertyChanged(nameof(UnreachableRoots));
         }
     }
+
+    /// <summary>The analysis's last progress, kept so that a change of language words it again.</summary>
+    private AnalysisProgress? _progress;
+
+    private void ShowProgress(AnalysisProgress? progress) => ProgressText = (_progress = progress) switch
+    {
+        null => string.Empty,
+        { Phase: AnalysisPhase.Cancelled } => Strings.Get("Phase" + nameof(AnalysisPhase.Cancelled)),
+        { } q => $"{Strings.Get("Phase" + q.Phase)}: {NumberFormat.Count(q.MetadataDone + q.Skipped)} / {NumberFormat.Count(q.Enumerated)}",
+    };
 
     /// <summary>Shows the groups the library holds.</summary>
     public async Task LoadAsync()

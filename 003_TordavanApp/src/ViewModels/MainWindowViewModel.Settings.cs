@@ -123,6 +123,7 @@ public sealed partial class MainWindowViewModel
         foreach (var group in Groups) group.RefreshText();
         foreach (var member in SelectedSortNode?.Members ?? []) member.RefreshText();
         _favorites?.RefreshText();
+        ShowProgress(_progress);
         OnPropertyChanged(nameof(CurrentTourStep));
         OnPropertyChanged(nameof(TourAdvanceLabel));
     }
@@ -226,6 +227,7 @@ public sealed partial class MainWindowViewModel
     private async Task ShowLibraryAsync()
     {
         ReadSettings();
+        OnPropertyChanged(nameof(LibraryPath));
         SelectedFolder = null;
         await LoadAsync();
     }

@@ -403,7 +403,7 @@ public partial class MainWindow : Window
                     FontWeight = FontWeight.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center,
                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TordavanKeeper"),
-                    [!Visual.IsVisibleProperty] = new Binding("BelongsToKeeper"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowsSelectionLabel"),
                 },
                 new TextBlock
                 {

@@ -42,7 +42,13 @@ public partial class MainWindow : Window
         base.OnClosed(e);
     }
 
-    private void OnLanguageChanged() => (DataContext as MainWindowViewModel)?.RefreshText();
+    private void OnLanguageChanged()
+    {
+        (DataContext as MainWindowViewModel)?.RefreshText();
+        // A tile words its texts once, when it is built, so the boards build their tiles anew.
+        foreach (var board in new[] { TileBoard, FavoritesBoard, BrowseBoard })
+            board.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
+    }
 
     private Task<string?> PickFileAsync(string suggested) => PickFile is { } pick ? pick(suggested) : SaveFilePickerAsync(suggested);
 
