@@ -228,6 +228,17 @@ public sealed class MainWindowSettingsTests : IDisposable
         Assert.Equal("Klicken, um die Details anzuzeigen", ToolTip.GetTip(Items(Named<ItemsControl>(window, "TileBoard"))[0]));
         Assert.StartsWith("Abgeschlossen: ", vm.ProgressText);
         Assert.Equal(Language.German, AppSettings.StoredLanguage());
+
+        // In French the top bar's analysis part ends left of the library's name, or wraps to a line of its own.
+        vm.SelectedLanguage = vm.Languages.Single(l => l.Language == Language.French);
+        Dispatcher.UIThread.RunJobs();
+        Rect Place(Control control) => new Rect(control.Bounds.Size).TransformToAABB(control.TransformToVisual(window)!.Value);
+        var library = Place(Inside<TextBlock>(window).First(t => t.Text == vm.CurrentLibraryLabel));
+        Assert.All<Control>([analyze, Inside<TextBlock>(window).First(t => t.Text == vm.ProgressText)], control =>
+        {
+            var place = Place(control);
+            Assert.True(place.Right <= library.Left || place.Top >= library.Bottom, $"{place} meets {library}");
+        });
         window.Close();
     }
 
