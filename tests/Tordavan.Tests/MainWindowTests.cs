@@ -254,6 +254,13 @@ public sealed class MainWindowTests : IDisposable
         var compared = group.Members[1].DetailRows.Where(r => r.IsBetter || r.IsWorse).ToList();
         Assert.NotEmpty(compared);
         Assert.Equal(compared.Count, rows.Sum(r => Inside<IconControl>(r).Count(i => i.IsVisible)));
+
+        // A double-click opens the photo in one viewer.
+        var launched = new List<string>();
+        window.Launch = target => { launched.Add(target.FullName); return Task.CompletedTask; };
+        foreach (var _ in "12") { window.MouseDown(at, MouseButton.Left); window.MouseUp(at, MouseButton.Left); }
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(new[] { group.Members[1].FullPath }, launched);
         window.Close();
     }
 

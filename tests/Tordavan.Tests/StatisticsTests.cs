@@ -203,13 +203,22 @@ public sealed class StatisticsTests : IDisposable
         var window = await Open(library);
         Assert.Contains(ByteFormat.Humanize(removed), ShowTab(window, 0).Texts);
 
-        var reset = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Strings.StatsResetTitle));
-        reset.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        var ask = await Until(() => window.OwnedWindows.FirstOrDefault());
-        Assert.Equal(removed, (await library.LoadStatisticsAsync()).Balance.TrashedBytes);   // nothing cleared yet
-        ask.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Strings.StatsResetConfirm))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => window.Title == Strings.StatsResetDone ? window : null);
+        async Task Confirm(string title)
+        {
+            var reset = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Strings.StatsResetTitle));
+            reset.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var ask = await Until(() => window.OwnedWindows.FirstOrDefault());
+            Assert.Equal(removed, (await library.LoadStatisticsAsync()).Balance.TrashedBytes);   // nothing cleared yet
+            ask.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Strings.StatsResetConfirm))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.Title == title ? window : null);
+        }
+        // A reset that fails leaves the window open and says why.
+        var real = window.ResetRequested;
+        window.ResetRequested = () => Task.FromException(new IOException("disk full"));
+        await Confirm("disk full");
+        window.ResetRequested = real;
+        await Confirm(Strings.StatsResetDone);
 
         var model = Assert.IsType<StatisticsViewModel>(window.DataContext);
         Assert.False(model.HasBalance || model.HasHistory);

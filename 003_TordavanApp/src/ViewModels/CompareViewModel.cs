@@ -160,6 +160,9 @@ public sealed partial class CompareViewModel : ObservableObject, IDisposable
   /// </summary>
   private void ScheduleDetailRefresh()
     {
+    // A full load still under way would write its older size after this refresh; the refresh
+    // reloads every pane, so the load stops here.
+    _loading.Cancel();
     _detailDebounce?.Cancel();
     _detailDebounce = new CancellationTokenSource();
     var token = _detailDebounce.Token;

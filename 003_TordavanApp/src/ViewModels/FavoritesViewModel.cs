@@ -197,6 +197,8 @@ public sealed partial class FavoritesViewModel : ObservableObject
     public void Reset()
     {
         Clear();
+        RefreshCounts();
+        NotifyContents();
     }
 
     partial void OnSelectedMemberChanged(GroupMemberViewModel? value)

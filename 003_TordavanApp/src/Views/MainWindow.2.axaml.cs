@@ -67,16 +67,15 @@ public partial class MainWindow : Window
         }
         else if (e.ClickCount == 2)
         {
-            // Double left-click: open the large view
+            // Double left-click: the single-click selection is dropped; the double-tap that comes
+            // with this press opens the large view (OnMemberOpenLarge)
             _pendingClickBorder = null;
             _pendingClickMember  = null;
-            OpenMemberLarge(member);
         }
     }
 
     /// <summary>
-    /// Double-tap opens the viewer too, so a double-click may reach OpenMemberLarge from both this
-    /// handler and the ClickCount == 2 branch.
+    /// A double-tap or double-click opens the viewer, once.
     /// </summary>
     private void OnMemberOpenLarge(object? sender, TappedEventArgs e)
     {

@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Microsoft.Data.Sqlite;
 using Tordavan.App.Services;
 using Tordavan.App.ViewModels;
 using Tordavan.Core.Localization;
@@ -80,6 +82,8 @@ public partial class StatisticsWindow : Window
             // The title changes only after the reset has completed without an exception.
             Title = Strings.StatsResetDone;
         }
+        // A failed reset keeps the window open and says why in its title.
+        catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException or InvalidOperationException) { Title = ex.Message; }
         finally { button.IsEnabled = true; }
     }
 
