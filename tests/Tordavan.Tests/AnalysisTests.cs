@@ -245,6 +245,13 @@ public sealed class AnalysisTests : IDisposable
         Assert.Equal(((byte)0, (byte)255), (targa[0, 0], targa[0, 1]));
         var photoshop = decoder.DecodeGray(At("pic.psd"), 512, 1, 1, false)!;
         Assert.Equal((4, 2, GrayOps.Luma(255, 0, 0)), (photoshop.Width, photoshop.Height, photoshop[3, 1]));
+
+        // TGA 1×1 with a one-entry colour map (blue): a truecolor pixel (red) ignores the map; a 20-bit map reads as 3-byte entries.
+        byte[] mapped = [0, 1, 2, 0, 0, 1, 0, 24, 0, 0, 0, 0, 1, 0, 1, 0, 24, 0x20, 255, 0, 0, 0, 0, 255];
+        using (var truecolor = TargaReader.Decode(mapped, 0)!) Assert.Equal(SKColors.Red, truecolor.GetPixel(0, 0));
+        mapped[2] = 1; mapped[7] = 20; mapped[16] = 8;
+        using (var indexed = TargaReader.Decode(mapped, 0)!) Assert.Equal(SKColors.Blue, indexed.GetPixel(0, 0));
+
     }
 
     [Fact]

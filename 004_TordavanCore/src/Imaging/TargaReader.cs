@@ -78,12 +78,14 @@ public static class TargaReader
 			// The palette is stored expanded to BGRA, so each index reads 4 bytes.
 			palette = new byte[colorMapLength * 4];
 			for (var i = 0; i < colorMapLength; i++)
-				ReadPixel(data.Slice(pixelOffset + i * entrySize, entrySize), colorMapDepth, palette.AsSpan(i * 4, 4));
+				ReadPixel(data.Slice(pixelOffset + i * entrySize, entrySize), entrySize * 8, palette.AsSpan(i * 4, 4));
 
 			// The colour map sits between the image ID and the pixel data, so the pixels start
 			// after it.
 			pixelOffset += length;
 		}
+		// Truecolor and grayscale images may carry a colour map too; it is skipped, not applied.
+		if (baseType != 1) palette = null;
 
 		// A colour-mapped image cannot be decoded without its palette.
 		if (baseType == 1 && palette == null) return null;
