@@ -252,6 +252,9 @@ public sealed class AnalysisTests : IDisposable
         mapped[2] = 1; mapped[7] = 20; mapped[16] = 8;
         using (var indexed = TargaReader.Decode(mapped, 0)!) Assert.Equal(SKColors.Blue, indexed.GetPixel(0, 0));
 
+        // PSB 1×1 greyscale, PackBits, with a row length near the 32-bit limit: refused, not sliced.
+        byte[] psb = [.. "8BPS"u8, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 8, 0, 1, .. new byte[16], 0, 1, 0x7F, 0xFF, 0xFF, 0xF0];
+        Assert.Null(PhotoshopReader.Decode(psb, 0));
     }
 
     [Fact]

@@ -223,7 +223,7 @@ public static class PhotoshopReader
             {
                 // Channel p's rows start at p × height because the table lists channels in order.
                 var length = lengths[p * height + y];
-                if (length < 0 || offset + length > data.Length)
+                if (length < 0 || offset + (long)length > data.Length)
                 {
                     return false;
                 }
