@@ -51,19 +51,24 @@ public static class WicImageReader
     }
     public static Guid? TryGetContainerFormat(string path)
     {
+        IWICBitmapDecoder? decoder = null;
         try
         {
             var factory = Factory;
             if (factory == null)
                 return null;
             // Generic read access, metadata cached on demand.
-            factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0)
-                .GetContainerFormat(out var format);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            decoder.GetContainerFormat(out var format);
             return format;
         }
         catch (Exception e) when (e is COMException or InvalidCastException or ArgumentException or IOException or UnauthorizedAccessException)
         {
             return null;
+        }
+        finally
+        {
+            Release(decoder);
         }
     }
     /// <summary>
@@ -75,19 +80,25 @@ public static class WicImageReader
     /// </summary>
     public static (int Width, int Height)? TryGetSize(string path)
     {
+        IWICBitmapDecoder? decoder = null;
+        IWICBitmapFrameDecode? frame = null;
         try
         {
             var factory = Factory;
             if (factory == null)
                 return null;
-            factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0)
-                .GetFrame(0)
-                .GetSize(out var width, out var height);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            frame = decoder.GetFrame(0);
+            frame.GetSize(out var width, out var height);
             return width != 0 && height != 0 ? ((int Width, int Height)?)((int)width, (int)height) : null;
         }
         catch (Exception e) when (e is COMException or InvalidCastException or ArgumentException or IOException or UnauthorizedAccessException)
         {
             return null;
+        }
+        finally
+        {
+            Release(frame, decoder);
         }
     }
     /// <summary>
@@ -96,13 +107,17 @@ public static class WicImageReader
     /// </summary>
     public static SKBitmap? TryDecode(string path, int maxEdge)
     {
+        IWICBitmapDecoder? decoder = null;
+        IWICBitmapFrameDecode? frame = null;
+        IWICBitmapScaler? scaler = null;
+        IWICFormatConverter? converter = null;
         try
         {
             var factory = Factory;
             if (factory == null)
                 return null;
-            var frame = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0)
-                .GetFrame(0);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            frame = decoder.GetFrame(0);
             frame.GetSize(out var sourceWidth, out var sourceHeight);
             if (sourceWidth == 0 || sourceHeight == 0)
                 return null;
@@ -118,14 +133,14 @@ public static class WicImageReader
             IWICBitmapSource source = (IWICBitmapSource)frame;
             if (width != sourceWidth || height != sourceHeight)
             {
-                var scaler = factory.CreateBitmapScaler();
+                scaler = factory.CreateBitmapScaler();
                 scaler.Initialize(source, width, height, WicConstants.InterpolationModeFant);
                 // A scaler is added only when the size changes; a frame that already fits is
                 // converted directly.
                 source = (IWICBitmapSource)scaler;
             }
             var format = WicGuids.PixelFormat32bppPBGRA;
-            var converter = factory.CreateFormatConverter();
+            converter = factory.CreateFormatConverter();
             converter.Initialize(source, ref format, 0, IntPtr.Zero, 0,
                 WicConstants.PaletteTypeCustom);
             var stride = width * 4;
@@ -148,6 +163,20 @@ public static class WicImageReader
         {
             return null;
         }
+        finally
+        {
+            Release(converter, scaler, frame, decoder);
+        }
+    }
+    /// <summary>
+    /// Releases the COM objects at once, so the decoder lets go of the file instead of holding it
+    /// until finalization.
+    /// </summary>
+    private static void Release(params object?[] objects)
+    {
+        foreach (var o in objects)
+            if (o != null && OperatingSystem.IsWindows())
+                Marshal.ReleaseComObject(o);
     }
     /// <summary>
     /// The size a long-edge request produces: the frame fits inside it and is
