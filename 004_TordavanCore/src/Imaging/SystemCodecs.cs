@@ -17,7 +17,7 @@ public static class SystemCodecs
 	{
 		MediaFormat.Heic or MediaFormat.Avif => HeifSupported.Value,
 		MediaFormat.RawOther => RawSupported.Value,
-		MediaFormat.JpegXl => BundledSupports(format),
+		MediaFormat.JpegXl or MediaFormat.RawCr3 => BundledSupports(format),
 		_ => false
 	};
 
