@@ -26,7 +26,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 	{
 		// Probes with a full decode at a small size, so a file whose header parses but whose
 		// pixels fail still counts as unopenable.
-		try { return new SkiaImageDecoder().DecodeGray(path, 512, 320, 1, true) != null; }
+		try { return new SkiaImageDecoder().DecodeGray(path, 512, 320, 1, false) != null; }
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { return false; }
 	}
 
