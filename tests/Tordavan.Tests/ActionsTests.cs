@@ -218,6 +218,14 @@ public sealed class ActionsTests : IDisposable
     }
 
     [Fact]
+    public void SingleCopies_count_a_raw_or_mpo_shot_and_its_jpeg_once()
+    {
+        MediaFile F(long id, string name) => new() { Id = id, Path = "/p/" + name, Format = name.EndsWith(".cr2") ? MediaFormat.RawCr2 : MediaFormat.Jpeg };
+        var files = new[] { F(1, "a.cr2"), F(2, "a.jpg"), F(3, "b.mpo"), F(4, "b.jpg") };
+        Assert.Equal([1L, 3L], SingleCopies.Find(files, []).Select(f => f.Id));
+    }
+
+    [Fact]
     public void CsvExport_writes_keep_remove_undecided_per_file()
     {
         var group = Group("j.jpg", "j copy.jpg", "j (2).jpg");

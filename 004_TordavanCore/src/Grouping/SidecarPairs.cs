@@ -86,7 +86,7 @@ public sealed class SidecarPairs
         return new SidecarPairs(partnerById);
     }
 
-    private static bool IsCompanion(MediaFile file)
+    internal static bool IsCompanion(MediaFile file)
         => file.Format.IsRaw()
            || string.Equals(Path.GetExtension(file.Path), ".mpo", StringComparison.OrdinalIgnoreCase);
 

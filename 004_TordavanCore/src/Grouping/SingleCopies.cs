@@ -12,8 +12,8 @@ public static class SingleCopies
     /// </summary>
     /// <remarks>
     /// Ein Paarmitglied faellt weg, wenn sein Partner in einer Gruppe steht. Ebenso faellt das
-    /// Nicht-RAW-Geschwister weg, wenn sein Partner unter den Dateien ist, damit die Aufnahme nur
-    /// einmal zaehlt.
+    /// Geschwister einer RAW- oder MPO-Datei weg, wenn sein Partner unter den Dateien ist, damit die
+    /// Aufnahme nur einmal zaehlt.
     /// </remarks>
     public static IReadOnlyList<MediaFile> Find(
         IReadOnlyList<MediaFile> files, IReadOnlyList<CandidateGroup> groups, SidecarPairs? pairs = null)
@@ -44,10 +44,10 @@ public static class SingleCopies
 
             // Die Aufnahme zaehlt wie eine einzige Datei.
             long? partner = pairs.PartnerOf(file.Id);
-            // A grouped partner hides either side. Otherwise only the non-RAW side is dropped when
-            // its partner is present, so the RAW file represents the shot.
+            // A grouped partner hides either side. Otherwise only the sibling of the RAW or MPO file
+            // is dropped when its partner is present, so the RAW or MPO file represents the shot.
             if (partner is { } partnerId
-                && (grouped.Contains(partnerId) || (!file.Format.IsRaw() && ids.ContainsKey(partnerId))))
+                && (grouped.Contains(partnerId) || (!SidecarPairs.IsCompanion(file) && ids.ContainsKey(partnerId))))
             {
                 continue;
             }
