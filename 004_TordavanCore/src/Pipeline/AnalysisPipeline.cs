@@ -168,6 +168,10 @@ public sealed class AnalysisPipeline
                     await scanned.Writer.WriteAsync(file, ct).ConfigureAwait(false);
                 }
             }
+            catch (ChannelClosedException)
+            {
+                // Stage 1 ended early because all its workers failed; their fault is the one reported.
+            }
             finally
             {
                 // Completing in finally lets stage-1 workers end their loops even when enumeration
@@ -206,11 +210,20 @@ public sealed class AnalysisPipeline
             }
         });
 
-        // toStage2 has several writers, so it can be completed only after all of them are done.
+        // toStage2 has several writers, so it can be completed only after all of them are done,
+        // also when one failed, so stage 2 ends. Completing scanned stops enumeration should no
+        // stage-1 worker be left to read it.
         Task stage1Completion = Task.Run(async () =>
         {
-            await stage1.ConfigureAwait(false);
-            toStage2.Writer.TryComplete();
+            try
+            {
+                await stage1.ConfigureAwait(false);
+            }
+            finally
+            {
+                scanned.Writer.TryComplete();
+                toStage2.Writer.TryComplete();
+            }
         }, CancellationToken.None);
 
         // Vision is loaded here rather than in the constructor so a machine
