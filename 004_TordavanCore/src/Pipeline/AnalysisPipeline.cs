@@ -274,8 +274,14 @@ public sealed class AnalysisPipeline
                 // holds and finish. The await then ensures every row is stored before anything
                 // below reads the database.
                 toWriter.Writer.TryComplete();
-                await writerTask.ConfigureAwait(false);
-                reporter.Dispose();
+                try
+                {
+                    await writerTask.ConfigureAwait(false);
+                }
+                finally
+                {
+                    reporter.Dispose();
+                }
             }
 
             // Checked only after the writer has drained. A cancelled run must not touch or sweep,
