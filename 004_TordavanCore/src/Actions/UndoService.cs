@@ -44,6 +44,11 @@ public sealed class UndoService
 
         foreach (var record in _log.BySession(sessionId))
         {
+            if (ct.IsCancellationRequested && quarantined.Count > 0)
+            {
+                // The entries of files already moved back go before the undo stops.
+                _quarantine.Remove(quarantined);
+            }
             ct.ThrowIfCancellationRequested();
             // Only completed actions are reversed; an export took nothing away, so it is never
             // undone.
