@@ -111,13 +111,15 @@ public static class SelectionPolicy
         }
 
         // Exact duplicates have identical content, so measured quality cannot separate them and
-        // only name, depth, time and path decide. Both orderings are total, ending on the ordinal
-        // path, so the choice does not depend on input order.
+        // only name, depth, time and path decide. Both orderings end on the ordinal path; the
+        // quality one's noise band is not transitive, so it is taken over the members in path
+        // order, and the choice does not depend on input order.
         return kind == GroupKind.ExactDuplicate
             ? members
                 .OrderBy(m => m, IdentityComparer.Instance)
                 .First()
             : members
+                .OrderBy(m => m.Path, StringComparer.Ordinal)
                 .OrderBy(m => m, new QualityComparer(members))
                 .First();
     }
