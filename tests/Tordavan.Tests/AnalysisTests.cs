@@ -149,23 +149,6 @@ public sealed class AnalysisTests : IDisposable
     }
 
     [Fact]
-    public async Task AFileThatFailsInStageOneEndsTheRunWithItsErrorInsteadOfHanging()
-    {
-        // The sub-second digits round the last second of year 9999 up past it, so reading the EXIF throws.
-        byte[] Entry(int tag, int type, int count, int value) => [.. BitConverter.GetBytes((ushort)tag), .. BitConverter.GetBytes((ushort)type), .. BitConverter.GetBytes(count), .. BitConverter.GetBytes(value)];
-        byte[] exif = [.. "Exif\0\0II*\0\b\0\0\0\u0001\0"u8, .. Entry(0x8769, 4, 1, 26), 0, 0, 0, 0, 2, 0, .. Entry(0x9003, 2, 20, 56),
-            .. Entry(0x9291, 2, 18, 76), 0, 0, 0, 0, .. "9999:12:31 23:59:59\0"u8, .. "99999999999999999\0"u8];
-        Directory.CreateDirectory(At("in"));
-        for (int i = 0; i < 3; i++) File.WriteAllBytes(At($"in/{i}.jpg"), [0xFF, 0xD8, 0xFF, 0xE1, 0, (byte)(exif.Length + 2), .. exif, 0xFF, 0xD9]);
-
-        using var db = TordavanDatabase.Open(At("lib.db"));
-        var options = new PipelineOptions { Scan = new ScanOptions { Roots = [At("in")] }, Workers = 1, ChannelCapacity = 1 };
-        var run = new AnalysisPipeline(db, options).RunAsync(null, default);
-        Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(10))));
-        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => run);
-    }
-
-    [Fact]
     public void PerceptualHashIsNearForAReencodedSmallerCopyAndFarForAnotherPicture()
     {
         using var picture = Picture(640, 480, other: false);

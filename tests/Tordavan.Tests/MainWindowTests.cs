@@ -255,11 +255,13 @@ public sealed class MainWindowTests : IDisposable
         Assert.NotEmpty(compared);
         Assert.Equal(compared.Count, rows.Sum(r => Inside<IconControl>(r).Count(i => i.IsVisible)));
 
-        // A double-click opens the photo in one viewer.
+        // The second press of a double-click opens the photo in one viewer (raised here, as a real one
+        // would come too late on a busy machine).
         var launched = new List<string>();
         window.Launch = target => { launched.Add(target.FullName); return Task.CompletedTask; };
-        foreach (var _ in "12") { window.MouseDown(at, MouseButton.Left); window.MouseUp(at, MouseButton.Left); }
-        Dispatcher.UIThread.RunJobs();
+        var hit = (Interactive)window.InputHitTest(at)!;
+        hit.RaiseEvent(new PointerPressedEventArgs(hit, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), window, at, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 2));
         Assert.Equal(new[] { group.Members[1].FullPath }, launched);
         window.Close();
     }
