@@ -44,12 +44,12 @@ public sealed class UndoService
 
         foreach (var record in _log.BySession(sessionId))
         {
-            if (ct.IsCancellationRequested && quarantined.Count > 0)
+            if (ct.IsCancellationRequested)
             {
                 // The entries of files already moved back go before the undo stops.
-                _quarantine.Remove(quarantined);
+                if (quarantined.Count > 0) _quarantine.Remove(quarantined);
+                ct.ThrowIfCancellationRequested();
             }
-            ct.ThrowIfCancellationRequested();
             // Only completed actions are reversed; an export took nothing away, so it is never
             // undone.
             if (record.Status != ActionStatus.Done || record.Kind == ActionKind.Export)
