@@ -1,7 +1,7 @@
 namespace Selvodor.Client.Licensing;
 
 /// <summary>
-/// What a successful <c>/v1/activate</c> or <c>/v1/revalidate</c> call handed back, once the
+/// What a successful <c>/v1/activations</c> or <c>/v1/activations/refresh</c> call handed back, once the
 /// signature check has passed: the still-signed <paramref name="Token"/> to keep on disc, and
 /// the handful of bookkeeping fields it proved — so the caller need not store the claims it has
 /// already been told about twice over, nor parse the token it just cryptographically vouched

@@ -165,7 +165,6 @@ public sealed class LicenseClient(HttpClient http, string product)
             : response.StatusCode switch
             {
                 System.Net.HttpStatusCode.TooManyRequests => LicenseError.RateLimited,
-                >= System.Net.HttpStatusCode.InternalServerError => LicenseError.ServerFault,
                 _ => LicenseError.ServerFault,
             };
         // The server's message is used only alongside its code. Otherwise the text is the bare

@@ -5,14 +5,12 @@ namespace Selvodor.Client.Licensing;
 /// <see cref="LicenseState.Unlicensed"/> verdict, which a host has to be able to tell the user.
 /// </summary>
 /// <remarks>
-/// These mirror the server's stable <c>error.code</c> vocabulary (api-contract.md
-/// §Error vocabulary) rather than being a parallel enumeration this client invented: a token
+/// These mirror the server's stable <c>error.code</c> vocabulary rather than being a parallel enumeration this client invented: a token
 /// that fails locally and one the server refuses must surface the SAME reason, or the same
 /// dead licence reads as two different problems depending on which path found it.
 /// <see cref="ClockSkew"/> and <see cref="DeviceMismatch"/> are the two determinations only the
 /// client can make — the whole reason the local checks exist at all (see
-/// <see cref="LicenseOutcome.Translate"/> and the architect §The signed token → The local
-/// checks).
+/// <see cref="LicenseOutcome.Translate"/>).
 /// </remarks>
 public enum LicenseError
 {
@@ -51,7 +49,7 @@ public enum LicenseError
     /// <summary>
     /// The token read back from disc denotes a different device than this one — copied from
     /// another machine. The local signature check passes either way, so only this comparison
-    /// stops a copied licence; see architect §The signed token → The local checks.
+    /// stops a copied licence.
     /// </summary>
     DeviceMismatch,
 

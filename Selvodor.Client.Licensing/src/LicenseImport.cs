@@ -8,7 +8,7 @@ namespace Selvodor.Client.Licensing;
 public static class LicenseImport
 {
     /// <summary>
-    /// Prüft eine ausgelieferte Lizenzdatei und nennt den Befund. Der der Ablehnung ist kein einziger
+    /// Prüft eine ausgelieferte Lizenzdatei und nennt den Befund. Der Grund der Ablehnung ist kein einziger
     /// Befund: Eine abgelaufene Lizenz ist weder ein fremdes Gerät noch eine Lizenz ohne vertrauten Ursprung. Welche Ablehnung
     /// zutrifft, sieht man am Inhalt: Stimmt er bis auf die Gültigkeit, liegt die Abweichung in der Zeit; stimmt er bis auf den
     /// Fingerabdruck, ist der Schlüssel für ein anderes Gerät ausgestellt.

@@ -7,7 +7,7 @@ namespace Selvodor.Client.Licensing;
 /// <remarks>
 /// This is a SNAPSHOT, by design: reading it makes no call and returns immediately, because the
 /// surface that asks may live inside the host's own UI process where blocking on the network is
-/// not available (architect §The client: the public surface) — the verdict is arrived at on the
+/// not available — the verdict is arrived at on the
 /// thread's own terms, on its own cadence, and this answers from what is on record.
 /// </remarks>
 public sealed record LicenseStatus(
@@ -17,6 +17,6 @@ public sealed record LicenseStatus(
     bool ShouldMention,
     LicenseError LastError)
 {
-    /// <summary>True when the current state grants the plugin's behaviour. Exactly the two permitted states.</summary>
+    /// <summary>True when the current state grants the program's behaviour. Exactly the two permitted states.</summary>
     public bool Grants => State is LicenseState.ProvisionalOffline or LicenseState.Licensed;
 }
