@@ -11,7 +11,7 @@ namespace Tordavan.Core.Actions;
 /// Zwei Wege: Löschen ist per OS-Papierkorb umkehrbar; die Quarantäne verschiebt die Datei
 /// in einen eigenen Ordner und führt ein Manifest darüber.
 ///
-/// KERNREGEL 3: jede geänderte Datei geht zuerst in den Aktionslog. Eine Aktion, die ihn zuerst
+/// Jede geänderte Datei geht zuerst in den Aktionslog. Eine Aktion, die ihn zuerst
 /// schreibt und dann ausführt, lässt sich nach einem Absturz feststellen.
 ///
 /// Je Datei ein eigener Durchgang: ein Fehler bei einer Datei bricht nicht den ganzen Satz ab.

@@ -87,6 +87,6 @@ public static class ActionWords
     /// wording method until it is given a case in each.
     /// </summary>
     private const string NothingDecidedIsNothingToWord =
-        "Diese Aktionsart ist nicht in Worte gefasst. Siehe PLAN.md E-13, siebter Punkt: jede Art " +
+        "Diese Aktionsart ist nicht in Worte gefasst: jede Art " +
         "sagt selbst, wie sie heisst, wohin sie fuehrt und ob sie sich zuruecknehmen laesst.";
 }

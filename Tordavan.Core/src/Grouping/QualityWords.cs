@@ -4,7 +4,7 @@ using Tordavan.Core.Model;
 namespace Tordavan.Core.Grouping;
 
 /// <summary>
-/// Verschiedene Weisen, die Qualitaet einer Datei in Worten auszudruecken (STORIES F-53).
+/// Verschiedene Weisen, die Qualitaet einer Datei in Worten auszudruecken.
 /// Sie gelten nur in der Anzeige - die Datenbank und die Sortierung rechnen weiterhin mit Zahlen.
 /// </summary>
 /// <remarks>
@@ -67,7 +67,7 @@ public static class QualityWords
     }
 
     /// <summary>
-    /// Vergleicht die Schaerfe eines Fotos mit der des Behalte-Kandidaten der Gruppe (STORIES F-56).
+    /// Vergleicht die Schaerfe eines Fotos mit der des Behalte-Kandidaten der Gruppe.
     /// </summary>
     /// <remarks>
     /// Fehlt einer der beiden Werte oder ist er nicht positiv, ergibt sich <see cref="string.Empty"/>.
@@ -137,14 +137,14 @@ public static class QualityWords
         => pixels > 0 ? NumberFormat.Decimal1(pixels / 1_000_000.0) + " MP" : string.Empty;
 
     /// <summary>
-    /// Nennt die Schaerfe als Wort, als Zahl oder beides (STORY-114, Ist-Zustand #9).
+    /// Nennt die Schaerfe als Wort, als Zahl oder beides.
     /// </summary>
     /// <param name="laplacianVariance">Der gemessene Wert; <c>null</c>, wenn noch keiner vorliegt.</param>
     /// <param name="style">Die Darstellung; <c>null</c> folgt der gemeinsamen Voreinstellung.</param>
     public static string SharpnessLabel(double? laplacianVariance, MetricStyle? style = null)
         => Format(Sharpness(laplacianVariance), laplacianVariance, style ?? Style, v => NumberFormat.Count((long)Math.Round(v)));
 
-    /// <summary>Nennt die Belichtungsguete als Wort, als Zahl oder beides (STORY-114, Ist-Zustand #9).</summary>
+    /// <summary>Nennt die Belichtungsguete als Wort, als Zahl oder beides.</summary>
     /// <param name="score">Der berechnete Wert; <c>null</c>, wenn noch keiner vorliegt.</param>
     /// <param name="style">Die Darstellung; <c>null</c> folgt der gemeinsamen Voreinstellung.</param>
     public static string ExposureLabel(double? score, MetricStyle? style = null)

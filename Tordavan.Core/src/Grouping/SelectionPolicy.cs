@@ -3,8 +3,7 @@ using Tordavan.Core.Model;
 namespace Tordavan.Core.Grouping;
 
 /// <summary>
-/// Waehlt das zu behaltende Mitglied einer Gruppe und prueft die Gruppe auf ihre Invarianten
-/// (STORIES F-61).
+/// Waehlt das zu behaltende Mitglied einer Gruppe und prueft die Gruppe auf ihre Invarianten.
 /// </summary>
 public static class SelectionPolicy
 {
@@ -79,12 +78,12 @@ public static class SelectionPolicy
         // enough if it was counted as a candidate.
         if (group.CandidateCount >= group.Members.Count)
         {
-            throw new InvalidOperationException($"Gruppe {group.Id}: alle Mitglieder waeren Loeschkandidaten. Verstoss gegen F-51.");
+            throw new InvalidOperationException($"Gruppe {group.Id}: alle Mitglieder waeren Loeschkandidaten.");
         }
     }
 
     /// <summary>
-    /// Das Mitglied, dessen Behalten eine Person von Hand bestimmt hat (STORIES F-56).
+    /// Das Mitglied, dessen Behalten eine Person von Hand bestimmt hat.
     /// </summary>
     /// <remarks>
     /// Eine von Hand getroffene Wahl geht dem Vorschlag des Rechners vor. Gibt es mehrere, gilt die
@@ -99,7 +98,7 @@ public static class SelectionPolicy
 
     /// <summary>
     /// Waehlt das zu behaltende Mitglied: zuerst eine Wahl von Hand, bei exakten Duplikaten dann
-    /// Name, Tiefe und Alter, sonst die Qualitaet (STORIES F-56).
+    /// Name, Tiefe und Alter, sonst die Qualitaet.
     /// </summary>
     public static MediaFile ChooseKeeper(GroupKind kind, IReadOnlyList<MediaFile> members)
     {
@@ -212,7 +211,7 @@ public static class SelectionPolicy
 
         // Als Ableitung gilt, wer in der Zahl der Bildpunkte mehr als achtfach hinter dem
         // groessten Mitglied liegt, etwa ein Vorschaubild hinter dem Foto. Seine Schaerfewerte
-        // sind mit denen des Originals nicht vergleichbar (DEC-031, STORIES F-56).
+        // sind mit denen des Originals nicht vergleichbar.
         private const long DerivativeFactor = 8;
 
         private readonly double _maxBlur;
@@ -260,14 +259,14 @@ public static class SelectionPolicy
                 return -1;
             }
 
-            // Bearbeitete Stufen zuerst vergleichen (STORIES F-56).
+            // Bearbeitete Stufen zuerst vergleichen.
             int processed = (b.Stage >= AnalysisStage.Signature).CompareTo(a.Stage >= AnalysisStage.Signature);
             if (processed != 0)
             {
                 return processed;
             }
 
-            // Eine Ableitung tritt hinter ihr Original zurueck (STORIES F-56).
+            // Eine Ableitung tritt hinter ihr Original zurueck.
             int derivative = IsDerivative(a).CompareTo(IsDerivative(b));
             if (derivative != 0)
             {
@@ -285,7 +284,7 @@ public static class SelectionPolicy
                 return scoreB.CompareTo(scoreA);
             }
 
-            // Bei gleicher Qualitaet wiegt die Aufloesung mehr als die Dateigroesse (STORIES F-51).
+            // Bei gleicher Qualitaet wiegt die Aufloesung mehr als die Dateigroesse.
             int byPixels = b.Pixels.CompareTo(a.Pixels);
             if (byPixels != 0)
             {

@@ -11,7 +11,7 @@ namespace Tordavan.Core.Grouping;
 /// Allein der gleiche Ordner und der gleiche Name ohne Endung reichen zur Feststellung.
 /// </para>
 /// <para>
-/// Mehrdeutige Faelle (STORIES F-11), etwa eine RAW ohne Geschwister oder zwei Geschwister zu
+/// Mehrdeutige Faelle, etwa eine RAW ohne Geschwister oder zwei Geschwister zu
 /// einer RAW, bilden kein Paar.
 /// </para>
 /// </remarks>
@@ -69,7 +69,7 @@ public sealed class SidecarPairs
         var partnerById = new Dictionary<long, long>();
         foreach ((string _, (List<MediaFile> Companions, List<MediaFile> Carriers) bucket) in byKey)
         {
-            // Nur die eindeutigen Paare; Mehrdeutiges bleibt offen (F-11).
+            // Nur die eindeutigen Paare; Mehrdeutiges bleibt offen.
             if (bucket.Companions.Count != 1 || bucket.Carriers.Count != 1)
             {
                 continue;

@@ -3,7 +3,7 @@ using Tordavan.Core.Model;
 namespace Tordavan.Core.Grouping;
 
 /// <summary>
-/// Fotos, die keiner Gruppe angehoeren (STORIES F-61).
+/// Fotos, die keiner Gruppe angehoeren.
 /// </summary>
 public static class SingleCopies
 {

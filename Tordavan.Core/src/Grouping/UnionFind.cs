@@ -1,10 +1,10 @@
 namespace Tordavan.Core.Grouping;
 
 /// <summary>
-/// Fasst Mitglieder zu Gruppen zusammen, sobald mindestens zwei passen (STORIES F-11).
+/// Fasst Mitglieder zu Gruppen zusammen, sobald mindestens zwei passen.
 /// </summary>
 /// <remarks>
-/// Einzelmitglieder ergeben nach STORIES F-51 keine Gruppe: Es gibt nichts auszusortieren.
+/// Einzelmitglieder ergeben keine Gruppe: Es gibt nichts auszusortieren.
 /// </remarks>
 public sealed class UnionFind
 {

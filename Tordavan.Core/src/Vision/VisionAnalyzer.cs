@@ -26,7 +26,7 @@ public sealed class VisionAnalyzer : IDisposable
 
     /// <summary>
     /// Built around the Null detectors whatever <paramref name="models"/> holds: there is no runtime
-    /// to load a model file with (PLAN decision 8).
+    /// to load a model file with.
     /// </summary>
     public static VisionAnalyzer? TryCreate(VisionModels models, int inferencePasses, float eyesClosedAbove, bool ignoreCoveredEyes)
         => new(new NullFaceDetector(), new NullEyeStateDetector(), eyesClosedAbove, ignoreCoveredEyes);
