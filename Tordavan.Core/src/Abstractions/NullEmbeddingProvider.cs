@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Tordavan.Core.Abstractions;
 
 /// <summary>Ersatz, wenn kein Modell geladen ist: liefert nie einen Vektor.</summary>

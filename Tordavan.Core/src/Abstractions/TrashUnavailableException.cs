@@ -1,5 +1,3 @@
-using System;
-
 using Tordavan.Core.Localization;
 
 namespace Tordavan.Core.Abstractions;

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-
 using Tordavan.Core.Model;
 
 namespace Tordavan.Core.Actions;

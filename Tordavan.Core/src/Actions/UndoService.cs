@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-
 using Tordavan.Core.Localization;
 using Tordavan.Core.Model;
 using Tordavan.Core.Platform;

@@ -1,4 +1,3 @@
-using System.IO;
 using Tordavan.Core.Abstractions;
 using Tordavan.Core.Model;
 using Tordavan.Core.Safety;

@@ -1,4 +1,3 @@
-using System.Buffers;
 using SkiaSharp;
 namespace Tordavan.Core.Imaging;
 /// <summary>

@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using Tordavan.Core.Model;
 
 namespace Tordavan.Core.Storage;

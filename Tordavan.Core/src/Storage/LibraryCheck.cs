@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using Microsoft.Data.Sqlite;
-
 namespace Tordavan.Core.Storage;
 
 public static class LibraryCheck

@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using System.Globalization;
 
 namespace Tordavan.Core.Storage;

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace Tordavan.Core.Vision
 {
     /// <summary>
