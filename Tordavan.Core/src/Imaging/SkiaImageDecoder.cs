@@ -37,7 +37,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		if (ExtraFormats.Handles(format))
 		{
 			return ExtraFormats.TryGetSize(path, format) is { } size
-				? new ImageDimensions(size.Item1, size.Item2) : null;
+				? new ImageDimensions(size.Width, size.Height) : null;
 		}
 
 		try
@@ -49,7 +49,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
 
 		return ExtraFormats.HandlesAsFallback(format) && ExtraFormats.TryGetSize(path, format) is { } fallback
-			? new ImageDimensions(fallback.Item1, fallback.Item2) : null;
+			? new ImageDimensions(fallback.Width, fallback.Height) : null;
 	}
 
 	public GrayImage? DecodeGray(string path, int maxEdge, int minShortEdge, int orientation, bool allowEmbeddedThumbnail)

@@ -90,7 +90,7 @@ public static class WicImageReader
             decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
             frame = decoder.GetFrame(0);
             frame.GetSize(out var width, out var height);
-            return width != 0 && height != 0 ? ((int Width, int Height)?)((int)width, (int)height) : null;
+            return width != 0 && height != 0 ? ((int)width, (int)height) : null;
         }
         catch (Exception e) when (e is COMException or InvalidCastException or ArgumentException or IOException or UnauthorizedAccessException)
         {

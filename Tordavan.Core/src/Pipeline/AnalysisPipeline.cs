@@ -610,7 +610,7 @@ public sealed class AnalysisPipeline
 
         var subjects = batch
             .Where(f => f.Subjects is not null)
-            .Select(f => (f.Id, (IReadOnlyList<Tordavan.Core.Vision.DetectedSubject>)f.Subjects!))
+            .Select(f => (f.Id, f.Subjects!))
             .ToList();
         if (subjects.Count > 0)
         {
