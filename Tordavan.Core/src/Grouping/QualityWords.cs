@@ -41,9 +41,9 @@ public static class QualityWords
         return laplacianVariance switch
         {
             null => Strings.WordNotMeasured,
-            < 60 => Strings.WordShaky,
+            < QualityScorer.BlurryBelow => Strings.WordShaky,
             < 150 => Strings.WordSoft,
-            < 400 => Strings.WordUsable,
+            < QualityScorer.SharpFrom => Strings.WordUsable,
             < 1200 => Strings.WordSharp,
             _ => Strings.WordVerySharp,
         };

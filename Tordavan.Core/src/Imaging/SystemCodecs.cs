@@ -46,7 +46,7 @@ public static class SystemCodecs
 			factory.CreateDecoder(ref container, nint.Zero);
 			return true;
 		}
-		catch (COMException e) when (e.HResult == unchecked((int)0x88982F50)) { return false; }
+		catch (COMException e) when (e.HResult == WicConstants.ComponentNotFound) { return false; }
 		catch (Exception e) when (e is COMException or InvalidCastException or NotSupportedException)
 		{
 			return false;

@@ -58,7 +58,7 @@ public static class WicImageReader
             if (factory == null)
                 return null;
             // Generic read access, metadata cached on demand.
-            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, WicConstants.GenericRead, WicConstants.MetadataCacheOnDemand);
             decoder.GetContainerFormat(out var format);
             return format;
         }
@@ -87,7 +87,7 @@ public static class WicImageReader
             var factory = Factory;
             if (factory == null)
                 return null;
-            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, WicConstants.GenericRead, WicConstants.MetadataCacheOnDemand);
             frame = decoder.GetFrame(0);
             frame.GetSize(out var width, out var height);
             return width != 0 && height != 0 ? ((int)width, (int)height) : null;
@@ -116,7 +116,7 @@ public static class WicImageReader
             var factory = Factory;
             if (factory == null)
                 return null;
-            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, 0x80000000u, 0);
+            decoder = factory.CreateDecoderFromFilename(path, IntPtr.Zero, WicConstants.GenericRead, WicConstants.MetadataCacheOnDemand);
             frame = decoder.GetFrame(0);
             frame.GetSize(out var sourceWidth, out var sourceHeight);
             if (sourceWidth == 0 || sourceHeight == 0)
@@ -141,7 +141,7 @@ public static class WicImageReader
             }
             var format = WicGuids.PixelFormat32bppPBGRA;
             converter = factory.CreateFormatConverter();
-            converter.Initialize(source, ref format, 0, IntPtr.Zero, 0,
+            converter.Initialize(source, ref format, WicConstants.DitherTypeNone, IntPtr.Zero, 0,
                 WicConstants.PaletteTypeCustom);
             var stride = width * 4;
             // The checked cast turns an over-large buffer into an OverflowException, which is

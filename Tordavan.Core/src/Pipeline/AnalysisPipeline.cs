@@ -455,7 +455,7 @@ public sealed class AnalysisPipeline
         GrayImage? image = decoder.DecodeGray(
             file.Path,
             _options.WorkingEdge,
-            minShortEdge: 320,
+            minShortEdge: QualityMetrics.MinShortEdgeForSharpness,
             orientation: file.Orientation,
             allowEmbeddedThumbnail: _options.UseEmbeddedThumbnails,
             withColor: vision is not null);

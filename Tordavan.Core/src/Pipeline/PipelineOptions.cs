@@ -1,4 +1,5 @@
 using Tordavan.Core.Grouping;
+using Tordavan.Core.Imaging;
 using Tordavan.Core.Model;
 using Tordavan.Core.Scanning;
 using Tordavan.Core.Vision;
@@ -34,7 +35,7 @@ public sealed class PipelineOptions
     /// <summary>
     /// Target edge for the decoder; the decoder is also given a minimum edge of 320.
     /// </summary>
-    public int WorkingEdge { get; init; } = 512;
+    public int WorkingEdge { get; init; } = QualityMetrics.WorkingEdge;
     public bool UseEmbeddedThumbnails { get; init; } = true;
 
     public float EyesClosedAbove { get; init; } = 0.4f;
