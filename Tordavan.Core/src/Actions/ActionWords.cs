@@ -23,7 +23,7 @@ public static class ActionWords
         ActionKind.Export     => string.Format(Strings.ConfirmExport(count), NumberFormat.Count(count)),
         ActionKind.Relocate   => string.Format(Strings.ConfirmRelocate(count), NumberFormat.Count(count)),
         _                     => throw new ArgumentOutOfRangeException(nameof(kind), kind,
-            NothingDecidedIsNothingToWord),
+            UnwordedKindMessage),
     };
 
     /// <summary>
@@ -37,7 +37,7 @@ public static class ActionWords
         ActionKind.Export or ActionKind.Relocate
             => string.IsNullOrWhiteSpace(target) ? Strings.DestinationChosenFolder : target!,
         _                     => throw new ArgumentOutOfRangeException(nameof(kind), kind,
-            NothingDecidedIsNothingToWord),
+            UnwordedKindMessage),
     };
 
     /// <summary>
@@ -50,7 +50,7 @@ public static class ActionWords
         ActionKind.Relocate   => ActionReversal.Manifest,
         ActionKind.Export     => ActionReversal.NothingTaken,
         _                     => throw new ArgumentOutOfRangeException(nameof(kind), kind,
-            NothingDecidedIsNothingToWord),
+            UnwordedKindMessage),
     };
 
     /// <summary>
@@ -72,7 +72,7 @@ public static class ActionWords
     {
         ActionKind.Trash or ActionKind.Quarantine => true,
         ActionKind.Export or ActionKind.Relocate => false,
-        _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, NothingDecidedIsNothingToWord),
+        _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, UnwordedKindMessage),
     };
 
     /// <summary>
@@ -86,7 +86,7 @@ public static class ActionWords
     /// Every switch here falls back to this message, so a new ActionKind fails loudly in every
     /// wording method until it is given a case in each.
     /// </summary>
-    private const string NothingDecidedIsNothingToWord =
+    private const string UnwordedKindMessage =
         "Diese Aktionsart ist nicht in Worte gefasst: jede Art " +
         "sagt selbst, wie sie heisst, wohin sie fuehrt und ob sie sich zuruecknehmen laesst.";
 }

@@ -119,8 +119,8 @@ public static class PhotoshopReader
             default:                    // 2/3 = ZIP, not supported
                 return null;
         }
-        long argbBytes = (long)width * height * 4;
-        var bgra = new byte[argbBytes <= int.MaxValue ? (int)argbBytes : 0];
+        long bgraBytes = (long)width * height * 4;
+        var bgra = new byte[bgraBytes <= int.MaxValue ? (int)bgraBytes : 0];
         if (bgra.Length == 0)
         {
             return null;

@@ -152,16 +152,16 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		var width = bitmap.Width;
 		var height = bitmap.Height;
 
-		// Despite the name this is the long edge; for example 4000x3000 with maxEdge 1024 scales
+		// For example 4000x3000 with maxEdge 1024 scales
 		// by 0.256 to 1024x768.
-		var shortEdge = Math.Max(width, height);
-		if (maxEdge > 0 && shortEdge > maxEdge)
+		var longEdge = Math.Max(width, height);
+		if (maxEdge > 0 && longEdge > maxEdge)
 		{
-			var scale = (double)maxEdge / shortEdge;
-			var target = Math.Max(1, (int)Math.Round(width * scale));
+			var scale = (double)maxEdge / longEdge;
+			var targetWidth = Math.Max(1, (int)Math.Round(width * scale));
 			var targetHeight = Math.Max(1, (int)Math.Round(height * scale));
-			gray = GrayOps.Resample(gray, width, height, target, targetHeight);
-			width = target;
+			gray = GrayOps.Resample(gray, width, height, targetWidth, targetHeight);
+			width = targetWidth;
 			height = targetHeight;
 		}
 
@@ -182,10 +182,10 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		// With colour the decode is at least SubjectEdge, so for example maxEdge 256 still decodes
 		// near 896 and the gray copy is fitted down afterwards.
 		var decodeEdge = withColor ? Math.Max(maxEdge, SubjectEdge) : maxEdge;
-		var shortEdge = Math.Max(width, height);
+		var longEdge = Math.Max(width, height);
 		// GetScaledDimensions may return a size other than the exact scale, since codecs only
 		// support certain scales.
-		var scale = shortEdge <= decodeEdge ? 1f : (float)decodeEdge / shortEdge;
+		var scale = longEdge <= decodeEdge ? 1f : (float)decodeEdge / longEdge;
 		var size = codec.GetScaledDimensions(scale);
 		if (size.Width <= 0 || size.Height <= 0) size = new SKSizeI(width, height);
 
@@ -235,10 +235,10 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		if (edge > maxEdge)
 		{
 			var fit = (double)maxEdge / edge;
-			var target = Math.Max(1, (int)Math.Round(decodedWidth * fit));
+			var targetWidth = Math.Max(1, (int)Math.Round(decodedWidth * fit));
 			var targetHeight = Math.Max(1, (int)Math.Round(decodedHeight * fit));
-			gray = GrayOps.Resample(gray, decodedWidth, decodedHeight, target, targetHeight);
-			decodedWidth = target;
+			gray = GrayOps.Resample(gray, decodedWidth, decodedHeight, targetWidth, targetHeight);
+			decodedWidth = targetWidth;
 			decodedHeight = targetHeight;
 		}
 

@@ -295,11 +295,11 @@ public static class ThumbnailDecoder
         if (scaledSize.Width <= 0 || scaledSize.Height <= 0)
             scaledSize = new SKSizeI(sourceWidth, sourceHeight);
 
-        var saneInfo = new SKImageInfo(scaledSize.Width, scaledSize.Height,
+        var scaledInfo = new SKImageInfo(scaledSize.Width, scaledSize.Height,
             SKColorType.Bgra8888, SKAlphaType.Premul);
-        var bitmap = new SKBitmap(saneInfo);
+        var bitmap = new SKBitmap(scaledInfo);
         var pixels = bitmap.GetPixels();
-        var result = codec.GetPixels(saneInfo, pixels);
+        var result = codec.GetPixels(scaledInfo, pixels);
         // IncompleteInput is accepted, so a truncated file still yields a partly decoded image
         // rather than nothing.
         if (result != SKCodecResult.Success

@@ -148,11 +148,11 @@ public sealed class AnalysisPipeline
                         // Enough isn't always done. A run to a deeper stage, or
                         // one that now wants subject detection, cannot skip the
                         // files a shallow run left behind.
-                        bool wanted = unchanged
+                        bool upToDate = unchanged
                                       && previous.Stage >= _options.TargetStage
                                       && (!_options.DetectSubjects || previous.VisionRead);
 
-                        if (wanted)
+                        if (upToDate)
                         {
                             Interlocked.Increment(ref _skipped);
                             lock (unchangedLock)

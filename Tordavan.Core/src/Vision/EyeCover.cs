@@ -43,11 +43,11 @@ namespace Tordavan.Core.Vision
 
             // The eye box is square with a half side of 11% of the face width, but never below 2
             // pixels; a 100-pixel-wide face gives a half side of 11.
-            int r0 = Math.Max(2, (int)(faceW * EyeRadiusOfFaceWidth));
+            int eyeRadius = Math.Max(2, (int)(faceW * EyeRadiusOfFaceWidth));
             int? leftMedian = Median(width, height, bgra,
-                (int)l.X - r0, (int)l.Y - r0, (int)l.X + r0, (int)l.Y + r0, stride: 1);
+                (int)l.X - eyeRadius, (int)l.Y - eyeRadius, (int)l.X + eyeRadius, (int)l.Y + eyeRadius, stride: 1);
             int? rightMedian = Median(width, height, bgra,
-                (int)r.X - r0, (int)r.Y - r0, (int)r.X + r0, (int)r.Y + r0, stride: 1);
+                (int)r.X - eyeRadius, (int)r.Y - eyeRadius, (int)r.X + eyeRadius, (int)r.Y + eyeRadius, stride: 1);
             // Either eye box lying fully outside the image gives no result, instead of a ratio
             // from one eye only.
             if (leftMedian is not int left || rightMedian is not int right) return null;
