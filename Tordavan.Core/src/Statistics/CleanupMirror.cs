@@ -26,9 +26,9 @@ public static class CleanupMirror
         using (var read = library.Connection.CreateCommand())
         {
             read.CommandText =
-                $"SELECT id, ts_utc, kind, status, size_bytes, session_id " +
-                $"FROM action_log " +
-                $"WHERE status <> 0 AND ts_utc >= $since;";
+                "SELECT id, ts_utc, kind, status, size_bytes, session_id " +
+                "FROM action_log " +
+                "WHERE status <> 0 AND ts_utc >= $since;";
             // Rows older than the store's CleanupSince floor are never read, so they are neither
             // added nor updated.
             read.Parameters.AddWithValue("$since", store.CleanupSince);
