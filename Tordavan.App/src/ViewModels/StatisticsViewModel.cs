@@ -62,7 +62,7 @@ public sealed class StatisticsViewModel : ViewModelBase
         // so the selection and IsBalancePage agree.
         _selectedTab = Strings.StatsTabBalance;
 
-        HasAllLibraries = all.Worth;
+        HasAllLibraries = all.WorthShowing;
         AllLibrariesText = string.Format(
             NumberFormat.Current, Strings.StatsAllLibraries,
             NumberFormat.Count(all.Libraries), NumberFormat.Count(all.Files), ByteFormat.Humanize(all.Bytes));

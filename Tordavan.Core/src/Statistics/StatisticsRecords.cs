@@ -15,7 +15,7 @@ public sealed record AllLibraries(int Libraries, int Files, long Bytes, IReadOnl
     public static AllLibraries Empty { get; } = new(0, 0, 0, []);
 
     /// <summary>Worth showing only when it says more than the open library does: two or more libraries.</summary>
-    public bool Worth => Libraries > 1;
+    public bool WorthShowing => Libraries > 1;
 }
 
 /// <summary>Where the removed bytes went.</summary>
