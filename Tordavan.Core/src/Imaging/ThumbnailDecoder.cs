@@ -142,8 +142,8 @@ public static class ThumbnailDecoder
     {
         var width = source.Width;
         var height = source.Height;
-        var source0 = (byte*)source.GetPixels();
-        var destination0 = (byte*)destination;
+        var sourceBytes = (byte*)source.GetPixels();
+        var destinationBytes = (byte*)destination;
         var sourceStride = source.RowBytes;
         // Invalid orientations are copied as if they were 1, so an unknown tag never scatters the
         // pixels.
@@ -153,14 +153,14 @@ public static class ThumbnailDecoder
             var copy = width * 4;
             for (var y = 0; y < height; y++)
                 Buffer.MemoryCopy(
-                    source0 + y * sourceStride,
-                    destination0 + (nint)y * destinationStride,
+                    sourceBytes + y * sourceStride,
+                    destinationBytes + (nint)y * destinationStride,
                     copy, copy);
             return;
         }
         for (var y = 0; y < height; y++)
         {
-            var row = (uint*)(source0 + (nint)y * sourceStride);
+            var row = (uint*)(sourceBytes + (nint)y * sourceStride);
             for (var x = 0; x < width; x++)
             {
                 // For orientations 5 to 8, dx ranges over the source height and dy over the source
@@ -177,7 +177,7 @@ public static class ThumbnailDecoder
                     8 => (y, width - 1 - x),
                     _ => (x, y)
                 };
-                *(uint*)(destination0 + (nint)dy * destinationStride + dx * 4) = row[x];
+                *(uint*)(destinationBytes + (nint)dy * destinationStride + dx * 4) = row[x];
             }
         }
     }
