@@ -78,7 +78,7 @@ public static class SelectionPolicy
         // enough if it was counted as a candidate.
         if (group.CandidateCount >= group.Members.Count)
         {
-            throw new InvalidOperationException($"Gruppe {group.Id}: alle Mitglieder waeren Loeschkandidaten.");
+            throw new InvalidOperationException($"Gruppe {group.Id}: alle Mitglieder waeren Loeschkandidaten. Verstoss gegen F-51.");
         }
     }
 
