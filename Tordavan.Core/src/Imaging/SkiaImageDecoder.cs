@@ -1,4 +1,3 @@
-using System.IO;
 using Tordavan.Core.Abstractions;
 using Tordavan.Core.Model;
 using Tordavan.Core.Safety;
@@ -38,7 +37,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		if (ExtraFormats.Handles(format))
 		{
 			return ExtraFormats.TryGetSize(path, format) is { } size
-				? new ImageDimensions(size.Item1, size.Item2) : null;
+				? new ImageDimensions(size.Width, size.Height) : null;
 		}
 
 		try
@@ -50,7 +49,7 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
 
 		return ExtraFormats.HandlesAsFallback(format) && ExtraFormats.TryGetSize(path, format) is { } fallback
-			? new ImageDimensions(fallback.Item1, fallback.Item2) : null;
+			? new ImageDimensions(fallback.Width, fallback.Height) : null;
 	}
 
 	public GrayImage? DecodeGray(string path, int maxEdge, int minShortEdge, int orientation, bool allowEmbeddedThumbnail)
@@ -153,16 +152,16 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		var width = bitmap.Width;
 		var height = bitmap.Height;
 
-		// Despite the name this is the long edge; for example 4000x3000 with maxEdge 1024 scales
+		// For example 4000x3000 with maxEdge 1024 scales
 		// by 0.256 to 1024x768.
-		var shortEdge = Math.Max(width, height);
-		if (maxEdge > 0 && shortEdge > maxEdge)
+		var longEdge = Math.Max(width, height);
+		if (maxEdge > 0 && longEdge > maxEdge)
 		{
-			var scale = (double)maxEdge / shortEdge;
-			var target = Math.Max(1, (int)Math.Round(width * scale));
+			var scale = (double)maxEdge / longEdge;
+			var targetWidth = Math.Max(1, (int)Math.Round(width * scale));
 			var targetHeight = Math.Max(1, (int)Math.Round(height * scale));
-			gray = GrayOps.Resample(gray, width, height, target, targetHeight);
-			width = target;
+			gray = GrayOps.Resample(gray, width, height, targetWidth, targetHeight);
+			width = targetWidth;
 			height = targetHeight;
 		}
 
@@ -183,10 +182,10 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		// With colour the decode is at least SubjectEdge, so for example maxEdge 256 still decodes
 		// near 896 and the gray copy is fitted down afterwards.
 		var decodeEdge = withColor ? Math.Max(maxEdge, SubjectEdge) : maxEdge;
-		var shortEdge = Math.Max(width, height);
+		var longEdge = Math.Max(width, height);
 		// GetScaledDimensions may return a size other than the exact scale, since codecs only
 		// support certain scales.
-		var scale = shortEdge <= decodeEdge ? 1f : (float)decodeEdge / shortEdge;
+		var scale = longEdge <= decodeEdge ? 1f : (float)decodeEdge / longEdge;
 		var size = codec.GetScaledDimensions(scale);
 		if (size.Width <= 0 || size.Height <= 0) size = new SKSizeI(width, height);
 
@@ -236,10 +235,10 @@ public sealed class SkiaImageDecoder : IImageDecoder
 		if (edge > maxEdge)
 		{
 			var fit = (double)maxEdge / edge;
-			var target = Math.Max(1, (int)Math.Round(decodedWidth * fit));
+			var targetWidth = Math.Max(1, (int)Math.Round(decodedWidth * fit));
 			var targetHeight = Math.Max(1, (int)Math.Round(decodedHeight * fit));
-			gray = GrayOps.Resample(gray, decodedWidth, decodedHeight, target, targetHeight);
-			decodedWidth = target;
+			gray = GrayOps.Resample(gray, decodedWidth, decodedHeight, targetWidth, targetHeight);
+			decodedWidth = targetWidth;
 			decodedHeight = targetHeight;
 		}
 

@@ -1,4 +1,3 @@
-using System.Buffers;
 using SkiaSharp;
 namespace Tordavan.Core.Imaging;
 /// <summary>
@@ -143,8 +142,8 @@ public static class ThumbnailDecoder
     {
         var width = source.Width;
         var height = source.Height;
-        var source0 = (byte*)source.GetPixels();
-        var destination0 = (byte*)destination;
+        var sourceBytes = (byte*)source.GetPixels();
+        var destinationBytes = (byte*)destination;
         var sourceStride = source.RowBytes;
         // Invalid orientations are copied as if they were 1, so an unknown tag never scatters the
         // pixels.
@@ -154,14 +153,14 @@ public static class ThumbnailDecoder
             var copy = width * 4;
             for (var y = 0; y < height; y++)
                 Buffer.MemoryCopy(
-                    source0 + y * sourceStride,
-                    destination0 + (nint)y * destinationStride,
+                    sourceBytes + y * sourceStride,
+                    destinationBytes + (nint)y * destinationStride,
                     copy, copy);
             return;
         }
         for (var y = 0; y < height; y++)
         {
-            var row = (uint*)(source0 + (nint)y * sourceStride);
+            var row = (uint*)(sourceBytes + (nint)y * sourceStride);
             for (var x = 0; x < width; x++)
             {
                 // For orientations 5 to 8, dx ranges over the source height and dy over the source
@@ -178,7 +177,7 @@ public static class ThumbnailDecoder
                     8 => (y, width - 1 - x),
                     _ => (x, y)
                 };
-                *(uint*)(destination0 + (nint)dy * destinationStride + dx * 4) = row[x];
+                *(uint*)(destinationBytes + (nint)dy * destinationStride + dx * 4) = row[x];
             }
         }
     }
@@ -296,11 +295,11 @@ public static class ThumbnailDecoder
         if (scaledSize.Width <= 0 || scaledSize.Height <= 0)
             scaledSize = new SKSizeI(sourceWidth, sourceHeight);
 
-        var saneInfo = new SKImageInfo(scaledSize.Width, scaledSize.Height,
+        var scaledInfo = new SKImageInfo(scaledSize.Width, scaledSize.Height,
             SKColorType.Bgra8888, SKAlphaType.Premul);
-        var bitmap = new SKBitmap(saneInfo);
+        var bitmap = new SKBitmap(scaledInfo);
         var pixels = bitmap.GetPixels();
-        var result = codec.GetPixels(saneInfo, pixels);
+        var result = codec.GetPixels(scaledInfo, pixels);
         // IncompleteInput is accepted, so a truncated file still yields a partly decoded image
         // rather than nothing.
         if (result != SKCodecResult.Success

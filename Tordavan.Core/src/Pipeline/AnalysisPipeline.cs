@@ -148,11 +148,11 @@ public sealed class AnalysisPipeline
                         // Enough isn't always done. A run to a deeper stage, or
                         // one that now wants subject detection, cannot skip the
                         // files a shallow run left behind.
-                        bool wanted = unchanged
+                        bool upToDate = unchanged
                                       && previous.Stage >= _options.TargetStage
                                       && (!_options.DetectSubjects || previous.VisionRead);
 
-                        if (wanted)
+                        if (upToDate)
                         {
                             Interlocked.Increment(ref _skipped);
                             lock (unchangedLock)
@@ -455,7 +455,7 @@ public sealed class AnalysisPipeline
         GrayImage? image = decoder.DecodeGray(
             file.Path,
             _options.WorkingEdge,
-            minShortEdge: 320,
+            minShortEdge: QualityMetrics.MinShortEdgeForSharpness,
             orientation: file.Orientation,
             allowEmbeddedThumbnail: _options.UseEmbeddedThumbnails,
             withColor: vision is not null);
@@ -610,7 +610,7 @@ public sealed class AnalysisPipeline
 
         var subjects = batch
             .Where(f => f.Subjects is not null)
-            .Select(f => (f.Id, (IReadOnlyList<Tordavan.Core.Vision.DetectedSubject>)f.Subjects!))
+            .Select(f => (f.Id, f.Subjects!))
             .ToList();
         if (subjects.Count > 0)
         {
