@@ -3,7 +3,7 @@ using Tordavan.Core.Model;
 
 namespace Tordavan.App.ViewModels;
 
-/// <summary>Where marked photos go (MainWindow.9's selectable entry): its destination and how it is undone.</summary>
+/// <summary>Where marked photos go (the selectable entry of MainWindow.DataTemplates): its destination and how it is undone.</summary>
 public sealed class ActionChoice(ActionKind kind)
 {
     public ActionKind Kind { get; } = kind;

@@ -5,7 +5,7 @@ using Tordavan.Core.Model;
 
 namespace Tordavan.App.ViewModels;
 
-/// <summary>The last scan as MainWindow.10's folder report shows it: per format, what was left out, and the
+/// <summary>The last scan as the main window's folder report shows it: per format, what was left out, and the
 /// scan folders that could not be read.</summary>
 public sealed class FolderReportViewModel
 {

@@ -43,7 +43,7 @@ public sealed partial class MainWindowViewModel
     /// <summary>Scan folders the last analysis could not reach.</summary>
     public IReadOnlyList<string> UnreachableRoots => _library.UnreachableRoots;
 
-    /// <summary>Asks the window to put a text on the clipboard (MainWindow.10 subscribes).</summary>
+    /// <summary>Asks the window to put a text on the clipboard (MainWindow's constructor subscribes).</summary>
     public event Action<string>? CopyToClipboardRequested;
 
     [RelayCommand]

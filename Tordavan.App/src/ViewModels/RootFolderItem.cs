@@ -1,6 +1,6 @@
 namespace Tordavan.App.ViewModels;
 
-/// <summary>One scan folder in the list (MainWindow.8's row): its path, and whether it has gone missing.</summary>
+/// <summary>One scan folder in the list (the row of MainWindow.RootFolderRow): its path, and whether it has gone missing.</summary>
 public sealed class RootFolderItem(string path)
 {
     public string Path { get; } = path;

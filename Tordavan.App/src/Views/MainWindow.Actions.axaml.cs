@@ -4,8 +4,8 @@ using Tordavan.App.ViewModels;
 
 namespace Tordavan.App.Views;
 
-/// <summary>The clean-up parts of the window handed their builders: the removal preview (MainWindow.9), the folder
-/// report (MainWindow.10) and the favourites page (the member tile of MainWindow.6).</summary>
+/// <summary>The clean-up parts of the window handed their builders: the removal preview (MainWindow.DataTemplates), the folder
+/// report (ReportTemplates) and the favourites page (the member tile of MainWindow.MemberTile).</summary>
 public partial class MainWindow : Window
 {
     private void ConnectActions()
