@@ -15,10 +15,10 @@ public partial class MainWindow : Window
     {
         /// <summary>
         /// Row layout for one entry: kind icon on the left spanning both rows, kind label and id on
-        /// the top row, detail line below. It differs from Build_10 only in the kind tooltip and
+        /// the top row, detail line below. It differs from BuildLayersKindRow only in the kind tooltip and
         /// the archive icon.
         /// </summary>
-        public static object Build_9(IServiceProvider param)
+        public static object BuildArchiveKindRow(IServiceProvider serviceProvider)
         {
             // A margin of 3 above and below puts 6 between stacked rows.
             var grid = new Grid
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(icon, 0);
             icon.Classes.Add("kind");
             // A static resource is looked up once, when the row is built.
-            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconArchive").ProvideValue(param));
+            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconArchive").ProvideValue(serviceProvider));
             icon.Margin = new Thickness(0, 0, 9, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             idText.FontWeight = FontWeight.SemiBold;
             idText.Margin = new Thickness(8, 0, 0, 0);
             // A dynamic resource, so the accent follows theme changes while the row is shown.
-            idText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TordavanAccent").ProvideValue(param));
+            idText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TordavanAccent").ProvideValue(serviceProvider));
 
             var bottomText = new TextBlock();
             grid.Children.Add(bottomText);
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             return grid;
         }
 
-        public static object Build_10(IServiceProvider param)
+        public static object BuildLayersKindRow(IServiceProvider serviceProvider)
         {
             var grid = new Grid
             {
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
             Grid.SetRowSpan(icon, 2);
             Grid.SetColumn(icon, 0);
             icon.Classes.Add("kind");
-            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconLayers").ProvideValue(param));
+            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconLayers").ProvideValue(serviceProvider));
             icon.Margin = new Thickness(0, 0, 9, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             idText.Classes.Add("mono");
             idText.FontWeight = FontWeight.SemiBold;
             idText.Margin = new Thickness(8, 0, 0, 0);
-            idText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TordavanAccent").ProvideValue(param));
+            idText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TordavanAccent").ProvideValue(serviceProvider));
 
             var bottomText = new TextBlock();
             grid.Children.Add(bottomText);
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             return grid;
         }
 
-        public static object Build_11(IServiceProvider param)
+        public static object BuildHorizontalWrapPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             // Template priority lets a local value set on the panel override this orientation.
