@@ -15,7 +15,7 @@ public partial class MainWindow : Window
         PreviewWarningList.ItemTemplate = CreateWarningTemplate();
         ActionReportList.ItemTemplate = CreateNoteTemplate();
         FolderReportHost.Content = ReportTemplates.BuildFolderReport();
-        FavoritesBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildFirstWrapItemsPanel);
+        FavoritesBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildTileBoardItemsPanel);
         FavoritesBoard.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
     }
 }

@@ -7,9 +7,9 @@ namespace Tordavan.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Items panel that lays the first list's entries out side by side and wraps them.
+    /// Items panel that lays the tile board's entries out side by side and wraps them.
     /// </summary>
-    private static WrapPanel BuildFirstWrapItemsPanel()
+    private static WrapPanel BuildTileBoardItemsPanel()
     {
         // Each call builds a new panel because an Avalonia control can have only one parent.
         return new WrapPanel { Orientation = Orientation.Horizontal };
@@ -30,9 +30,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Items panel that lays the second list's entries out side by side and wraps them.
+    /// Items panel that lays the browse board's entries out side by side and wraps them.
     /// </summary>
-    private static WrapPanel BuildSecondWrapItemsPanel()
+    private static WrapPanel BuildBrowseBoardItemsPanel()
     {
         return new WrapPanel { Orientation = Orientation.Horizontal };
     }

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         RootList.ItemTemplate = new FuncDataTemplate<RootFolderItem>((_, _) => (Control)BuildRootFolderItem(resources));
         WarningList.ItemTemplate = CreateWarningTemplate();
         GroupList.ItemsPanel = new FuncTemplate<Panel?>(BuildVirtualizingItemsPanel);
-        TileBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildFirstWrapItemsPanel);
+        TileBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildTileBoardItemsPanel);
         TileBoard.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
         DetailList.ItemTemplate = new FuncDataTemplate<DetailRow>((_, _) => ListTemplates.BuildDetailRow());
     }

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         MetricStyleList.ItemTemplate = new FuncDataTemplate<MetricStyleChoice>((_, _) => (Control)ItemTemplates.BuildMetricStyleItem(resources));
         LanguageList.ItemTemplate = new FuncDataTemplate<LanguageChoice>((_, _) => (Control)ItemTemplates.BuildLanguageItem(resources));
         SettingsSectionList.ItemTemplate = CreateSelectableEntryTemplate();
-        BrowseBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildSecondWrapItemsPanel);
+        BrowseBoard.ItemsPanel = new FuncTemplate<Panel?>(BuildBrowseBoardItemsPanel);
         BrowseBoard.ItemTemplate = new FuncDataTemplate<GroupMemberViewModel>((_, _) => BuildMemberTile());
     }
 
