@@ -13,11 +13,11 @@ public partial class StatisticsWindow : Window
     private static Panel? CreateSegmentsPanel() => new StackPanel { Orientation = Orientation.Horizontal };
 
     // The rows bind to the item's DataContext (a StatRow); the argument is the item the template receives.
-    private static Control CreateBalanceRow(StatRow? row) => BuildFirstListRow();
-    private static Control CreateLibraryRow(StatRow? row) => BuildFirstListRow();
-    private static Control CreateFormatRow(StatRow? row) => BuildFirstListRow();
-    private static Control CreateCameraRow(StatRow? row) => BuildFirstListRow();
-    private static Control CreateGroupKindRow(StatRow? row) => BuildSecondListRow();
+    private static Control CreateBalanceRow(StatRow? row) => BuildTableRow();
+    private static Control CreateLibraryRow(StatRow? row) => BuildTableRow();
+    private static Control CreateFormatRow(StatRow? row) => BuildTableRow();
+    private static Control CreateCameraRow(StatRow? row) => BuildTableRow();
+    private static Control CreateGroupKindRow(StatRow? row) => BuildGroupKindTableRow();
 
     /// <summary>A folder: its name and size, the count text beneath, and a bar of its redundant share.</summary>
     private static Control CreateHotspotRow(StatRow? row)

@@ -11,7 +11,7 @@ namespace Tordavan.App.Views;
 
 public partial class StatisticsWindow : Window
 {
-    private static Control BuildFirstListRow()
+    private static Control BuildTableRow()
     {
         // The label column takes what the two fixed 90-pixel columns leave. A 400-wide row gives
         // 220/90/90, so figures line up across rows. The bottom margin of 4 spaces the rows apart.
@@ -49,9 +49,9 @@ public partial class StatisticsWindow : Window
     }
 
     /// <summary>
-    /// This builds the same layout as BuildFirstListRow, so rows in both lists align alike.
+    /// This builds the same layout as BuildTableRow, so rows in both lists align alike.
     /// </summary>
-    private static Control BuildSecondListRow()
+    private static Control BuildGroupKindTableRow()
     {
         var grid = new Grid
         {
