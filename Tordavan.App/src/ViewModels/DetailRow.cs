@@ -1,9 +1,5 @@
-using Avalonia.Media;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using Tordavan.Core.Localization;
 using Tordavan.Core.Grouping;
-using System;
 
 namespace Tordavan.App.ViewModels;
 

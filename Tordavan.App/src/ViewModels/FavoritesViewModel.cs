@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Tordavan.App.Services;
-using Tordavan.Core;
 using Tordavan.Core.Grouping;
 using Tordavan.Core.Localization;
 using Tordavan.Core.Model;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Tordavan.App.Services;
-using Tordavan.Core;
 using Tordavan.Core.Grouping;
 using Tordavan.Core.Imaging;
 using Tordavan.Core.Localization;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Tordavan.App.Services;
 using Tordavan.Core.Actions;
-using Tordavan.Core.Grouping;
 using Tordavan.Core.Imaging;
 using Tordavan.Core.Localization;
 using Tordavan.Core.Model;

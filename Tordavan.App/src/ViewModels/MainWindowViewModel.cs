@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Tordavan.Core.Model;
 
 namespace Tordavan.App.ViewModels;

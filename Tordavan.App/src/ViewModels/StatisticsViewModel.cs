@@ -1,12 +1,6 @@
-using Avalonia;
-using CommunityToolkit.Mvvm.ComponentModel;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
-using LiveChartsCore.SkiaSharpView.Avalonia;
 using LiveChartsCore.SkiaSharpView.Painting;
-using Tordavan.App.Services;
-using Tordavan.Core;
-using Tordavan.Core.Grouping;
 using Tordavan.Core.Localization;
 using Tordavan.Core.Model;
 using Tordavan.Core.Statistics;

@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Platform.Storage;
 using Tordavan.App.Controls;
 using Tordavan.App.Localization;
 using Tordavan.App.ViewModels;

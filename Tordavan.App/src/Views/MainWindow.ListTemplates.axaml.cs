@@ -2,10 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Layout;
 using Tordavan.App.Controls;
-using Tordavan.App.ViewModels;
 using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;

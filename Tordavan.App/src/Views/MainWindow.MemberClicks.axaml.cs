@@ -1,27 +1,9 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
-using Avalonia;
-using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.Documents;
-using Avalonia.Controls.Templates;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
 using Avalonia.Input;
-using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Media;
-using Avalonia.Media.Immutable;
-using Avalonia.Platform.Storage;
-using Avalonia.VisualTree;
-using CommunityToolkit.Mvvm.Messaging;
-using Tordavan.App.Controls;
 using Tordavan.App.ViewModels;
-using Tordavan.App.Services;
 
 namespace Tordavan.App.Views;
 

@@ -1,19 +1,10 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
-using Avalonia.Input;
-using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
-using Avalonia.Platform.Storage;
-using Avalonia.Threading;
-using LiveChartsCore.SkiaSharpView.Avalonia;
 using Tordavan.App.ViewModels;
-using CommunityToolkit.Mvvm.Input;
 
 namespace Tordavan.App.Views;
 

@@ -13,7 +13,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
-using Tordavan.App;
 using Tordavan.App.Controls;
 using Tordavan.App.Localization;
 using IconView = Tordavan.App.Controls.Icon;
