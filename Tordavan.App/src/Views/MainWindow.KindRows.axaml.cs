@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using IconControl = Tordavan.App.Controls.Icon;
 
 namespace Tordavan.App.Views;
 
@@ -30,14 +31,14 @@ public partial class MainWindow : Window
             // renaming KindLabel breaks this silently.
             grid.Bind(ToolTip.TipProperty, new Binding("KindLabel"));
 
-            var icon = new global::Tordavan.App.Controls.Icon();
+            var icon = new IconControl();
             grid.Children.Add(icon);
             Grid.SetRow(icon, 0);
             Grid.SetRowSpan(icon, 2);
             Grid.SetColumn(icon, 0);
             icon.Classes.Add("kind");
             // A static resource is looked up once, when the row is built.
-            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconArchive").ProvideValue(serviceProvider));
+            icon.SetValue(IconControl.DataProperty, new StaticResourceExtension("IconArchive").ProvideValue(serviceProvider));
             icon.Margin = new Thickness(0, 0, 9, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
@@ -84,13 +85,13 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 3, 0, 3)
             };
 
-            var icon = new global::Tordavan.App.Controls.Icon();
+            var icon = new IconControl();
             grid.Children.Add(icon);
             Grid.SetRow(icon, 0);
             Grid.SetRowSpan(icon, 2);
             Grid.SetColumn(icon, 0);
             icon.Classes.Add("kind");
-            icon.SetValue(global::Tordavan.App.Controls.Icon.DataProperty, new StaticResourceExtension("IconLayers").ProvideValue(serviceProvider));
+            icon.SetValue(IconControl.DataProperty, new StaticResourceExtension("IconLayers").ProvideValue(serviceProvider));
             icon.Margin = new Thickness(0, 0, 9, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
 
