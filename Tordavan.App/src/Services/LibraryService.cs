@@ -400,7 +400,7 @@ public sealed class LibraryService : IDisposable {
 	{
 		var db = Require();
 		var quarantine = Quarantine;
-		return Task.Run(() => { var o = new UndoService(db, quarantine).UndoSession(sessionId, ct); MirrorCleanup(); return o; }, ct);
+		return Task.Run(() => { var outcome = new UndoService(db, quarantine).UndoSession(sessionId, ct); MirrorCleanup(); return outcome; }, ct);
 	}
 
 	/// <summary>The whole history as it stands now.</summary>
@@ -408,7 +408,7 @@ public sealed class LibraryService : IDisposable {
 	{
 		var db = Require();
 		var quarantine = Quarantine;
-		return Task.Run(() => { var o = new UndoService(db, quarantine).UndoAll(ct); MirrorCleanup(); return o; }, ct);
+		return Task.Run(() => { var outcome = new UndoService(db, quarantine).UndoAll(ct); MirrorCleanup(); return outcome; }, ct);
 	}
 
 	/// <summary>What the quarantine holds, without touching it.</summary>
@@ -441,14 +441,14 @@ public sealed class LibraryService : IDisposable {
 	public Task<StatisticsData> LoadStatisticsAsync()
 	{
 		var db = Require();
-		var trash = Quarantine;
+		var quarantine = Quarantine;
 		return Task.Run(() => {
 			// What is held right now, as opposed to what was ever — read from the quarantine's record.
 			long held = 0; int heldCount = 0;
 			try {
 				// The quarantine is read through its settings‑named root each time, because
 				// Quarantine builds a new store from the current settings on every access.
-				var entries = trash.Load().Entries;
+				var entries = quarantine.Load().Entries;
 				heldCount = entries.Count;
 				held = entries.Sum(e => e.SizeBytes);
 			} catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) {
@@ -502,8 +502,8 @@ public sealed class LibraryService : IDisposable {
 	{
 		var store = _global;
 		if (store is null) return AllLibraries.Empty;
-		var (n, space) = LibrarySnapshot.Total(store);
-		return new AllLibraries(LibrarySnapshot.Libraries(store), n, space, LibrarySnapshot.Formats(store));
+		var (files, bytes) = LibrarySnapshot.Total(store);
+		return new AllLibraries(LibrarySnapshot.Libraries(store), files, bytes, LibrarySnapshot.Formats(store));
 	}
 
 	TordavanDatabase Require()
