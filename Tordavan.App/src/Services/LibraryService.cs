@@ -424,7 +424,6 @@ public sealed class LibraryService : IDisposable {
 		var quarantine = Quarantine;
 		// No Require() here: a purge only needs the quarantine folder and the per‑user store, so
 		// it works with no library open.
-		_ = _database;    // Null is legitimate here — the library is the part that need not exist.
 		return Task.Run(() =>
 		{
 			var outcome = new QuarantinePurge(quarantine).Execute(ct);
