@@ -50,7 +50,7 @@ public sealed partial class GroupViewModel : ObservableObject
 
         RefreshDistances();
         LinkSidecars();
-        // Volumes do not answer one another for their pairings (ADR 0021): a group whose members are
+        // Volumes do not answer one another for their pairings: a group whose members are
         // split over two disconnected discs says the same, and marks nothing for deletion.
         SpansVolumes = VolumeInfo.SpansVolumes(group.Members.Select(m => m.Path));
         if (SpansVolumes)
@@ -65,7 +65,7 @@ public sealed partial class GroupViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Whether this group's members are split over two disconnected volumes (ADR 0021) — the reason
+    /// Whether this group's members are split over two disconnected volumes — the reason
     /// its members cannot be marked for deletion, offered to no one.
     /// </summary>
     public bool SpansVolumes { get; }
@@ -74,7 +74,7 @@ public sealed partial class GroupViewModel : ObservableObject
 
     public ObservableCollection<GroupMemberViewModel> Members { get; }
 
-    /// <summary>Sets the language of this group's own strings again at once (ADR 0020).</summary>
+    /// <summary>Sets the language of this group's own strings again at once.</summary>
     public void RefreshText()
     {
         // An empty property name tells bindings that every property changed, so all localized
@@ -93,12 +93,11 @@ public sealed partial class GroupViewModel : ObservableObject
     public bool IsBurst => Group.Kind == GroupKind.Burst;
 
     /// <summary>
-    /// What this group verifiably is, about its members (v0 track 2, ADR 0018, "honest naming"):
+    /// What this group verifiably is, about its members ("honest naming"):
     /// the kind's name while hashing and hamming say nothing about the day; the measured spread of
     /// the day once it does, so that a group of far-apart shots is not still called a burst, nor a
-    /// group of an hour or two said to be earlier than a second (RES-37 on ADR 0012, which leaves
-    /// its wording to this track); and an unmeasured group is named that way, so that it is not read as one that
-    /// was measured and came out only a second (RES-39 on ADR 0012).
+    /// group of an hour or two said to be earlier than a second; and an unmeasured group is named that
+    /// way, so that it is not read as one that was measured and came out only a second.
     /// </summary>
     public string KindDetail
     {
@@ -123,14 +122,14 @@ public sealed partial class GroupViewModel : ObservableObject
 
     /// <summary>
     /// Whether the grouping behind this group is a judgement call rather than a surer answer about
-    /// its members — true for nothing else than a burst (ADR 0014, RES-31).  Drives the line under
+    /// its members — true for nothing else than a burst.  Drives the line under
     /// the header, so an unsure group does not read as sure.
     /// </summary>
     public bool IsJudgementCall => Group.Kind == GroupKind.Burst;
 
     /// <summary>
-    /// How unsure this group's reading is, when it is unsure at all (ADR 0014, RES-31) — the answer
-    /// the hint explains.  With hashing (RES-35) and honest naming (v0 track 2, ADR 0018) every
+    /// How unsure this group's reading is, when it is unsure at all — the answer
+    /// the hint explains.  With hashing and honest naming every
     /// reading is surer than it used to be, so most groups offer no more than the kind's own hint
     /// and the settings to change it.
     /// </summary>
@@ -176,7 +175,7 @@ public sealed partial class GroupViewModel : ObservableObject
 
     /// <summary>
     /// The distance, in bits, between the 64-bit hashes of this group's working keeper and each of
-    /// its members (v0 track 7, ADR 0016): how alike the two are by the same cue the grouping used.
+    /// its members: how alike the two are by the same cue the grouping used.
     /// Nothing when either of the two has none yet, and for the keeper against itself.
     /// </summary>
     private void RefreshDistances()
@@ -255,7 +254,7 @@ public sealed partial class GroupViewModel : ObservableObject
         // Everything else is unmarked, even if it was marked before.
         foreach (var member in Members)
             if (member.IsFavorite || member.IsRemoved)
-                member.IsSelected = false;                  // liked, or kept aside as worse (ADR 0015): not ours to dispute
+                member.IsSelected = false;                  // liked, or kept aside as worse: not ours to dispute
             else member.IsSelected = !member.IsKeeper && !member.BelongsToKeeper;  // the keeper's own pair stays with it, as in LinkSidecars
     }
 
@@ -267,7 +266,7 @@ public sealed partial class GroupViewModel : ObservableObject
 
     /// <summary>
     /// Makes the given member the keeper of its group, without touching whether it is marked: the
-    /// star stage (v0 track 3, ADR 0015) has no star to give, so moving off this group removes
+    /// star stage has no star to give, so moving off this group removes
     /// nothing, and a person deciding between two does not get the other bought and thrown out in
     /// the meantime.  The change is this group's alone and cancels with its session.
     /// </summary>
@@ -276,8 +275,8 @@ public sealed partial class GroupViewModel : ObservableObject
     {
         if (member is null) return;
 
-        // What was removed (ADR 0015) is not a candidate for anything, the keeper least of all (ADR
-        // 0016): there is nothing there to be chosen and then deleted in its place.
+        // What was removed is not a candidate for anything, the keeper least of all: there is nothing
+        // there to be chosen and then deleted in its place.
         if (member.IsRemoved) return;
 
         // All members are cleared first, so exactly one keeper remains even if the old and new
@@ -292,13 +291,13 @@ public sealed partial class GroupViewModel : ObservableObject
 
         // Both editions of the keeper's shot are its (above), and the lock on the other pair's edits
         // belongs to whichever of its two editions that last time was kept. Said again now, so an
-        // edit of the choice made here is locked as well (ADR 0015).
+        // edit of the choice made here is locked as well.
         foreach (var m in Members) m.NotifyPairState();
 
         // Written down right away, with the date, so a choice made and closed profits for good and the
-        // next look shows where the file used to stand: the candidate keeper (ADR 0005) and the star
-        // making it (ADR 0015) are one thing, and the date turns on the star's own appearance and
-        // disappearance (RES-27).  The list holds this snapshot, which it writes back; the exporter
+        // next look shows where the file used to stand: the candidate keeper and the star
+        // making it are one thing, and the date turns on the star's own appearance and
+        // disappearance.  The list holds this snapshot, which it writes back; the exporter
         // answers for what is on the sheet, not for this memory.
         Group.KeeperId = member.File.Id;
         // One timestamp is taken, so the file and the list's record receive the same value.
@@ -319,7 +318,7 @@ public sealed partial class GroupViewModel : ObservableObject
         foreach (var member in Members.ToArray()) await member.LoadThumbnailAsync(maxEdge);
     }
 
-    /// <summary>Drops every member's image, when the group's section itself goes (ADR 0016).</summary>
+    /// <summary>Drops every member's image, when the group's section itself goes.</summary>
     public void ReleaseThumbnails()
     {
         foreach (var member in Members) member.ReleaseThumbnail();
