@@ -223,8 +223,8 @@ public sealed partial class GroupViewModel : ObservableObject
     /// The generated SelectedCount and SelectedBytes properties raise their own change notices. The
     /// byte total is a long, so several large files can be summed without overflowing an int.
     /// </summary>
-    [ObservablePropertyAttribute] private int _selectedCount;
-    [ObservablePropertyAttribute] private long _selectedBytes;
+    [ObservableProperty] private int _selectedCount;
+    [ObservableProperty] private long _selectedBytes;
 
     /// <summary>
     /// The photograph this group's box is showing a close-up of, and the one whose details
@@ -232,7 +232,7 @@ public sealed partial class GroupViewModel : ObservableObject
     /// host's pane-wide field is what lets the box open under its own photograph rather than
     /// near it.
     /// </summary>
-    [ObservablePropertyAttribute] private GroupMemberViewModel? _selectedMember;
+    [ObservableProperty] private GroupMemberViewModel? _selectedMember;
 
     /// <summary>
     /// Exactly one member is inspected at a time, or none when the pick is cleared.
