@@ -38,9 +38,9 @@ public partial class StatisticsWindow : Window
         await window.ShowDialog(owner);
     }
 
-    private static StatisticsViewModel Load(StatisticsData d) => new(
-        d.Balance, d.Lifetime, d.History, d.Years, d.Formats, d.Cameras, d.Span,
-        d.GroupKinds, d.Hotspots, d.FocalLengths, d.IsoValues, d.Apertures, d.Hours, d.All);
+    private static StatisticsViewModel Load(StatisticsData data) => new(
+        data.Balance, data.Lifetime, data.History, data.Years, data.Formats, data.Cameras, data.Span,
+        data.GroupKinds, data.Hotspots, data.FocalLengths, data.IsoValues, data.Apertures, data.Hours, data.All);
 
     /// <summary>Reset über den Knopf — mit Rückfrage, denn die Daten gehören dem
     /// Nutzer. Nach erledigter Löschung bleibt das Fenster als sachlicher
