@@ -9,7 +9,7 @@ namespace Tordavan.App.ViewModels;
 // Types MainWindowViewModel's fields name. Texts are read from the table each time; RefreshText
 // tells the bindings after a change of language.
 
-/// <summary>One way the measures read (MainWindow.cs's BuildMetricStyleItem): its name and a sample.</summary>
+/// <summary>One way the measures read (MainWindow.ItemTemplates' BuildMetricStyleItem): its name and a sample.</summary>
 public sealed partial class MetricStyleChoice(MetricStyle style) : ObservableObject
 {
     public MetricStyle Style { get; } = style;
